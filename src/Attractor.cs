@@ -1,0 +1,1012 @@
+/*
+ * Builds the sky's distant objects as meshes placed around the camera, and holds the pure
+ * arithmetic that decides their sizes, fades and hand-overs. SkyFlare turns a star's direction and
+ * strength into rotated sprites on a plane a fixed depth in front of the camera, handing each
+ * sprite to SkyShapes.Billboard on an ISkyMesh. SkyLayer is one such mesh: each frame it takes
+ * Begin, then vertices and triangles, then End, and after that Show places it for a camera or
+ * AddTo records it into a command buffer. FrontPass shares one command buffer among the cameras it
+ * has attached, and Detach must be called to remove it. SkyMath, Vec3d and Rgba hold the numeric
+ * helpers, and SkyLook and SkyLayers hold the drawing values and mesh slots by role.
+ */
+namespace ValriNex {
+  /// <summary>Lens flare drawn around a bright star: a glow, a streak, crossed spikes, ghosts
+/// along the line through the middle of the screen, and a faint three-coloured ring.</summary>
+public static class SkyFlare
+  {
+    /// <summary>
+    /// Both comparisons are false for NaN, so a NaN alpha comes back unchanged rather than clamped.
+    /// </summary>
+    static double Clamp01(double value)
+      {
+        if (value < 0) return 0;
+        if (value > 1) return 1;
+        return value;
+      }
+
+    /// <summary>How hard a star glints at the camera, 0 to 1, from its brightness at the camera;
+/// weaker for a star that already shows a large disc.</summary>
+public static double Strength(double luminosity, double distance, double radius)
+      {
+        // Written as negated comparisons so that NaN, zero and negative inputs all give zero
+        // strength.
+        if (!(luminosity > 0) || !(distance > 0)) return 0.0;
+        // The same constant divided by the distance is squared inside the logarithm below, so the
+        // brightness term falls with the inverse square of the distance.
+        double lux = 13_600_000_000.0 / distance;
+        // The log of the brightness is mapped through SkyShapes.Smooth over the span -3.6 to 0.2,
+        // so faint stars give nothing and bright ones saturate.
+        double bright = SkyShapes.Smooth(-3.6, 0.2, System.Math.Log10(luminosity * lux * lux));
+        // Capping the ratio at 1 keeps Asin defined when the camera is inside the radius; the
+        // result is the disc's angular radius in radians.
+        double size = System.Math.Asin(System.Math.Min(1, radius / distance));
+        double width = SkyShapes.Smooth(0.06, 0.35, size);
+        // A disc at or above 0.35 radians leaves 20% of the glint, since 1 - 0.8 = 0.2.
+        return bright * (1 - 0.8 * width);
+      }
+
+    /// <summary>How much of a source is left uncovered by a blocker, from their angular separation
+/// and their angular sizes.</summary>
+public static double Uncovered(double apart, double blocker, double source)
+      {
+        // With no blocker, or a NaN size, the source is fully uncovered.
+        if (!(blocker > 0)) return 1.0;
+        // The 0.004 floor gives a point source a blend band of non-zero width and keeps the area
+        // ratio below from dividing by zero.
+        double bodySize = System.Math.Max(source, 0.004);
+        double hidden = 1 - SkyShapes.Smooth(blocker - bodySize, blocker + bodySize, apart);
+        // The hidden share is scaled by the squared size ratio, capped at 1. For example, a
+        // blocker of 0.002 in front of a source of 0.004 has a ratio of 0.25, so full overlap
+        // returns 0.75.
+        double blocked = hidden * System.Math.Min(1, (blocker / bodySize) * (blocker / bodySize));
+        return 1.0 - blocked;
+      }
+
+    /// <summary>Draws the flare for a star at the given offset from the camera. Positions and
+/// sizes are fractions of the screen's half height; the flare fades as the star nears the
+/// edge of the screen and as its disc grows large.</summary>
+public static void Draw(FlareLayers layers, FlareView view, Vec3d star, GlowStyle s,
+      Rgba colour, double seconds, float strength, double depth, double radius = 0)
+      {
+        // The star's offset is reduced to a direction, so only its bearing and not its distance
+        // places the flare.
+        Vec3d unit = star.Normalized;
+        double across = Vec3d.Dot(unit, view.Forward);
+        double tan = view.TanHalfHeight;
+        // across is the cosine between the star and the view axis. Stars behind the camera, or
+        // more than about 84 degrees off axis (cosine 0.1), draw nothing, and this also keeps the
+        // divisions below away from zero.
+        if (!(strength > 0) || !(across > 0.1) || !(tan > 0)) return;
+
+        // Dividing by across projects the direction onto the plane at unit depth, and dividing by
+        // tan turns it into fractions of the half height. Horizontally the screen edge therefore
+        // sits at plus or minus the aspect.
+        double right = Vec3d.Dot(unit, view.Right) / across / tan;
+        double up = Vec3d.Dot(unit, view.Up) / across / tan;
+        // pixels is 1 on the screen's edge in whichever axis is nearer its limit; the aspect is
+        // floored at 0.1 so a degenerate view cannot blow it up.
+        double pixels = System.Math.Max(System.Math.Abs(right) / System.Math.Max(view.Aspect, 0.1),
+          System.Math.Abs(up));
+
+        double fade = SkyShapes.Smooth(0.1, 0.35, across);
+        // The flare fades from 0.92 to 1.3 of the way to the edge, so a star just off screen still
+        // leaks some flare.
+        double strengthOut = strength * (1 - SkyShapes.Smooth(0.92, 1.3, pixels)) * fade;
+        // Anything weaker than one 8-bit colour step is not drawn at all.
+        if (!(strengthOut > 1.0 / 255)) return;
+
+        Frame frame = new Frame { View = view, Depth = depth };
+        // The disc's angular radius is turned into a screen distance in the same half-height
+        // units. The ratio is capped at 0.99 so Tan stays finite, and the straight-line length is
+        // used rather than the depth along the view.
+        double startDistance = radius > 0 ? System.Math.Tan(System.Math.Asin(
+          System.Math.Min(0.99, radius / star.Length))) / tan : 0;
+        // gone rises as the disc covers 0.04 to 0.22 of the half height. The spikes and ring are
+        // skipped once kept drops to 0.02 or below.
+        double gone = SkyShapes.Smooth(0.04, 0.22, startDistance);
+        double kept = 1 - gone;
+        // The style's seed feeds every noise and hash call below, so each style keeps the same
+        // ghost layout from frame to frame.
+        int seed = s.Seed;
+
+        // bob is a slow brightness shimmer of 0.88 plus 0.12 times a noise sample, and it is
+        // shared by the glow, streak, spikes and ring.
+        double bob = 0.88 + 0.12 * SkyNoise.Value(seconds * 3.1, (seed % 83) + 0.5);
+        Rgba white = new Rgba(1, 1, 1, 1);
+        Rgba tint = colour;
+        tint.a = 1;
+
+        /* ---------------- the glow ---------------- */
+        if (s.Glow > 0)
+          {
+            // The glow is drawn twice: a wide tinted halo that grows with strength, then a small
+            // core lerped 75% toward white. The core dims to 30% as the disc takes over (gone =
+            // 1).
+            double baseSize = (0.08 + 0.2 * strengthOut) * s.Glow;
+            frame.Spot(layers.Glow, right, up, baseSize, baseSize, 0,
+              With(tint, 0.5 * strengthOut * bob));
+            double near = (0.025 + 0.04 * strengthOut) * s.Glow;
+            frame.Spot(layers.Glow, right, up, near, near, 0,
+              With(Rgba.Lerp(tint, white, 0.75f), strengthOut * (1 - 0.7 * gone)));
+          }
+
+        /* ---------------- the streak ---------------- */
+        Rgba spectrum = Rgba.Lerp(tint, new Rgba(0.5f, 0.68f, 1, 1), 0.5f);
+        // The streak's half length grows from 45% to 100% of the style's value with strength, and
+        // bob adds a further 0.96 to 1.04 swing.
+        double stretch = s.Streak * (0.45 + 0.55 * strengthOut) * (0.96 + 0.08 * bob);
+        double withStretch = 1 - 0.6 * gone;
+        frame.Spot(layers.Needle, right, up, stretch, 0.014 + 0.01 * strengthOut, 0,
+          With(spectrum, 0.6 * strengthOut * withStretch));
+        frame.Spot(layers.Needle, right, up, stretch * 0.45, 0.006, 0,
+          With(Rgba.Lerp(spectrum, white, 0.6f), 0.55 * strengthOut * bob * withStretch));
+
+        /* ---------------- the spikes ---------------- */
+        int pairs = kept > 0.02 ? s.Spikes / 2 : 0;
+        for (int spike = 0; spike < pairs; spike++)
+          {
+            // Pairs are spaced pi/pairs apart from SpikeAngle; for 3 pairs that is 0, 60 and 120
+            // degrees. A sine adds a sway of up to 0.02 radians, phased per spike.
+            double direction = s.SpikeAngle + System.Math.PI * spike / pairs +
+              0.02 * System.Math.Sin(seconds * 0.23 + spike * 1.7);
+            // Spike length follows the square root of strength, so faint stars keep visibly long
+            // spikes; a per-spike noise term varies it by about 14% either way.
+            double size = s.SpikeLength * System.Math.Sqrt(strengthOut) *
+              (0.86 + 0.28 * SkyNoise.Value(seconds * 0.9, (seed % 71) + spike * 3 + 0.5));
+            frame.Spot(layers.Needle, right, up, size, 0.011, direction,
+              With(Rgba.Lerp(tint, white, 0.35f), 0.8 * strengthOut * bob * kept));
+          }
+
+        // radial measures how far the star sits from the screen's centre. Ghosts fall to 30% of
+        // their alpha for a centred star, where they would stack on top of it.
+        double radial = SkyShapes.Smooth(0.05, 0.45,
+          System.Math.Sqrt(right * right + up * up));
+        // Ghosts are placed along the line from the star through the screen's centre.
+        for (int ghost = 0; ghost < s.Ghosts; ghost++)
+          {
+            // The offset is scaled by 1 - hop, so hop 1 lands on the centre and hop above 1 lands
+            // on the far side. For example, ghost 3 of 4 with a hash of 0 gives hop = 0.35 + 1.6 *
+            // 0.75 = 1.55, which puts it at -0.55 of the star's offset.
+            double hop = 0.35 + 1.6 *
+              (ghost + 0.75 * SkyNoise.Hash(seed, 100 + ghost)) / System.Math.Max(1, s.Ghosts);
+            double size = SkyNoise.Hash(seed, 200 + ghost);
+            // Squaring the hash makes small ghosts more common; a hash of 0.5 gives 0.03 + 0.11 *
+            // 0.25 = 0.0575.
+            size = 0.03 + 0.11 * size * size;
+            // The stain colour cycles orange, green, violet by index modulo 3 and is mixed 60%
+            // into the star's tint.
+            Rgba stain = (ghost % 3) == 0 ? new Rgba(1, 0.62f, 0.3f, 1) :
+              (ghost % 3) == 1 ? new Rgba(0.35f, 0.95f, 0.62f, 1) : new Rgba(0.6f, 0.45f, 1, 1);
+            double alpha = strengthOut * (0.1 + 0.12 * SkyNoise.Hash(seed, 300 + ghost)) *
+              (0.3 + 0.7 * radial) * (0.8 + 0.2 * System.Math.Sin(seconds * 0.7 + ghost * 2.3)) *
+              (1 - 0.5 * gone);
+            // Odd ghosts are round discs. Even ones use the hexagon sprite, turned to SpikeAngle
+            // so they line up with the spikes.
+            bool isRound = (ghost % 2) == 1;
+            frame.Spot(isRound ? layers.Disc : layers.Hex, right * (1 - hop), up * (1 - hop),
+              size, size, isRound ? 0 : s.SpikeAngle, With(Rgba.Lerp(tint, stain, 0.6f), alpha));
+          }
+
+        /* ---------------- the ring ---------------- */
+        if (s.Ring > 0 && kept > 0.02)
+          {
+            // The ring's radius is 0.33 plus up to 0.08 times a hash, fixed per seed, so it does
+            // not jitter between frames.
+            double angle = 0.33 + 0.08 * SkyNoise.Hash(seed, 400);
+            double alpha = 0.09 * strengthOut * s.Ring * bob * kept;
+            // Three rings at 1.045, 1 and 0.955 of the radius, in red, green and blue, give the
+            // colour-split edge, and all share one faint alpha.
+            frame.Spot(layers.Ring, right, up, angle * 1.045, angle * 1.045, 0,
+              With(new Rgba(1, 0.3f, 0.25f, 1), alpha));
+            frame.Spot(layers.Ring, right, up, angle, angle, 0,
+              With(new Rgba(0.35f, 1, 0.4f, 1), alpha));
+            frame.Spot(layers.Ring, right, up, angle * 0.955, angle * 0.955, 0,
+              With(new Rgba(0.35f, 0.45f, 1, 1), alpha));
+          }
+      }
+
+    /// <summary>
+    /// Rgba is a struct, so c is a copy and the caller's colour is left as it was.
+    /// </summary>
+    static Rgba With(Rgba c, double alpha)
+      {
+        // The alpha is clamped to 0..1 before narrowing to float.
+        c.a = (float)Clamp01(alpha);
+        return c;
+      }
+
+    /// <summary>Places sprites on a plane at a fixed depth in front of the camera.</summary>
+    struct Frame
+      {
+        /// <summary>
+        /// Supplies the camera basis and the half-height tangent that turn screen fractions into
+        /// offsets.
+        /// </summary>
+        public FlareView View;
+        /// <summary>
+        /// The distance of the sprite plane in front of the camera; every sprite from one Draw call
+        /// shares it.
+        /// </summary>
+        public double Depth;
+
+        /// <summary>One rotated sprite at a screen position, sized in fractions of the screen's
+/// half height.</summary>
+public void Spot(ISkyMesh mesh, double x, double y, double halfLength, double halfWidth,
+         double angle, Rgba colour)
+          {
+            // height is the half height of the view at Depth, so x and y of 1 reach the top and
+            // right edges in half-height units.
+            double height = View.TanHalfHeight * Depth;
+            Vec3d centre = View.Forward * Depth + View.Right * (x * height) + View.Up * (y * height);
+            double cos = System.Math.Cos(angle), sin = System.Math.Sin(angle);
+            // u and v are the rotated half axes; at angle 0, u runs along Right with halfLength
+            // and v along Up with halfWidth.
+            Vec3d u = (View.Right * cos + View.Up * sin) * (halfLength * height);
+            Vec3d v = (View.Up * cos - View.Right * sin) * (halfWidth * height);
+            SkyShapes.Billboard(mesh, centre, u, v, colour);
+          }
+      }
+  }
+
+  /// <summary>A dynamic mesh on its own game object, with a material showing one texture; it can
+/// also be drawn through a command buffer.</summary>
+internal class SkyLayer : ISkyMesh
+  {
+    /// <summary>
+    /// Holds the renderer's transform and layer; the mesh is drawn from here in camera-relative
+    /// coordinates.
+    /// </summary>
+    readonly UnityEngine.GameObject obj;
+    readonly UnityEngine.Mesh mesh;
+    readonly UnityEngine.MeshRenderer renderer;
+    /// <summary>
+    /// The proxy radius from the latest Begin. It caps vertex distance in Add and sizes the bounds
+    /// in End.
+    /// </summary>
+    double radius;
+    /// <summary>
+    /// An onTop layer never turns its renderer on; it is drawn only when AddTo records it into a
+    /// command buffer.
+    /// </summary>
+    readonly bool onTop;
+    /// <summary>
+    /// Set only by End and cleared by Begin and Hide, so Show and AddTo skip stale meshes.
+    /// </summary>
+    bool built;
+    /// <summary>
+    /// The position from the latest Show, reused as the translation when AddTo draws the mesh.
+    /// </summary>
+    UnityEngine.Vector3 at;
+
+    /// <summary>
+    /// The buffers are kept across frames and cleared in Begin, so a frame reuses their capacity.
+    /// </summary>
+    readonly System.Collections.Generic.List<UnityEngine.Vector3> vertices = new System.Collections.Generic.List<UnityEngine.Vector3>();
+    readonly System.Collections.Generic.List<UnityEngine.Color> colours = new System.Collections.Generic.List<UnityEngine.Color>();
+    readonly System.Collections.Generic.List<UnityEngine.Vector2> uvs = new System.Collections.Generic.List<UnityEngine.Vector2>();
+    readonly System.Collections.Generic.List<int> triangles = new System.Collections.Generic.List<int>();
+
+    /// <summary>
+    /// The renderer starts disabled, and nothing shows until End or Show enables it.
+    /// </summary>
+    public SkyLayer(UnityEngine.Transform parent, string name, UnityEngine.Shader shader,
+      UnityEngine.Texture2D texture, int queue, bool onTop = false)
+      {
+        this.onTop = onTop;
+        obj = new UnityEngine.GameObject("ValriNex " + name);
+        obj.transform.parent = parent;
+        mesh = new UnityEngine.Mesh();
+        // Marked dynamic because the vertices are rewritten every frame.
+        mesh.MarkDynamic();
+        obj.AddComponent<UnityEngine.MeshFilter>().sharedMesh = mesh;
+        renderer = obj.AddComponent<UnityEngine.MeshRenderer>();
+        UnityEngine.Material material = new UnityEngine.Material(shader);
+        material.mainTexture = texture;
+        // Shaders with _TintColor get a mid-grey tint; shaders without it are left alone.
+        if (material.HasProperty("_TintColor")) material.SetColor("_TintColor",
+          new UnityEngine.Color(0.5f, 0.5f, 0.5f, 0.5f));
+        material.DisableKeyword("SOFTPARTICLES_ON");
+        material.renderQueue = queue;
+        renderer.sharedMaterial = material;
+        renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+        renderer.receiveShadows = false;
+        renderer.enabled = false;
+      }
+
+    /// <summary>Starts the mesh for one frame; proxyRadius caps how far out a vertex is placed.</summary>
+    public void Begin(double proxyRadius)
+      {
+        // Must come before Add each frame; resetting built keeps last frame's mesh from being
+        // drawn until End runs again.
+        radius = proxyRadius;
+        built = false;
+        vertices.Clear();
+        colours.Clear();
+        uvs.Clear();
+        triangles.Clear();
+      }
+
+    /// <summary>Adds a vertex at a position from the camera, with texture coordinates and a
+/// colour; returns its index.</summary>
+    public int Add(Vec3d fromCameraMetres, float u, float v, UnityEngine.Color colour)
+      {
+        // ToProxy keeps the direction but pulls distant points in to the proxy radius; a position
+        // that cannot be converted collapses to the origin instead of putting NaN into the mesh.
+        Vec3d local = SkyMath.ToProxy(fromCameraMetres, radius);
+        if (local.IsBad) local = new Vec3d(0, 0, 0);
+        vertices.Add(new UnityEngine.Vector3((float)local.x, (float)local.y, (float)local.z));
+        uvs.Add(new UnityEngine.Vector2(u, v));
+        colours.Add(colour);
+        // The returned index is what Triangle and Quad take, and it is valid only until the next
+        // Begin.
+        return vertices.Count - 1;
+      }
+
+    /// <summary>
+    /// The interface path turns Rgba into a Unity colour and otherwise behaves the same.
+    /// </summary>
+    int ISkyMesh.Add(Vec3d fromCameraMetres, float u, float v, Rgba colour) =>
+      Add(fromCameraMetres, u, v, new UnityEngine.Color(colour.r, colour.g, colour.b, colour.a));
+
+    public void Triangle(int a, int b, int c) { triangles.Add(a); triangles.Add(b); triangles.Add(c); }
+
+    /// <summary>
+    /// The corners follow Billboard's layout: a bottom-left, b bottom-right, c top-left, d
+    /// top-right. The two triangles (a,c,b) and (b,c,d) share the b–c diagonal with matching
+    /// winding.
+    /// </summary>
+    public void Quad(int a, int b, int c, int d) { Triangle(a, c, b); Triangle(b, c, d); }
+
+    /// <summary>A small oriented rectangle, for one texel of light or a sprite.</summary>
+public void Billboard(Vec3d centre, Vec3d halfU, Vec3d halfV, UnityEngine.Color colour)
+      {
+        // The UVs map the texture's corners onto the rectangle, with u along halfU and v along
+        // halfV.
+        int a = Add(centre - halfU - halfV, 0f, 0f, colour);
+        int b = Add(centre + halfU - halfV, 1f, 0f, colour);
+        int c = Add(centre - halfU + halfV, 0f, 1f, colour);
+        int d = Add(centre + halfU + halfV, 1f, 1f, colour);
+        Quad(a, b, c, d);
+      }
+
+    /// <summary>Finishes the mesh and puts it where the camera is.</summary>
+    public void End(UnityEngine.Vector3 cameraPosition, int unityLayer)
+      {
+        // An empty frame hides the object and leaves built false, so a later Show or AddTo draws
+        // nothing.
+        if (triangles.Count == 0) { renderer.enabled = false; return; }
+        // Clearing first lets a shorter vertex list be set without the old triangle indices
+        // pointing past it.
+        mesh.Clear();
+        mesh.SetVertices(vertices);
+        mesh.SetColors(colours);
+        mesh.SetUVs(0, uvs);
+        mesh.SetTriangles(triangles, 0);
+        // Vertices are built every frame, so the bounds are fixed rather than recomputed.
+        mesh.bounds = new UnityEngine.Bounds(UnityEngine.Vector3.zero, UnityEngine.Vector3.one * (float)(radius * 4));
+        // Vertices lie within the proxy radius of the origin, and the bounds' size of 4 * radius
+        // reaches 2 * radius each way, which covers them.
+        built = true;
+        // The vertices are relative to the camera, so the object is placed at the camera with no
+        // rotation.
+        Show(cameraPosition, UnityEngine.Quaternion.identity, unityLayer);
+      }
+
+    /// <summary>True once End has been called for this frame's mesh.</summary>
+public bool Built => built;
+
+    /// <summary>Places an already built mesh, for drawing in front of more than one camera.</summary>
+public void Show(UnityEngine.Vector3 cameraPosition, UnityEngine.Quaternion rotation,
+      int unityLayer)
+      {
+        // Calling Show before End for this frame hides the object.
+        if (!built) { renderer.enabled = false; return; }
+        obj.layer = unityLayer;
+        obj.transform.position = cameraPosition;
+        obj.transform.rotation = rotation;
+        at = cameraPosition;
+        // A layer that is not onTop becomes visible here. An onTop layer stays off and relies on
+        // FrontPass.
+        renderer.enabled = !onTop;
+      }
+
+    /// <summary>Adds the built mesh to a command buffer, for drawing in front of the disk.</summary>
+public void AddTo(UnityEngine.Rendering.CommandBuffer buffer)
+      {
+        if (!built) return;
+        // Drawn at the position from the latest Show with identity rotation, using submesh 0 and
+        // shader pass 0.
+        buffer.DrawMesh(mesh, UnityEngine.Matrix4x4.TRS(at, UnityEngine.Quaternion.identity,
+          UnityEngine.Vector3.one), renderer.sharedMaterial, 0, 0);
+      }
+
+    public void Hide()
+      {
+        // Clearing built keeps later Show and AddTo calls from reviving the mesh before the next
+        // End.
+        built = false;
+        renderer.enabled = false;
+      }
+  }
+
+/// <summary>Runs a command buffer just before the image effects, for draws that must land in
+/// front of geometry they would otherwise sit behind.</summary>
+internal class FrontPass
+  {
+    /// <summary>
+    /// Commands run after the camera's normal geometry but before its image effects.
+    /// </summary>
+    const UnityEngine.Rendering.CameraEvent When = UnityEngine.Rendering.CameraEvent.BeforeImageEffects;
+
+/// <summary>
+/// One buffer serves every attached camera, so all of them run whatever the latest Draw recorded.
+/// </summary>
+readonly UnityEngine.Rendering.CommandBuffer buffer = new UnityEngine.Rendering.CommandBuffer();
+    /// <summary>
+    /// Tracks which cameras carry the buffer, so that Draw attaches it once and Detach can remove
+    /// it.
+    /// </summary>
+    readonly System.Collections.Generic.List<UnityEngine.Camera> attached = new System.Collections.Generic.List<UnityEngine.Camera>();
+
+    public FrontPass()
+      {
+        buffer.name = "ValriNex jets in front of the disk";
+      }
+
+    public void Draw(UnityEngine.Camera cam, SkyLayer[] layers)
+      {
+        // The buffer is rebuilt on each call: the camera's own view and projection come first,
+        // then every built layer in array order.
+        buffer.Clear();
+        buffer.SetViewProjectionMatrices(cam.worldToCameraMatrix, cam.projectionMatrix);
+        foreach (SkyLayer layer in layers) layer.AddTo(buffer);
+        if (!attached.Contains(cam))
+          {
+            // Destroyed cameras compare equal to null in Unity, so they are pruned before a new
+            // camera is added.
+            attached.RemoveAll(c => c == null);
+            cam.AddCommandBuffer(When, buffer);
+            attached.Add(cam);
+          }
+      }
+
+/// <summary>
+/// Empties the commands but leaves the buffer attached, so the cameras run an empty pass.
+/// </summary>
+public void Clear() => buffer.Clear();
+
+public void Detach()
+      {
+        // Skips cameras already destroyed, then forgets them all, so the next Draw attaches
+        // afresh.
+        foreach (UnityEngine.Camera cam in attached)
+          if (cam != null) cam.RemoveCommandBuffer(When, buffer);
+        attached.Clear();
+      }
+  }
+
+  /// <summary>Three numbers and the few things done with them: dot and cross products, unit
+/// vectors, and components taken along and across an axis.</summary>
+public struct Vec3d
+  {
+    public double x, y, z;
+
+    public Vec3d(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
+
+    /// <summary>How long the vector is.</summary>
+public double Length => System.Math.Sqrt(x * x + y * y + z * z);
+
+    /// <summary>Unit vector along the same direction; zero if the vector was.</summary>
+public Vec3d Normalized
+      {
+        // A zero or NaN length fails m > 0, so both give the zero vector rather than NaN
+        // components.
+        get { double m = Length; return m > 0 ? new Vec3d(x / m, y / m, z / m) : new Vec3d(0, 0, 0); }
+      }
+
+    /// <summary>True when any component is not a number or infinite.</summary>
+public bool IsBad => double.IsNaN(x) || double.IsNaN(y) || double.IsNaN(z) ||
+      double.IsInfinity(x) || double.IsInfinity(y) || double.IsInfinity(z);
+
+    public static Vec3d operator +(Vec3d a, Vec3d b) => new Vec3d(a.x + b.x, a.y + b.y, a.z + b.z);
+    public static Vec3d operator -(Vec3d a, Vec3d b) => new Vec3d(a.x - b.x, a.y - b.y, a.z - b.z);
+    public static Vec3d operator *(Vec3d a, double s) => new Vec3d(a.x * s, a.y * s, a.z * s);
+
+    public static double Dot(Vec3d a, Vec3d b) => a.x * b.x + a.y * b.y + a.z * b.z;
+
+    /// <summary>
+    /// Right-handed cross product: its length is the sine of the angle times both lengths, which
+    /// SideOn relies on.
+    /// </summary>
+    public static Vec3d Cross(Vec3d a, Vec3d b) => new Vec3d(
+      a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+  }
+
+  /// <summary>Counts failures in a row so a renderer that keeps failing stops posting its error.</summary>
+public sealed class ErrorStreak
+  {
+    readonly int limit;
+    int run;
+
+    public ErrorStreak(int limit) { this.limit = limit; }
+
+    /// <summary>Failures since the last success.</summary>
+public int Run => run;
+
+    /// <summary>Resets the count after a successful pass.</summary>
+public void Succeeded() { run = 0; }
+
+    /// <summary>Counts a failure; true while the count is still under the limit.</summary>
+public bool Failed()
+      {
+        // Each failure lengthens the run until Succeeded resets it to zero.
+        run++;
+        // With a limit of 3, the first two failures return true and every later one returns false.
+        // A limit of 1 or less returns false from the first failure.
+        return run < limit;
+      }
+  }
+
+  /// <summary>Scale and orientation arithmetic: distances, where a position sits in the drawn
+/// sky's own frame, the jet's spine and its fades, and when a status line is worth printing.
+/// No Unity type appears here.</summary>
+public static class SkyMath
+  {
+    /// <summary>One drawn-scale unit in metres.</summary>
+public const double MetresPerScaledUnit = 6000.0;
+
+/// <summary>The distance to measure from: the true distance within the soi, the virtual one
+    /// beyond three soi, and a blend on a log scale between, so the two join.</summary>
+public static double EffectiveDistance(double trueDistance, double soi, double virtualDistance)
+      {
+        // k runs from 0 at one soi to 1 at three soi, and the result blends the logarithms. For
+        // example, at 1.732 soi k is 0.5, giving the geometric mean of the true and virtual
+        // distances.
+        if (trueDistance <= soi) return trueDistance;
+        if (trueDistance >= 3.0 * soi) return virtualDistance;
+        double k = System.Math.Log(trueDistance / soi) / System.Math.Log(3.0);
+        return System.Math.Exp((1 - k) * System.Math.Log(trueDistance) + k * System.Math.Log(virtualDistance));
+      }
+
+    /// <summary>The jet's direction: perpendicular to the sun-to-body line, as near the reference
+    /// orientation as possible.</summary>
+public static Vec3d JetAxis(Vec3d sunToBody, Vec3d up)
+      {
+        Vec3d f = sunToBody.Normalized;
+        // Removes the part of up along f, leaving the nearest direction perpendicular to it.
+        Vec3d u = up - f * Vec3d.Dot(up, f);
+        // When up is almost parallel to f, the x axis is tried instead, and the z axis if that is
+        // parallel too. A zero sunToBody makes f zero, so up itself comes back normalised.
+        if (u.Length < 1e-6)
+          {
+            Vec3d fallback = new Vec3d(1, 0, 0);
+            u = fallback - f * Vec3d.Dot(fallback, f);
+            if (u.Length < 1e-6) u = new Vec3d(0, 0, 1);
+          }
+        return u.Normalized;
+      }
+
+    /// <summary>The displacement from the camera in metres, from both positions in drawn-scale
+    /// units.</summary>
+public static Vec3d FromCamera(Vec3d bodyScaled, Vec3d cameraScaled, double metresPerUnit)
+      {
+        return (bodyScaled - cameraScaled) * metresPerUnit;
+      }
+
+    /// <summary>Keeps directions at any distance, converts metres into the scene, and keeps
+    /// projection from exploding.</summary>
+public static Vec3d ToProxy(Vec3d relativeMetres, double radius)
+      {
+        // A zero, NaN or infinite length returns the origin instead of dividing by it.
+        double m = relativeMetres.Length;
+        if (!(m > 0) || double.IsInfinity(m)) return new Vec3d(0, 0, 0);
+        // Metres become scene units by MetresPerScaledUnit, capped at radius. For example, 1.2e7 m
+        // is 2000 units; with a radius of 1000 the point moves to 1000 along the same direction.
+        double scene = System.Math.Min(m / SkyMath.MetresPerScaledUnit, radius);
+        return relativeMetres * (scene / m);
+      }
+
+    /// <summary>A radius comfortably inside the far plane: 85% of it, and never beyond 1e12.</summary>
+public static double ProxyRadius(double farClip) =>
+      System.Math.Min(0.85 * farClip, 1.0e12);
+
+    /// <summary>Samples along the jet: the first half of the segments spaced geometrically out to
+/// a detailed reach near the source, the rest evenly to the end.</summary>
+public static System.Collections.Generic.List<JetSample> BuildJet(Vec3d axis, Vec3d side, double baseDistance,
+        double length, int segments, double opening, double wobble, double collimation = 0)
+      {
+        System.Collections.Generic.List<JetSample> line = new System.Collections.Generic.List<JetSample>(segments + 1);
+        // The detailed reach is the larger of a twentieth of the length and twice the base
+        // distance.
+        double detailed = System.Math.Max(length / 20.0, baseDistance * 2.0);
+        int half = segments / 2;
+        for (int i = 0; i <= segments; i++)
+          {
+            // With 4 segments, a base of 1 and a detailed reach of 100, samples 0 to 2 sit at 1,
+            // 10 and 100, and samples 3 and 4 at the midpoint between 100 and the length and at
+            // the length itself.
+            double d = i <= half
+              ? baseDistance * System.Math.Pow(detailed / baseDistance, (double)i / half)
+              : detailed + (length - detailed) * (i - half) / (segments - half);
+            line.Add(JetAt(axis, side, baseDistance, length, d, opening, wobble, collimation));
+          }
+        return line;
+      }
+
+    /// <summary>The jet's half width at a distance: a fixed core at the source plus the opening
+/// times the distance. Inside the collimation distance the distance is replaced by its
+/// geometric mean with the collimation distance, so the near jet is wider.</summary>
+public static double JetHalfWidth(double d, double baseDistance, double opening, double collimation)
+      {
+        // Inside the collimation distance the reach is the geometric mean; for d = 1 and
+        // collimation 100 it is 10, so the near jet is wider than the opening alone gives.
+        double reach = collimation > d ? System.Math.Sqrt(d * collimation) : d;
+        // A core of 15% of the base distance keeps the jet from narrowing to a point at its root.
+        return baseDistance * 0.15 + opening * reach;
+      }
+
+    /// <summary>How much of a billboard remains once the distance grows past the range it is
+    /// meant for: full at the start, nothing from the end, smooth between on a log scale so the
+    /// hand-off does not pop.</summary>
+public static double FarFade(double distance, double start, double end)
+      {
+        // At or before the start, and for NaN distances, the billboard is kept whole.
+        if (!(distance > start)) return 1;
+        if (!(end > start) || distance >= end) return 0;
+        // k is the log-scale position between start and end, eased by 3k² - 2k³. For a start of 1
+        // and an end of 100, distance 10 gives k = 0.5 and a fade of 0.5.
+        double k = System.Math.Log(distance / start) / System.Math.Log(end / start);
+        return 1.0 - k * k * (3 - 2 * k);
+      }
+
+    /// <summary>How side-on a line is seen from the camera: 0 when it runs along the sightline,
+/// 1 once the sine between them passes 0.35, smooth between.</summary>
+public static double SideOn(Vec3d tangent, Vec3d fromCamera)
+      {
+        // The cross product's length of two unit vectors is the sine of the angle between them.
+        double sine = Vec3d.Cross(tangent.Normalized, fromCamera.Normalized).Length;
+        // Sines below 0.08 map to 0 and above 0.35 to 1, and the smoothstep removes the corners.
+        double swing = System.Math.Max(0.0, System.Math.Min(1.0, (sine - 0.08) / 0.27));
+        return swing * swing * (3 - 2 * swing);
+      }
+
+    /// <summary>How much brighter the jet appears because its axis is roughly along the line of sight.
+/// A jet pointed at the viewer appears brighter; one pointed away appears dimmer.</summary>
+public static double JetDoppler(double cosToViewer, double beta)
+      {
+        // For example, with beta 0.5 a jet pointing straight at the viewer gives 2^2.5 ≈ 5.66,
+        // clamped to 2.8; pointing straight away gives (2/3)^2.5 ≈ 0.36.
+        return System.Math.Max(0.12, System.Math.Min(2.8, System.Math.Pow(1 / (1 - beta * cosToViewer), 2.5)));
+      }
+
+    /// <summary>True when a diagnostic line is due: five seconds after the last one when something
+/// changed, otherwise one minute.</summary>
+public static bool StatusDue(double now, double last, bool changed) =>
+      now - last >= (changed ? 5 : 60);
+
+    /// <summary>One number from a configuration file, read in the invariant culture, or the
+/// fallback when the text holds nothing usable. Unreadable, negative and infinite values never
+/// come back. mustBePositive refuses zero too, for scales where zero means an empty image.</summary>
+public static double Setting(string text, double fallback, bool mustBePositive)
+      {
+        double value;
+        // Float style takes a sign, a decimal point, an exponent and surrounding white space but
+        // no thousands separators, so "1,5" falls back.
+        if (text == null ||
+            !double.TryParse(text.Trim(), System.Globalization.NumberStyles.Float,
+                             System.Globalization.CultureInfo.InvariantCulture, out value))
+          return fallback;
+        // The fallback is returned as given and is not checked against these rules.
+        if (double.IsNaN(value) || double.IsInfinity(value) || value < 0 || (mustBePositive && value == 0))
+          return fallback;
+        return value;
+      }
+
+    /// <summary>How far a hand-over has progressed at a distance: 0 closer than 20% of the reach,
+    /// 1 from 80% of it, smooth between; 1 when there is no reach.</summary>
+public static double Handover(double d, double reach)
+      {
+        // With no reach, or a NaN one, the hand-over counts as finished.
+        if (!(reach > 0)) return 1.0;
+        // For a reach of 100, d = 20 gives 0, d = 80 gives 1 and d = 50 gives k = 0.5, which
+        // smooths to 0.5.
+        double k = System.Math.Max(0, System.Math.Min(1, (d - 0.2 * reach) / (0.6 * reach)));
+        return k * k * (3 - 2 * k);
+      }
+
+    /// <summary>The position, width and tangent at a distance along the jet's centre line. The wobble
+    /// rides across the axis in proportion to the distance, so the line precesses as it rises
+    /// rather than staying straight; both the mesh and the streaks follow this one.</summary>
+public static JetSample JetAt(Vec3d axis, Vec3d side, double baseDistance, double length, double d,
+      double opening, double wobble, double collimation = 0)
+      {
+        // The wobble makes 0.9 of a full turn over the jet's length.
+        const double Turns = 0.9 * 2.0 * System.Math.PI;
+        double k = d / length;
+        double phase = Turns * k;
+        return new JetSample
+          {
+            Distance = d,
+            Fraction = k,
+            Offset = axis * d + side * (wobble * d * System.Math.Sin(phase)),
+            Tangent = (axis + side * (wobble * (System.Math.Sin(phase) + k * Turns * System.Math.Cos(phase)))).Normalized,
+            HalfWidth = JetHalfWidth(d, baseDistance, opening, collimation),
+          };
+      }
+
+    /// <summary>A direction across the jet at a point, perpendicular to both the jet and the line
+    /// from the camera; where those two are parallel it falls back on a fixed axis.</summary>
+public static Vec3d RibbonSide(Vec3d pointFromCamera, Vec3d tangent)
+      {
+        Vec3d t = tangent.Normalized;
+        // The side vector is perpendicular to both the jet and the view line, so a ribbon built on
+        // it faces the camera.
+        Vec3d s = Vec3d.Cross(t, pointFromCamera.Normalized);
+        // If the jet runs along the view line, the x axis is crossed in, then the z axis if the
+        // jet also lies along x.
+        if (s.Length < 1e-6)
+          {
+            s = Vec3d.Cross(t, new Vec3d(1, 0, 0));
+            if (s.Length < 1e-6) s = Vec3d.Cross(t, new Vec3d(0, 0, 1));
+          }
+        return s.Normalized;
+      }
+    /// <summary>True when a body's far edge, in drawn-scale units, lies beyond 90% of the far
+/// clip, so it needs a stand-in sprite.</summary>
+public static bool NeedsStandIn(double distance, double enclosingRadius, double farClipScaled)
+      {
+        return (distance + enclosingRadius) / MetresPerScaledUnit > 0.9 * farClipScaled;
+      }
+
+    /// <summary>Whether the hole's banded sprite is drawn: never, always, or when the hole needs it
+/// and nothing else already draws it.</summary>
+public static bool StandInWanted(string mode, bool needed, bool otherDraws)
+      {
+        // Modes are matched exactly and case-sensitively, so any other string falls to the
+        // automatic rule.
+        if (mode == "never") return false;
+        if (mode == "always") return true;
+        return needed && !otherDraws;
+      }
+
+    /// <summary>How much of the sky renderers remains inside an atmosphere: 1 in space and above
+    /// the air, down to 0.35 at the ground in full daylight. The sun's elevation sine fades the
+    /// daylight in between -0.2 and +0.2.</summary>
+public static double DayFade(double altitude, double atmosphereDepth, double sunElevationSine)
+      {
+        // The air-column fraction is 1 at the ground and 0 at the atmosphere's top.
+        if (atmosphereDepth <= 0 || altitude >= atmosphereDepth) return 1.0;
+        double column = System.Math.Min(1.0, 1.0 - altitude / atmosphereDepth);
+        // The sun's elevation sine maps from -0.2 to 0.2 onto 0..1 and is then smoothstepped. At
+        // the ground with the sun on the horizon this gives 0.5, so 1 - 0.65 * 0.5 = 0.675; at
+        // noon it gives 0.35.
+        double light = System.Math.Max(0.0, System.Math.Min(1.0,
+          (sunElevationSine + 0.2) / 0.4));
+        light = light * light * (3 - 2 * light);
+        return 1.0 - 0.65 * light * column;
+      }
+
+    /// <summary>Which camera layer a renderer draws into: 9 when the camera's mask draws layer 9,
+/// otherwise 10.</summary>
+public static int SkyLayerFor(int cameraMask)
+      {
+        // Shift binds tighter than &, so this tests bit 9 of the mask.
+        return (cameraMask & 1 << 9) != 0 ? 9 : 10;
+      }
+
+    /// <summary>The angle a star's glint covers on the sky, growing with the logarithm of its
+/// brightness at the camera and clamped between 0.0009 and 0.008.</summary>
+public static double GlintAngle(double luminosity, double distance)
+      {
+        // A zero or negative distance gives the largest angle, and a dark star the smallest.
+        if (!(distance > 0)) return 8e-3;
+        if (!(luminosity > 0)) return 9e-4;
+        double lux = 1.36e10 / distance;
+        // Each decade of brightness adds 6.83e-4 radians from 9e-4 at a log of -12. The 8e-3 cap
+        // is reached near a log of -1.6.
+        double angle = 9e-4 + (System.Math.Log10(luminosity * lux * lux) + 12.0) * 6.833333333333334e-4;
+        return System.Math.Max(9e-4, System.Math.Min(8e-3, angle));
+      }
+
+    /// <summary>How strong the glint is next to the star's true angle: 1 for a star with no disc,
+/// falling to 0 once the disc is as large as the glint.</summary>
+public static double GlintFade(double glintAngle, double trueAngle)
+      {
+        if (!(glintAngle > 0)) return 0.0;
+        // For a glint of 0.004 and a disc of 0.001 the strength is 0.75; a disc as large as the
+        // glint gives 0.
+        return System.Math.Max(0.0, System.Math.Min(1.0, 1.0 - trueAngle / glintAngle));
+      }
+
+    /// <summary>How a star's glint is drawn: its angle and strength. A star that needs a stand-in
+/// gets full strength at no less than its disc's angle; otherwise the strength fades as the
+/// disc grows toward the glint's size.</summary>
+public static void StarGlint(double luminosity, double distance, double radius, double farClipScaled,
+        out double angle, out double strength)
+      {
+        // Flooring the distance at 1 avoids division by zero, and capping the ratio keeps Asin
+        // defined.
+        double bodySize = System.Math.Asin(System.Math.Min(1.0, radius / System.Math.Max(distance, 1.0)));
+        angle = GlintAngle(luminosity, distance);
+        if (NeedsStandIn(distance, radius, farClipScaled))
+          {
+            angle = System.Math.Max(angle, bodySize);
+            strength = 1.0;
+            return;
+          }
+        strength = GlintFade(angle, bodySize);
+      }
+
+    /// <summary>The angle a star is drawn at: the glint's angle, moved toward a larger visible size
+/// that grows with its luminosity as outside goes from 0 to 1.</summary>
+public static double StarSize(double luminosity, double distance, double outside)
+      {
+        double flared = GlintAngle(luminosity, distance);
+        double logLum = luminosity > 0 ? System.Math.Log10(luminosity) : -2.0;
+        // The visible size rises from 0.0025 at a log luminosity of -1 to 0.0055 at 5, and it is
+        // never below the glint.
+        double visible = System.Math.Max(flared, 0.0025 + 0.003 *
+                         System.Math.Max(0.0, System.Math.Min(1.0, (logLum + 1.0) / 6.0)));
+        // outside is clamped to 0..1, so values outside that range cannot overshoot either size.
+        return flared + (visible - flared) * System.Math.Max(0.0, System.Math.Min(1.0, outside));
+      }
+
+    /// <summary>The length of a star's diffraction spikes: nothing up to a luminosity of 1e2,
+    /// growing to 8.5 times the glint's angle by 1e6.</summary>
+public static double SpikeLength(double luminosity, double glintAngle)
+      {
+        if (!(luminosity > 1e2)) return 0.0;
+        // grow rises over four decades from 1e2, while appear fades the spikes in over the first
+        // decade.
+        double grow = System.Math.Max(0.0, System.Math.Min(1.0, (System.Math.Log10(luminosity) - 2.0) / 4.0));
+        double appear = System.Math.Max(0.0, System.Math.Min(1.0, System.Math.Log10(luminosity) - 2.0));
+        // For example, at 1e3 grow is 0.25 and appear is 1, giving 4 times the glint; at 10^2.5 it
+        // gives 3.25 * 0.5 = 1.625 times.
+        return glintAngle * (2.5 + 6.0 * grow) * appear;
+      }
+
+    /// <summary>Whether an object's name is one of the decorator prefabs, with or without Unity's
+/// (Clone) suffix.</summary>
+public static bool IsDecoratorPrefab(string name)
+      {
+        if (name == null) return false;
+        // Only the exact names and the same names with "(Clone)" appended match.
+        foreach (string known in SkyMath.DecoratorPrefabs)
+          if (name == known || name == known + "(Clone)") return true;
+        return false;
+      }
+
+    /// <summary>Whether a stand-in decorator is drawn: the dust is hidden while another renderer
+/// draws the hole; everything else stays.</summary>
+public static bool DecoratorShown(string name, bool otherDrawsHole) =>
+      !otherDrawsHole || name == null || !name.StartsWith("PhoenixA_Dust");
+
+    /// <summary>The radius of a stand-in decorator in model units: the longer jet for the jets,
+/// 41 units for the dust, nothing for anything else.</summary>
+public static double DecoratorExtent(string name, double unitMetres, double northJetMetres, double southJetMetres)
+      {
+        if (name == null || !(unitMetres > 0)) return 0.0;
+        // Unity's "(Clone)" suffix is removed so that copies size like their prefab.
+        string kind = name.EndsWith("(Clone)") ? name.Substring(0, name.Length - "(Clone)".Length) : name;
+        // The jets' extent is the longer jet in model units; any other name, or a unit that is not
+        // positive, gives zero.
+        if (kind == "PhoenixA_Jets") return System.Math.Max(northJetMetres, southJetMetres) / unitMetres;
+        if (kind == "PhoenixA_Dust") return 41.0;
+        return 0.0;
+      }
+
+    /// <summary>How much of a stand-in decorator fits inside the far plane: the room left before
+/// 98% of the far clip, as a share of the decorator's scaled extent, from 0 to 1.</summary>
+public static double DecoratorFit(double proxyDistance, double scale, double extentUnits, double farClip)
+      {
+        double span = scale * extentUnits;
+        if (!(span > 0)) return 0.0;
+        // beyond is the room left before 98% of the far clip. For a far clip of 1000, a proxy
+        // distance of 900 and a span of 100, it is 80, so the fit is 0.8.
+        double beyond = 0.98 * farClip - proxyDistance;
+        if (!(beyond > 0)) return 0.0;
+        return System.Math.Max(0.0, System.Math.Min(1.0, beyond / span));
+      }
+
+    /// <summary>How much the stand-in reads now: nothing while half or less of it fits, full once
+    /// all of it fits, smooth between.</summary>
+public static double DecoratorOpacity(double fit)
+      {
+        // A fit of 0.8 gives k = 0.6 and an opacity of 0.648; a fit of 0.5 or less gives 0.
+        double k = System.Math.Max(0, System.Math.Min(1, (fit - 0.5) / 0.5));
+        return k * k * (3 - 2 * k);
+      }
+
+    /// <summary>The stand-in's scale, so that its drawn size keeps the same proportion to its
+    /// distance as the real object would.</summary>
+public static double DecoratorScale(double proxyDistance, double drawnMetres, double unitMetres)
+      {
+        if (!(drawnMetres > 0)) return 0.0;
+        // A drawn size that is not positive gives zero scale instead of dividing by it.
+        return proxyDistance * unitMetres / drawnMetres;
+      }
+
+    /// <summary>The heat pulse: a sharp peak once every 3.76 seconds over a floor of 0.3.</summary>
+public static double Pulse(double seconds)
+      {
+        double phase = seconds / 3.760;
+        // The cosine is clamped to zero for half of each cycle, which holds the floor of 0.3
+        // there. The peak of 1 falls at whole multiples of 3.76 seconds, and the eighth power
+        // narrows it.
+        double bright = System.Math.Max(0.0, System.Math.Cos(2.0 * System.Math.PI *
+          (phase - System.Math.Floor(phase))));
+        return 0.3 + 0.7 * System.Math.Pow(bright, 8.0);
+      }
+
+    /// <summary>How much the cloud layers stretch: 1 at the apoapsis and beyond, up to 7 at the
+    /// periapsis.</summary>
+public static double CloudStretch(double distance, double periapsis, double apoapsis)
+      {
+        if (!(apoapsis > periapsis)) return 1.0;
+        // nearness is 0 at or beyond the apoapsis and 1 at or inside the periapsis. Halfway
+        // between it is 0.5, which gives 1 + 6 * 0.0625 = 1.375.
+        double nearness = System.Math.Max(0.0, System.Math.Min(1.0, (apoapsis - distance) / (apoapsis - periapsis)));
+        return 1.0 + 6.0 * nearness * nearness * nearness * nearness;
+      }
+
+    /// <summary>How hard a jet glows because its axis points along the line of sight: receding partners
+/// dim and approaching ones brighten, and the whole pair no longer brighten together.</summary>
+public static double Beaming(double cosToViewer, double beta)
+      {
+        // The Doppler factor is squared and clamped to 0.25..2.5. With beta 0.5 a jet facing the
+        // viewer gives 4, clamped to 2.5, and one facing away gives 0.44.
+        double doppler = 1.0 / (1.0 - beta * cosToViewer);
+        double gain = doppler * doppler;
+        return System.Math.Max(0.25, System.Math.Min(2.5, gain));
+      }
+
+    /// <summary>The names of the decorator prefabs.</summary>
+public static readonly string[] DecoratorPrefabs = { "PhoenixA_Jets", "PhoenixA_Dust" };
+  }
+
+  /// <summary>A colour as four floats.</summary>
+public struct Rgba
+  {
+    public float r, g, b, a;
+    public Rgba(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+
+    /// <summary>A colour partway between two, with t clamped to the 0 to 1 range.</summary>
+public static Rgba Lerp(Rgba x, Rgba y, float t)
+      {
+        // t is clamped first, so the result never leaves the span between x and y, alpha included.
+        t = System.Math.Max(0f, System.Math.Min(1f, t));
+        return new Rgba(x.r + (y.r - x.r) * t, x.g + (y.g - x.g) * t,
+                        x.b + (y.b - x.b) * t, x.a + (y.a - x.a) * t);
+      }
+  }
+
+  /// <summary>Every shape and brightness value that belongs to how a renderer draws rather than to
+/// physics, in one place, so the editor's form and the drawing code read the same values and no
+/// number is kept twice.</summary>
+public class SkyLook
+  {
+    /// <summary>How far the camera must be from the hole before a renderer draws only
+    /// the distant image.</summary>
+public double NearHandover, HorizonRadius = 2.954e13, NorthJet = 4.011e19, SouthJet = 6.171e19,
+      GalaxyRadius = 1.697e20, FilamentLength = 9e19,
+      Opening = 0.018, Wobble = 0.035, Collimation = 2.954e17;
+
+/// <summary>
+/// Brightness multipliers for the jet, lobes, galaxy and core, all starting at 1.
+/// </summary>
+public float JetLight = 1f, LobeLight = 1f, GalaxyLight = 1f, CoreLight = 1f;
+
+    /// <summary>Whether the distant lobes are drawn.</summary>
+public bool Lobes = true;
+    public double ThinAngle = 1.0;
+  }
+
+  /// <summary>Everything a geometry renderer draws with, by role rather than by asset name.</summary>
+public class SkyLayers
+  {
+    /// <summary>
+    /// Every slot starts null until assigned; a renderer picks meshes by their role here.
+    /// </summary>
+    public ISkyMesh Halo, Filaments, Lobes, HotSpots, DiskFar, Arc, Shadow, Ring, DiskNear;
+    public ISkyMesh JetGlow, JetCore, Core, Spikes, Glints, GalaxyArt, Sparks;
+  }
+}

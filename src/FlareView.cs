@@ -1,0 +1,16 @@
+/*
+ * Plain data: three direction vectors, a half-height tangent and an aspect ratio.
+ */
+using UnityEngine;
+
+namespace ValriNex
+{
+    public struct FlareView
+    {
+        public Vec3d Forward;
+        public Vec3d Right;
+        public Vec3d Up;
+        public double TanHalfHeight;
+        public double Aspect;
+    }
+}
