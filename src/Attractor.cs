@@ -544,6 +544,64 @@ public static double Beaming(double cosToViewer, double beta)
 
     /// <summary>The names of the decorator prefabs.</summary>
 public static readonly string[] DecoratorPrefabs = { "PhoenixA_Jets", "PhoenixA_Dust" };
+
+    /// <summary>Whether the sky shows the hole from this far: not from within four horizon radii,
+/// nor from a distance that is not a number.</summary>
+public static bool SkyShows(double distance, double horizonRadius) =>
+      !double.IsNaN(distance) && distance > 4 * horizonRadius;
+
+    /// <summary>Whether another add-on's black hole shader draws here: only when it was found, the
+/// GPU supports it, and this is the Windows player its shaders are built for.</summary>
+public static bool OthersCanDraw(bool found, bool supported, bool windows) =>
+      found && supported && windows;
+
+    /// <summary>Whether a hole's disk is this renderer's to switch back on: the configured body,
+/// matched exactly.</summary>
+public static bool DiskIsOurs(string ourBody, string holeBody) =>
+      holeBody != null && string.Equals(ourBody, holeBody, System.StringComparison.Ordinal);
+
+    /// <summary>Whether a decorator's material takes a game shader instead of its own: when its
+/// own is unsupported, or when it is the pack's particle shader on a strict (Windows) platform.</summary>
+public static bool NeedsGameShader(bool supported, bool packParticleShader, bool strict) =>
+      !supported || (packParticleShader && strict);
+
+    /// <summary>An angle cut down to under one turn when it is more than a few turns, so wrapping
+/// it a turn at a time ends quickly; an infinite angle becomes NaN, which no wrap loops on.</summary>
+public static double FewTurns(double angle)
+      {
+        const double Turn = 2 * System.Math.PI;
+        return System.Math.Abs(angle) > 4 * Turn ? angle % Turn : angle;
+      }
+
+    /// <summary>How far a body's model has strayed: true when the drawn offset misses the true one
+/// by more than a thousandth of its length.</summary>
+public static bool Astray(Vec3d drawn, Vec3d truth) =>
+      (drawn - truth).Length > 1e-3 * truth.Length;
+
+    /// <summary>Whether a home switch is off: empty, or False in any case.</summary>
+public static bool SwitchOff(string asked) =>
+      string.IsNullOrEmpty(asked) || asked.Equals("False", System.StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>How much slower clocks run at a distance in horizon radii, as a share: 1 at the
+/// horizon and inside it, falling as 1 - sqrt(1 - 1/r) farther out.</summary>
+public static double ClockSlowing(double horizonRadii) =>
+      horizonRadii <= 1 ? 1.0 : 1.0 - System.Math.Sqrt(1.0 - 1.0 / horizonRadii);
+
+    /// <summary>The stock worlds, apart from Kerbin, whose orbits tell how far the solar system
+/// has been stretched, and their stock orbits in metres.</summary>
+public static readonly string[] Yardsticks = { "Moho", "Eve", "Duna", "Jool" };
+    public static readonly double[] YardstickOrbits = { 5263138304, 9832684544, 20726155264, 68773560320 };
+
+    /// <summary>How far the yardstick orbits found stand from their stock lengths: the mean ratio
+/// over those found (non-zero), or 0 when none was found.</summary>
+public static double Stretched(double[] orbits, double[] stock)
+      {
+        double sum = 0;
+        int found = 0;
+        for (int i = 0; i < orbits.Length && i < stock.Length; i++)
+          if (orbits[i] > 0 && stock[i] > 0) { sum += orbits[i] / stock[i]; found++; }
+        return found == 0 ? 0 : sum / found;
+      }
   }
 
   /// <summary>A colour as four floats.</summary>

@@ -66,7 +66,7 @@ namespace ValriNex
                 power = Patches.Field(alpha, "solarLuminosity", typeof(double));
                 panels = alpha.GetField("SolarIntensityAtHomeMultiplier", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
                 if (panels != null && panels.FieldType != typeof(double)) panels = null;
-                Patches.After(Patches.Method(zero, "CalculateHomeBodySMA"), typeof(HomeLight), "AsFromKerbin");
+                Patches.After(Patches.Method(zero, "CalculateHomeBodySMA", 0), typeof(HomeLight), "AsFromKerbin");
                 AsFromKerbin();
             });
             // The game's count is only corrected when the Kopernicus home orbit field was found.
@@ -74,7 +74,7 @@ namespace ValriNex
             Patches.Fit("with home out here, the game's own count of the stars' strength is far off for a moment as a flight starts", () =>
             {
                 gameCount = Patches.Field(typeof(PhysicsGlobals), "solarLuminosity", typeof(double));
-                Patches.After(Patches.Method(typeof(PhysicsGlobals), "CalculateValues"), typeof(HomeLight), "LikeKopernicus");
+                Patches.After(Patches.Method(typeof(PhysicsGlobals), "CalculateValues", 0), typeof(HomeLight), "LikeKopernicus");
             });
             Unmoved();
         }
