@@ -30,7 +30,13 @@ namespace UnityEngine
             o.destroyed = true;
             Live.Remove(o);
         }
-        public static void DontDestroyOnLoad(Object o) { }
+        public static void DontDestroyOnLoad(Object o) { ((o as Component)?.gameObject ?? o as GameObject).kept = true; }
+
+        /// <summary>Ends a scene as the engine does: every object not kept through DontDestroyOnLoad goes.</summary>
+        public static void UnloadScene()
+        {
+            foreach (GameObject g in Live.OfType<GameObject>().Where(g => !g.kept && g.transform.parent == null).ToList()) Destroy(g);
+        }
         public static Object FindObjectOfType(Type type) => Live.FirstOrDefault(o => type.IsInstanceOfType(o) && !(o is Component c && !c.gameObject.activeInHierarchy));
         public static T FindObjectOfType<T>() where T : Object => (T)FindObjectOfType(typeof(T));
 
@@ -50,6 +56,7 @@ namespace UnityEngine
     public class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
+        internal bool kept;
         public Transform transform { get; }
         public int layer;
         public bool activeSelf { get; private set; } = true;
@@ -64,13 +71,14 @@ namespace UnityEngine
         public void SetActive(bool on) { activeSelf = on; }
 
         /// <summary>Adds a component; a behaviour wakes at once, as in the engine.</summary>
-        public T AddComponent<T>() where T : Component, new()
+        public Component AddComponent(Type type)
         {
-            var c = new T();
+            var c = (Component)Activator.CreateInstance(type);
             c.Attach(this);
             if (c is MonoBehaviour b) b.Call("Awake");
             return c;
         }
+        public T AddComponent<T>() where T : Component, new() => (T)AddComponent(typeof(T));
         public T GetComponent<T>() where T : Component => components.OfType<T>().FirstOrDefault();
         public T[] GetComponents<T>() where T : Component => components.OfType<T>().ToArray();
         public Component[] GetComponents(Type type) => components.Where(type.IsInstanceOfType).ToArray();

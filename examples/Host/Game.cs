@@ -1,0 +1,118 @@
+// The game's part, played for ValriNex: loads GameData's configs, makes the bodies, starts the
+// [KSPAddon] classes in each scene as the game does, and pumps their frames and events.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Host
+{
+    public static class Game
+    {
+        public const float FrameSeconds = 0.5f;
+        static readonly HashSet<Type> startedOnce = new HashSet<Type>();
+        static readonly HashSet<MonoBehaviour> started = new HashSet<MonoBehaviour>();
+        static readonly Assembly AddOn = typeof(ValriNex.FarSpace).Assembly;
+        public static Camera ScaledCam, MapCam;
+        static bool booted;
+
+        /// <summary>The game's start: GameData's configs, the loaded assemblies, the bodies and cameras, and the Instantly add-ons.</summary>
+        public static void Boot()
+        {
+            if (booted) return;
+            booted = true;
+            string root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "GameData"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            KSPUtil.ApplicationRootPath = root.TrimEnd('/') + "/";
+            GameDatabase.Instance.Load(Path.Combine(root, "GameData"));
+            // Harmony is one of the loaded assemblies, as in the game.
+            foreach (Assembly a in new[] { AddOn, typeof(HarmonyLib.Harmony).Assembly })
+                AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(a));
+            World.Make();
+            StartAddOns(GameScenes.LOADING);
+        }
+
+        /// <summary>Ends the scene, then starts the add-ons for the new one, as the game does.</summary>
+        public static void LoadScene(GameScenes scene)
+        {
+            Object.UnloadScene();
+            HighLogic.LoadedScene = scene;
+            Time.timeSinceLevelLoad = 0;
+            StartAddOns(scene);
+        }
+
+        static void StartAddOns(GameScenes scene)
+        {
+            foreach (Type t in AddOn.GetTypes())
+            {
+                var mark = t.GetCustomAttribute<KSPAddon>();
+                if (mark == null || !Wanted(mark.startup, scene) || mark.once && startedOnce.Contains(t)) continue;
+                startedOnce.Add(t);
+                new GameObject(t.Name).AddComponent(t);
+            }
+        }
+
+        static bool Wanted(KSPAddon.Startup startup, GameScenes scene)
+        {
+            switch (startup)
+            {
+                case KSPAddon.Startup.Instantly: return scene == GameScenes.LOADING;
+                case KSPAddon.Startup.EveryScene: return scene != GameScenes.LOADING;
+                case KSPAddon.Startup.MainMenu: return scene == GameScenes.MAINMENU;
+                case KSPAddon.Startup.SpaceCentre: return scene == GameScenes.SPACECENTER;
+                case KSPAddon.Startup.Flight: return scene == GameScenes.FLIGHT;
+                default: return scene == GameScenes.TRACKSTATION;
+            }
+        }
+
+        /// <summary>One frame: Start where due, Update, each camera's pre-cull, LateUpdate, then one OnGUI pass.</summary>
+        public static void Frame()
+        {
+            Time.realtimeSinceStartup += FrameSeconds;
+            Time.timeSinceLevelLoad += FrameSeconds;
+            Planetarium.UniversalTime += FrameSeconds;
+            Each("Start", b => started.Add(b));
+            if (HighLogic.LoadedSceneIsFlight)
+            {
+                TimingManager.Run(TimingManager.FixedUpdates);
+            }
+            Each("Update");
+            TimingManager.Run(TimingManager.Updates);
+            foreach (Camera cam in Camera.allCameras) Camera.onPreCull?.Invoke(cam);
+            TimingManager.Run(TimingManager.LateUpdates);
+            Each("LateUpdate");
+            UnityEngine.GUI.Drawn.Clear();
+            Each("OnGUI");
+            Input.Pressed.Clear();
+        }
+
+        static void Each(string message, Func<MonoBehaviour, bool> due = null)
+        {
+            foreach (MonoBehaviour b in Resources.FindObjectsOfTypeAll<MonoBehaviour>())
+            {
+                if (b == null || !b.enabled || !b.gameObject.activeInHierarchy || b.GetType().Assembly != AddOn) continue;
+                if (message != "Start" && !started.Contains(b)) continue;
+                if (due != null && !due(b)) continue;
+                MethodInfo m = b.GetType().GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                try { m?.Invoke(b, null); }
+                catch (TargetInvocationException e) { Console.WriteLine("error: " + b.GetType().Name + "." + message + ": " + e.InnerException); }
+            }
+        }
+
+        /// <summary>Every layer under the ValriNex object that holds a built, shown mesh, with its vertex count.</summary>
+        public static List<KeyValuePair<string, int>> DrawnLayers()
+        {
+            var list = new List<KeyValuePair<string, int>>();
+            foreach (MeshFilter f in Resources.FindObjectsOfTypeAll<MeshFilter>())
+            {
+                var r = f.GetComponent<MeshRenderer>();
+                if (f.sharedMesh != null && f.sharedMesh.vertices.Length > 0 && r != null && r.enabled)
+                    list.Add(new KeyValuePair<string, int>(f.gameObject.name, f.sharedMesh.vertices.Length));
+            }
+            return list;
+        }
+    }
+}

@@ -1,0 +1,20 @@
+// Starts the game's part and prints what ValriNex did in each step.
+using System;
+using System.Linq;
+using UnityEngine;
+
+namespace Host
+{
+    public static class Program
+    {
+        public static void Main()
+        {
+            Game.Boot();
+            Console.WriteLine("== main menu");
+            Game.LoadScene(GameScenes.MAINMENU);
+            Game.Frame();
+            GameObject sky = Resources.FindObjectsOfTypeAll<GameObject>().First(g => g.name == "ValriNex");
+            Console.WriteLine("ValriNex object carries: " + string.Join(", ", sky.GetComponents<Component>().Select(c => c.GetType().Name)));
+        }
+    }
+}

@@ -1,0 +1,81 @@
+// The bodies, cameras and globals the game makes before any add-on starts.
+using System;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Host
+{
+    public static class World
+    {
+        public static CelestialBody Kerbol, Kerbin, PhoenixA;
+
+        public static void Make()
+        {
+            Kept<FlightGlobals>("FlightGlobals"); FlightGlobals.fetch = Object.FindObjectOfType<FlightGlobals>();
+            Planetarium.fetch = Kept<Planetarium>("Planetarium");
+            ScaledSpace.Instance = Kept<ScaledSpace>("ScaledSpace");
+            PhysicsGlobals.Instance = Kept<PhysicsGlobals>("PhysicsGlobals");
+            ScreenMessages.Instance = Kept<ScreenMessages>("ScreenMessages");
+
+            Kerbol = Body("Kerbol", null, 261600000, 0, star: true);
+            Planetarium.fetch.Sun = Kerbol;
+            Sun.Instance = Kerbol.GetComponent<Sun>();
+            Kerbin = Body("Kerbin", Kerbol, 600000, 13599840256, atmosphere: 70000);
+            Kerbin.isHomeWorld = true;
+            Body("Duna", Kerbol, 320000, 20726155264);
+            // The black hole, far out round Kerbol, with its stars, a world and a gate pair.
+            PhoenixA = Body("PhoenixA", Kerbol, 2.954e13, 1.1e18);
+            PhoenixA.sphereOfInfluence = 5e17;
+            CelestialBody alpha = Body("PHA_Alpha", PhoenixA, 7e8, 4e15, star: true);
+            Body("PHA_Ember", PhoenixA, 3e8, 6e15, star: true);
+            Body("PHA_Haven", alpha, 500000, 2e10, atmosphere: 50000);
+            Body("PHA_GateK", Kerbol, 20000, 3e10);
+            Body("PHA_GateP", PhoenixA, 20000, 5e14);
+
+            // The scaled-space camera, 500 scaled units above Kerbin.
+            Game.ScaledCam = Kept<Camera>("ScaledCamera");
+            Game.ScaledCam.cullingMask = 1 << 10;
+            Game.ScaledCam.farClipPlane = 3e7f;
+            Game.ScaledCam.transform.position = Kerbin.scaledBody.transform.position + new Vector3(0, 500, 0);
+            Game.ScaledCam.gameObject.AddComponent<ScaledCamera>().cam = Game.ScaledCam;
+            ScaledCamera.Instance = Game.ScaledCam.GetComponent<ScaledCamera>();
+        }
+
+        static T Kept<T>(string name) where T : Component, new()
+        {
+            var g = new GameObject(name);
+            Object.DontDestroyOnLoad(g);
+            return g.AddComponent<T>();
+        }
+
+        /// <summary>A body on a circular orbit round its parent, with its scaled-space model and map object.</summary>
+        public static CelestialBody Body(string name, CelestialBody parent, double radius, double orbit, bool star = false, double atmosphere = 0)
+        {
+            CelestialBody b = Kept<CelestialBody>(name);
+            b.bodyName = b.bodyDisplayName = name;
+            b.Radius = radius;
+            b.isStar = star;
+            b.atmosphere = atmosphere > 0;
+            b.atmosphereDepth = atmosphere;
+            b.rotationPeriod = 21600;
+            b.referenceBody = parent;
+            if (parent != null)
+            {
+                parent.orbitingBodies.Add(b);
+                b.orbit = new Orbit { semiMajorAxis = orbit, referenceBody = parent, period = 2 * Math.PI * Math.Sqrt(orbit * orbit * orbit / (6.67e-11 * 1e30)) };
+                b.position = b.orbit.getPositionAtUT(0);
+                b.sphereOfInfluence = orbit * 0.05;
+            }
+            if (star) b.gameObject.AddComponent<Sun>().sun = b;
+            b.gameObject.AddComponent<CommNet.CommNetBody>();
+            b.scaledBody = new GameObject(name + " (scaled)");
+            Object.DontDestroyOnLoad(b.scaledBody);
+            b.scaledBody.layer = 10;
+            b.scaledBody.transform.position = (Vector3)ScaledSpace.LocalToScaledSpace(b.position);
+            b.MapObject = b.scaledBody.AddComponent<MapObject>();
+            b.MapObject.celestialBody = b;
+            FlightGlobals.Bodies.Add(b);
+            return b;
+        }
+    }
+}
