@@ -15,6 +15,11 @@ namespace Host
             Game.Frame();
             GameObject sky = Resources.FindObjectsOfTypeAll<GameObject>().First(g => g.name == "ValriNex");
             Console.WriteLine("ValriNex object carries: " + string.Join(", ", sky.GetComponents<Component>().Select(c => c.GetType().Name)));
+
+            Console.WriteLine("== space center: the sky");
+            Game.LoadScene(GameScenes.SPACECENTER);
+            for (int i = 0; i < 3; i++) Game.Frame();
+            foreach (var layer in Game.DrawnLayers()) Console.WriteLine("drawn: " + layer.Key + " (" + layer.Value + " vertices)");
         }
     }
 }
