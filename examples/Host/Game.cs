@@ -16,7 +16,9 @@ namespace Host
         static readonly HashSet<Type> startedOnce = new HashSet<Type>();
         static readonly HashSet<MonoBehaviour> started = new HashSet<MonoBehaviour>();
         static readonly Assembly AddOn = typeof(ValriNex.FarSpace).Assembly;
-        public static Camera ScaledCam, MapCam;
+        public static Camera ScaledCam;
+        /// <summary>Where the player's eye is in the world; the scaled camera follows it.</summary>
+        public static Func<Vector3d> Eye;
         static bool booted;
 
         /// <summary>The game's start: GameData's configs, the loaded assemblies, the bodies and cameras, and the Instantly add-ons.</summary>
@@ -28,10 +30,11 @@ namespace Host
             while (!Directory.Exists(Path.Combine(root, "GameData"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
             KSPUtil.ApplicationRootPath = root.TrimEnd('/') + "/";
             GameDatabase.Instance.Load(Path.Combine(root, "GameData"));
-            // Harmony is one of the loaded assemblies, as in the game.
-            foreach (Assembly a in new[] { AddOn, typeof(HarmonyLib.Harmony).Assembly })
+            // Harmony and the other add-ons are among the loaded assemblies, as in the game.
+            foreach (Assembly a in new[] { AddOn, typeof(HarmonyLib.Harmony).Assembly, typeof(Singularity.SingularityObject).Assembly })
                 AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(a));
             World.Make();
+            Singularity.SingularityObject.LoadAll();
             StartAddOns(GameScenes.LOADING);
         }
 
@@ -42,6 +45,16 @@ namespace Host
             HighLogic.LoadedScene = scene;
             Time.timeSinceLevelLoad = 0;
             StartAddOns(scene);
+        }
+
+        /// <summary>Starts a flight with a craft: the floating origin moves onto it and the eye rides above it.</summary>
+        public static void Fly(Vessel craft)
+        {
+            LoadScene(GameScenes.FLIGHT);
+            FlightGlobals.ActiveVessel = craft;
+            FlightGlobals.ready = true;
+            FloatingOrigin.SetOffset(craft.GetWorldPos3D());
+            Eye = () => craft.GetWorldPos3D() + new Vector3d(0, 2000, 0);
         }
 
         static void StartAddOns(GameScenes scene)
@@ -74,6 +87,9 @@ namespace Host
             Time.realtimeSinceStartup += FrameSeconds;
             Time.timeSinceLevelLoad += FrameSeconds;
             Planetarium.UniversalTime += FrameSeconds;
+            // The game keeps each body's scaled model, and the scaled camera, where the world puts them.
+            foreach (CelestialBody b in FlightGlobals.Bodies) b.scaledBody.transform.position = (Vector3)ScaledSpace.LocalToScaledSpace(b.position);
+            ScaledCam.transform.position = (Vector3)ScaledSpace.LocalToScaledSpace(Eye());
             Each("Start", b => started.Add(b));
             if (HighLogic.LoadedSceneIsFlight)
             {

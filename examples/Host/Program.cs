@@ -19,6 +19,17 @@ namespace Host
             Console.WriteLine("== space center: the sky");
             Game.LoadScene(GameScenes.SPACECENTER);
             for (int i = 0; i < 3; i++) Game.Frame();
+            Drawn();
+
+            Console.WriteLine("== flight by PHA_Haven, under the star PHA_Alpha");
+            Vessel probe = World.Craft("Phoenix Probe", FlightGlobals.GetBodyByName("PHA_Haven"), 400000);
+            Game.Fly(probe);
+            for (int i = 0; i < 3; i++) Game.Frame();
+            Drawn();
+        }
+
+        static void Drawn()
+        {
             foreach (var layer in Game.DrawnLayers()) Console.WriteLine("drawn: " + layer.Key + " (" + layer.Value + " vertices)");
         }
     }

@@ -32,13 +32,37 @@ namespace Host
             Body("PHA_GateK", Kerbol, 20000, 3e10);
             Body("PHA_GateP", PhoenixA, 20000, 5e14);
 
-            // The scaled-space camera, 500 scaled units above Kerbin.
+            // The pack's decorator prefabs, placed under the hole's model as their loader does: blank
+            // placeholders for art not held here, each one particle renderer.
+            foreach (string prefab in new[] { "PhoenixA_Jets", "PhoenixA_Dust" })
+            {
+                var g = new GameObject(prefab);
+                g.transform.SetParent(PhoenixA.scaledBody.transform, false);
+                var material = new Material(Shader.Find("PhoenixA/ParticleAdd"));
+                material.SetColor("_TintColor", new Color(1f, 0.8f, 0.6f, 1f));
+                g.AddComponent<ParticleSystemRenderer>().sharedMaterial = material;
+                g.AddComponent<ParticleSystem>().isPlaying = true;
+            }
+
+            // The scaled-space camera, which follows the eye: 3000 km above Kerbin to begin with.
+            Game.Eye = () => Kerbin.position + new Vector3d(0, 3e6, 0);
             Game.ScaledCam = Kept<Camera>("ScaledCamera");
             Game.ScaledCam.cullingMask = 1 << 10;
             Game.ScaledCam.farClipPlane = 3e7f;
-            Game.ScaledCam.transform.position = Kerbin.scaledBody.transform.position + new Vector3(0, 500, 0);
             Game.ScaledCam.gameObject.AddComponent<ScaledCamera>().cam = Game.ScaledCam;
             ScaledCamera.Instance = Game.ScaledCam.GetComponent<ScaledCamera>();
+        }
+
+        /// <summary>A craft on a circular orbit at an altitude over a body, loaded and kept.</summary>
+        public static Vessel Craft(string name, CelestialBody body, double altitude)
+        {
+            Vessel v = Kept<Vessel>(name);
+            v.vesselName = name;
+            v.mainBody = body;
+            v.orbitDriver = new OrbitDriver { vessel = v, pos = new Vector3d(body.Radius + altitude, 0, 0), orbit = new Orbit { semiMajorAxis = body.Radius + altitude, referenceBody = body } };
+            v.orbitDriver.updateFromParameters();
+            FlightGlobals.VesselsLoaded.Add(v);
+            return v;
         }
 
         static T Kept<T>(string name) where T : Component, new()
@@ -71,7 +95,6 @@ namespace Host
             b.scaledBody = new GameObject(name + " (scaled)");
             Object.DontDestroyOnLoad(b.scaledBody);
             b.scaledBody.layer = 10;
-            b.scaledBody.transform.position = (Vector3)ScaledSpace.LocalToScaledSpace(b.position);
             b.MapObject = b.scaledBody.AddComponent<MapObject>();
             b.MapObject.celestialBody = b;
             FlightGlobals.Bodies.Add(b);

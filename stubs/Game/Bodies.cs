@@ -124,7 +124,7 @@ public class ScaledSpace : MonoBehaviour
     public static ScaledSpace Instance;
     public static float ScaleFactor = 6000f;
     public static float InverseScaleFactor => 1f / ScaleFactor;
-    internal static Vector3d totalOffset;
+    static Vector3d totalOffset;
 
     public static Vector3d LocalToScaledSpace(Vector3d local) => local * InverseScaleFactor - totalOffset;
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -212,7 +212,6 @@ public static class FloatingOrigin
     {
         foreach (CelestialBody b in FlightGlobals.Bodies) b.position -= offset;
         foreach (Vessel v in FlightGlobals.VesselsLoaded) v.SetPosition(v.GetWorldPos3D() - offset);
-        ScaledSpace.totalOffset -= offset * ScaledSpace.InverseScaleFactor;
         GameEvents.onFloatingOriginShift.Fire(offset, Vector3d.zero);
     }
     public static void ResetTerrainShaderOffset() { }
