@@ -57,6 +57,25 @@ namespace Host
             Eye = () => craft.GetWorldPos3D() + new Vector3d(0, 2000, 0);
         }
 
+        /// <summary>Moves a craft into orbit round another body, as crossing into its sphere of influence does: the origin follows, and the game's event fires.</summary>
+        public static void MoveCraft(Vessel craft, CelestialBody to, double altitude)
+        {
+            CelestialBody from = craft.mainBody;
+            craft.mainBody = craft.orbitDriver.orbit.referenceBody = to;
+            craft.orbitDriver.pos = new Vector3d(to.Radius + altitude, 0, 0);
+            craft.orbitDriver.updateFromParameters();
+            FloatingOrigin.SetOffset(craft.GetWorldPos3D());
+            GameEvents.onVesselSOIChanged.Fire(new GameEvents.HostedFromToAction<Vessel, CelestialBody>(craft, from, to));
+        }
+
+        /// <summary>Holds keys down and presses one for the next frame.</summary>
+        public static void Press(KeyCode key, params KeyCode[] held)
+        {
+            Input.Held.Clear();
+            Input.Held.UnionWith(held);
+            Input.Pressed.Add(key);
+        }
+
         static void StartAddOns(GameScenes scene)
         {
             foreach (Type t in AddOn.GetTypes())
@@ -103,6 +122,7 @@ namespace Host
             UnityEngine.GUI.Drawn.Clear();
             Each("OnGUI");
             Input.Pressed.Clear();
+            Input.Held.Clear();
         }
 
         static void Each(string message, Func<MonoBehaviour, bool> due = null)

@@ -20,6 +20,7 @@ namespace Host
             Kerbol = Body("Kerbol", null, 261600000, 0, star: true);
             Planetarium.fetch.Sun = Kerbol;
             Sun.Instance = Kerbol.GetComponent<Sun>();
+            Kept<SunFlare>("Kerbol's flare").sun = Kerbol;
             Kerbin = Body("Kerbin", Kerbol, 600000, 13599840256, atmosphere: 70000);
             Kerbin.isHomeWorld = true;
             Body("Duna", Kerbol, 320000, 20726155264);
