@@ -31,10 +31,12 @@ namespace Host
             KSPUtil.ApplicationRootPath = root.TrimEnd('/') + "/";
             GameDatabase.Instance.Load(Path.Combine(root, "GameData"));
             // Harmony and the other add-ons are among the loaded assemblies, as in the game.
-            foreach (Assembly a in new[] { AddOn, typeof(HarmonyLib.Harmony).Assembly, typeof(Singularity.SingularityObject).Assembly })
+            foreach (Assembly a in new[] { AddOn, typeof(HarmonyLib.Harmony).Assembly, typeof(Singularity.SingularityObject).Assembly,
+                typeof(Kopernicus.Components.KopernicusStar).Assembly, typeof(Scatterer.Scatterer).Assembly })
                 AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(a));
             World.Make();
             Singularity.SingularityObject.LoadAll();
+            Kopernicus.RuntimeUtility.RuntimeUtility.CalculateHomeBodySMA();
             StartAddOns(GameScenes.LOADING);
         }
 
@@ -57,14 +59,13 @@ namespace Host
             Eye = () => craft.GetWorldPos3D() + new Vector3d(0, 2000, 0);
         }
 
-        /// <summary>Moves a craft into orbit round another body, as crossing into its sphere of influence does: the origin follows, and the game's event fires.</summary>
+        /// <summary>Moves a craft into orbit round another body, as the cheat menu's orbit setting does, and fires the game's event.</summary>
         public static void MoveCraft(Vessel craft, CelestialBody to, double altitude)
         {
             CelestialBody from = craft.mainBody;
             craft.mainBody = craft.orbitDriver.orbit.referenceBody = to;
             craft.orbitDriver.pos = new Vector3d(to.Radius + altitude, 0, 0);
             craft.orbitDriver.updateFromParameters();
-            FloatingOrigin.SetOffset(craft.GetWorldPos3D());
             GameEvents.onVesselSOIChanged.Fire(new GameEvents.HostedFromToAction<Vessel, CelestialBody>(craft, from, to));
         }
 

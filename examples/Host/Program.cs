@@ -1,6 +1,7 @@
 // Starts the game's part and prints what ValriNex did in each step.
 using System;
 using System.Linq;
+using Kopernicus.Components;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -11,21 +12,40 @@ namespace Host
         public static void Main()
         {
             Game.Boot();
+            Console.WriteLine("== the player asks for home on PHA_Haven (HomeSwitch.cfg)");
+            GameDatabase.Instance.GetConfigNodes("PHOENIX_HOME")[0].SetValue("HomeSwitch", "PHA_Haven");
+
             Console.WriteLine("== main menu");
             Game.LoadScene(GameScenes.MAINMENU);
             Game.Frame();
             GameObject sky = Resources.FindObjectsOfTypeAll<GameObject>().First(g => g.name == "ValriNex");
             Console.WriteLine("ValriNex object carries: " + string.Join(", ", sky.GetComponents<Component>().Select(c => c.GetType().Name)));
+            Console.WriteLine("angle of 1e15 rad wrapped by the game: " + UtilMath.ClampRadians(1e15));
+            Console.WriteLine("how far contracts reach round Kerbol: " + FinePrint.Utilities.CelestialUtilities.GetSolarExtents().ToString("G4") + " m");
+            CelestialBody haven = FlightGlobals.GetBodyByName("PHA_Haven");
+            haven.rotationPeriod = -30000;
+            haven.CBUpdate();
+            Console.WriteLine("solar day of PHA_Haven, which turns backwards: " + haven.solarDayLength.ToString("0") + " s");
 
-            Console.WriteLine("== space center: the sky");
+            Console.WriteLine("== space center: the sky, and the home switch's warning");
             Game.LoadScene(GameScenes.SPACECENTER);
-            for (int i = 0; i < 3; i++) Game.Frame();
+            for (int i = 0; i < 6; i++) Game.Frame();
             Drawn();
 
-            Console.WriteLine("== flight by PHA_Haven, under the star PHA_Alpha");
-            Vessel probe = World.Craft("Phoenix Probe", FlightGlobals.GetBodyByName("PHA_Haven"), 400000);
+            Console.WriteLine("== flight from Kerbin; the cheat menu sets the orbit round PHA_Haven");
+            Vessel probe = World.Craft("Phoenix Probe", World.Kerbin, 100000);
             Game.Fly(probe);
+            Game.Frame();
+            Console.WriteLine("star in charge: " + KopernicusStar.Current.sun.bodyName);
+            FlightGlobals.overrideOrbit = probe.packed = true;
+            Game.MoveCraft(probe, haven, 400000);
+            Console.WriteLine("craft from the origin after arriving: " + probe.GetWorldPos3D().magnitude.ToString("G3") + " m");
+            var smoothing = Game.ScaledCam.GetComponent<Scatterer.TemporalAntiAliasing>();
+            smoothing.previousCameraFrame = 40;
+            smoothing.firstFrame = false;
             for (int i = 0; i < 3; i++) Game.Frame();
+            Console.WriteLine("image smoothing after the jump: previous frame " + smoothing.previousCameraFrame + ", first frame " + smoothing.firstFrame);
+            Console.WriteLine("star in charge: " + KopernicusStar.Current.sun.bodyName + ", Kopernicus's switcher on: " + Object.FindObjectOfType<Kopernicus.RuntimeUtility.StarLightSwitcher>().enabled);
             Drawn();
             Console.WriteLine("Kerbol's flare, dimmed this far out: " + Object.FindObjectOfType<SunFlare>().brightnessMultiplier);
 

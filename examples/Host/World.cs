@@ -1,5 +1,7 @@
 // The bodies, cameras and globals the game makes before any add-on starts.
 using System;
+using Kopernicus.Components;
+using Kopernicus.RuntimeUtility;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
@@ -17,9 +19,10 @@ namespace Host
             PhysicsGlobals.Instance = Kept<PhysicsGlobals>("PhysicsGlobals");
             ScreenMessages.Instance = Kept<ScreenMessages>("ScreenMessages");
 
+            Kept<StarLightSwitcher>("StarLightSwitcher");
             Kerbol = Body("Kerbol", null, 261600000, 0, star: true);
             Planetarium.fetch.Sun = Kerbol;
-            Sun.Instance = Kerbol.GetComponent<Sun>();
+            Sun.Instance = KopernicusStar.Current = Kerbol.GetComponent<KopernicusStar>();
             Kept<SunFlare>("Kerbol's flare").sun = Kerbol;
             Kerbin = Body("Kerbin", Kerbol, 600000, 13599840256, atmosphere: 70000);
             Kerbin.isHomeWorld = true;
@@ -52,6 +55,7 @@ namespace Host
             Game.ScaledCam.farClipPlane = 3e7f;
             Game.ScaledCam.gameObject.AddComponent<ScaledCamera>().cam = Game.ScaledCam;
             ScaledCamera.Instance = Game.ScaledCam.GetComponent<ScaledCamera>();
+            Game.ScaledCam.gameObject.AddComponent<Scatterer.TemporalAntiAliasing>();
         }
 
         /// <summary>A craft on a circular orbit at an altitude over a body, loaded and kept.</summary>
@@ -91,7 +95,15 @@ namespace Host
                 b.position = b.orbit.getPositionAtUT(0);
                 b.sphereOfInfluence = orbit * 0.05;
             }
-            if (star) b.gameObject.AddComponent<Sun>().sun = b;
+            if (star)
+            {
+                // Each star's sun is Kopernicus's, and goes on its switcher's list.
+                var sun = b.gameObject.AddComponent<KopernicusStar>();
+                sun.sun = b;
+                sun.shifter.solarLuminosity = 1;
+                KopernicusStar.Stars.Add(sun);
+                Object.FindObjectOfType<StarLightSwitcher>().stars.Add(new StarComponent(sun));
+            }
             b.gameObject.AddComponent<CommNet.CommNetBody>();
             b.scaledBody = new GameObject(name + " (scaled)");
             Object.DontDestroyOnLoad(b.scaledBody);

@@ -14,7 +14,11 @@ namespace ValriNex.Tests
         public static void AtMainMenu()
         {
             Game.Boot();
-            if (HighLogic.LoadedScene == GameScenes.LOADING) { Game.LoadScene(GameScenes.MAINMENU); Game.Frame(); }
+            if (HighLogic.LoadedScene != GameScenes.LOADING) return;
+            // The player has asked for home on one of the pack's worlds, which the host's game does not move.
+            GameDatabase.Instance.GetConfigNodes("PHOENIX_HOME")[0].SetValue("HomeSwitch", "PHA_Haven");
+            Game.LoadScene(GameScenes.MAINMENU);
+            Game.Frame();
         }
     }
 
