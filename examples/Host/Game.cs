@@ -32,11 +32,15 @@ namespace Host
             GameDatabase.Instance.Load(Path.Combine(root, "GameData"));
             // Harmony and the other add-ons are among the loaded assemblies, as in the game.
             foreach (Assembly a in new[] { AddOn, typeof(HarmonyLib.Harmony).Assembly, typeof(Singularity.SingularityObject).Assembly,
-                typeof(Kopernicus.Components.KopernicusStar).Assembly, typeof(Scatterer.Scatterer).Assembly })
+                typeof(Kopernicus.Components.KopernicusStar).Assembly, typeof(Scatterer.Scatterer).Assembly, typeof(ModularFI.ModularFlightIntegrator).Assembly })
                 AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(a));
             World.Make();
             Singularity.SingularityObject.LoadAll();
             Kopernicus.RuntimeUtility.RuntimeUtility.CalculateHomeBodySMA();
+            PhysicsGlobals.Instance.CalculateValues();
+            // The ground station and each craft join the comm network whenever a new one starts.
+            GameEvents.CommNet.OnNetworkInitialized.Add(World.JoinNetwork);
+            World.JoinNetwork();
             StartAddOns(GameScenes.LOADING);
         }
 
@@ -47,6 +51,8 @@ namespace Host
             HighLogic.LoadedScene = scene;
             Time.timeSinceLevelLoad = 0;
             StartAddOns(scene);
+            KSP.UI.Screens.ApplicationLauncher.Ready = true;
+            GameEvents.onGUIApplicationLauncherReady.Fire();
         }
 
         /// <summary>Starts a flight with a craft: the floating origin moves onto it and the eye rides above it.</summary>
@@ -63,10 +69,17 @@ namespace Host
         public static void MoveCraft(Vessel craft, CelestialBody to, double altitude)
         {
             CelestialBody from = craft.mainBody;
-            craft.mainBody = craft.orbitDriver.orbit.referenceBody = to;
-            craft.orbitDriver.pos = new Vector3d(to.Radius + altitude, 0, 0);
-            craft.orbitDriver.updateFromParameters();
+            Place(craft, to, altitude);
             GameEvents.onVesselSOIChanged.Fire(new GameEvents.HostedFromToAction<Vessel, CelestialBody>(craft, from, to));
+        }
+
+        /// <summary>Puts a craft at an altitude over a body, on its day side (toward the body's parent).</summary>
+        public static void Place(Vessel craft, CelestialBody body, double altitude)
+        {
+            craft.mainBody = craft.orbitDriver.orbit.referenceBody = body;
+            Vector3d up = body.referenceBody == null ? new Vector3d(1, 0, 0) : (body.referenceBody.position - body.position).normalized;
+            craft.orbitDriver.pos = up * (body.Radius + altitude);
+            craft.orbitDriver.updateFromParameters();
         }
 
         /// <summary>Holds keys down and presses one for the next frame.</summary>
@@ -92,7 +105,8 @@ namespace Host
         {
             switch (startup)
             {
-                case KSPAddon.Startup.Instantly: return scene == GameScenes.LOADING;
+                // Started at the game's start, and again in each scene for one that is not kept once.
+                case KSPAddon.Startup.Instantly: return true;
                 case KSPAddon.Startup.EveryScene: return scene != GameScenes.LOADING;
                 case KSPAddon.Startup.MainMenu: return scene == GameScenes.MAINMENU;
                 case KSPAddon.Startup.SpaceCentre: return scene == GameScenes.SPACECENTER;
@@ -108,15 +122,23 @@ namespace Host
             Time.timeSinceLevelLoad += FrameSeconds;
             Planetarium.UniversalTime += FrameSeconds;
             // The game keeps each body's scaled model, and the scaled camera, where the world puts them.
-            foreach (CelestialBody b in FlightGlobals.Bodies) b.scaledBody.transform.position = (Vector3)ScaledSpace.LocalToScaledSpace(b.position);
+            foreach (CelestialBody b in FlightGlobals.Bodies)
+            {
+                b.transform.position = (Vector3)b.position;
+                b.scaledBody.transform.position = (Vector3)ScaledSpace.LocalToScaledSpace(b.position);
+            }
             ScaledCam.transform.position = (Vector3)ScaledSpace.LocalToScaledSpace(Eye());
             Each("Start", b => started.Add(b));
+            // The physics step in flight: the early hooks, each craft's sun-body flux pass, the late hooks.
             if (HighLogic.LoadedSceneIsFlight)
             {
-                TimingManager.Run(TimingManager.FixedUpdates);
+                TimingManager.Run(TimingManager.FixedUpdates, TimingManager.TimingStage.ObscenelyEarly, TimingManager.TimingStage.Normal);
+                foreach (ModularFI.ModularFlightIntegrator heat in Resources.FindObjectsOfTypeAll<ModularFI.ModularFlightIntegrator>()) heat.CalculateSunBodyFlux();
+                TimingManager.Run(TimingManager.FixedUpdates, TimingManager.TimingStage.FashionablyLate, TimingManager.TimingStage.Late);
             }
             Each("Update");
             TimingManager.Run(TimingManager.Updates);
+            CommNet.CommNetNetwork.Instance.CommNet.Rebuild();
             foreach (Camera cam in Camera.allCameras) Camera.onPreCull?.Invoke(cam);
             TimingManager.Run(TimingManager.LateUpdates);
             Each("LateUpdate");

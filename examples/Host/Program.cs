@@ -46,16 +46,36 @@ namespace Host
             for (int i = 0; i < 3; i++) Game.Frame();
             Console.WriteLine("image smoothing after the jump: previous frame " + smoothing.previousCameraFrame + ", first frame " + smoothing.firstFrame);
             Console.WriteLine("star in charge: " + KopernicusStar.Current.sun.bodyName + ", Kopernicus's switcher on: " + Object.FindObjectOfType<Kopernicus.RuntimeUtility.StarLightSwitcher>().enabled);
+            Console.WriteLine("the craft is warmed by " + FlightIntegrator.sunBody.bodyName + ": solar flux " + probe.GetComponent<ModularFI.ModularFlightIntegrator>().solarFlux.ToString("G4") + " W/m2");
             Drawn();
             Console.WriteLine("Kerbol's flare, dimmed this far out: " + Object.FindObjectOfType<SunFlare>().brightnessMultiplier);
 
             Console.WriteLine("== through the gate PHA_GateK to PHA_GateP");
-            Game.MoveCraft(probe, FlightGlobals.GetBodyByName("PHA_GateK"), 5000);
+            Game.MoveCraft(probe, FlightGlobals.GetBodyByName("PHA_GateK"), 50000);
             Game.Frame();
-            Game.MoveCraft(probe, FlightGlobals.GetBodyByName("PHA_GateP"), 5000);
+            Game.MoveCraft(probe, FlightGlobals.GetBodyByName("PHA_GateP"), 50000);
             Game.Frame();
             Game.Frame();
             Console.WriteLine("transit flare: " + string.Join(", ", Game.DrawnLayers().Where(l => l.Key.Contains("transit")).Select(l => l.Key + " (" + l.Value + " vertices)")));
+
+            Console.WriteLine("== crafts on either side of the gate, their signal home");
+            Vessel near = World.Craft("Near Probe", FlightGlobals.GetBodyByName("PHA_GateK"), 50000);
+            Game.Frame();
+            foreach (Vessel craft in new[] { near, probe })
+            {
+                var path = new System.Collections.Generic.List<CommNet.CommNode>();
+                bool home = CommNet.CommNetNetwork.Instance.CommNet.FindHome(World.Links[craft], path);
+                Console.WriteLine(craft.vesselName + " by " + craft.mainBody.bodyName + ", path home: " + (home ? string.Join(" -> ", path.Select(n => n.displayName)) : "none"));
+            }
+
+            Console.WriteLine("== the atlas: its toolbar button, then a road home to Kerbin");
+            KSP.UI.Screens.ApplicationLauncher.Instance.Buttons.Last().SetTrue();
+            foreach (string click in new[] { "+ Home", "    Kerbin", null })
+            {
+                UnityEngine.GUI.Click = click;
+                Game.Frame();
+            }
+            foreach (string line in UnityEngine.GUI.Drawn) Console.WriteLine("atlas: " + line);
 
             Console.WriteLine("== Ctrl+Shift+F10, twice");
             for (int i = 0; i < 2; i++)

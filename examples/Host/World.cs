@@ -10,6 +10,9 @@ namespace Host
     public static class World
     {
         public static CelestialBody Kerbol, Kerbin, PhoenixA;
+        public static CommNet.CommNetHome Home;
+        /// <summary>Each craft's node on the comm network.</summary>
+        public static readonly System.Collections.Generic.Dictionary<Vessel, CommNet.CommNode> Links = new System.Collections.Generic.Dictionary<Vessel, CommNet.CommNode>();
 
         public static void Make()
         {
@@ -20,7 +23,9 @@ namespace Host
             ScreenMessages.Instance = Kept<ScreenMessages>("ScreenMessages");
 
             Kept<StarLightSwitcher>("StarLightSwitcher");
-            Kerbol = Body("Kerbol", null, 261600000, 0, star: true);
+            // The game's own name for Kerbol is Sun.
+            Kerbol = Body("Sun", null, 261600000, 0, star: true);
+            Kerbol.bodyDisplayName = "Kerbol";
             Planetarium.fetch.Sun = Kerbol;
             Sun.Instance = KopernicusStar.Current = Kerbol.GetComponent<KopernicusStar>();
             Kept<SunFlare>("Kerbol's flare").sun = Kerbol;
@@ -31,10 +36,28 @@ namespace Host
             PhoenixA = Body("PhoenixA", Kerbol, 2.954e13, 1.1e18);
             PhoenixA.sphereOfInfluence = 5e17;
             CelestialBody alpha = Body("PHA_Alpha", PhoenixA, 7e8, 4e15, star: true);
-            Body("PHA_Ember", PhoenixA, 3e8, 6e15, star: true);
+            CelestialBody ember = Body("PHA_Ember", PhoenixA, 3e8, 6e15, star: true);
             Body("PHA_Haven", alpha, 500000, 2e10, atmosphere: 50000);
+            Body("PHA_Cinder", ember, 300000, 1e10);
             Body("PHA_GateK", Kerbol, 20000, 3e10);
-            Body("PHA_GateP", PhoenixA, 20000, 5e14);
+            Body("PHA_GateP", alpha, 20000, 5e11);
+
+            // The comm network, with the space center's ground station on Kerbin.
+            CommNet.CommNetNetwork.Instance = Kept<CommNet.CommNetNetwork>("CommNetNetwork");
+            CommNet.CommNetNetwork.Instance.CommNet = new CommNet.CommNetwork();
+            CommNet.CommNetNetwork.Initialized = true;
+            Kerbin.transform.position = (Vector3)Kerbin.position;
+            var station = new GameObject("KSC");
+            station.transform.SetParent(Kerbin.transform, false);
+            station.transform.localPosition = new Vector3(0, 0, 600080);
+            Home = station.AddComponent<CommNet.CommNetHome>();
+            Home.nodeTransform = station.transform;
+
+            // The toolbar and the map's camera.
+            KSP.UI.Screens.ApplicationLauncher.Instance = Kept<KSP.UI.Screens.ApplicationLauncher>("ApplicationLauncher");
+            PlanetariumCamera.fetch = Kept<PlanetariumCamera>("PlanetariumCamera");
+            PlanetariumCamera.Camera = PlanetariumCamera.fetch.gameObject.AddComponent<Camera>();
+            PlanetariumCamera.Camera.enabled = false;
 
             // The pack's decorator prefabs, placed under the hole's model as their loader does: blank
             // placeholders for art not held here, each one particle renderer.
@@ -58,15 +81,29 @@ namespace Host
             Game.ScaledCam.gameObject.AddComponent<Scatterer.TemporalAntiAliasing>();
         }
 
+        /// <summary>The ground station makes its node anew, and it and every craft join the current network.</summary>
+        public static void JoinNetwork()
+        {
+            Home.CreateNode();
+            CommNet.CommNetwork network = CommNet.CommNetNetwork.Instance.CommNet;
+            network.Add(Home.comm);
+            foreach (CommNet.CommNode node in Links.Values) network.Add(node);
+        }
+
         /// <summary>A craft on a circular orbit at an altitude over a body, loaded and kept.</summary>
         public static Vessel Craft(string name, CelestialBody body, double altitude)
         {
             Vessel v = Kept<Vessel>(name);
             v.vesselName = name;
-            v.mainBody = body;
-            v.orbitDriver = new OrbitDriver { vessel = v, pos = new Vector3d(body.Radius + altitude, 0, 0), orbit = new Orbit { semiMajorAxis = body.Radius + altitude, referenceBody = body } };
-            v.orbitDriver.updateFromParameters();
+            v.orbitDriver = new OrbitDriver { vessel = v, orbit = new Orbit { semiMajorAxis = body.Radius + altitude, referenceBody = body } };
+            Game.Place(v, body, altitude);
+            v.gameObject.AddComponent<ModularFI.ModularFlightIntegrator>();
             FlightGlobals.VesselsLoaded.Add(v);
+            var node = new CommNet.CommNode(v.transform) { name = name, displayName = name };
+            node.antennaTransmit.power = 5e9;
+            node.OnNetworkPreUpdate = () => node.precisePosition = v.GetWorldPos3D();
+            CommNet.CommNetNetwork.Instance.CommNet.Add(node);
+            Links[v] = node;
             return v;
         }
 
@@ -108,6 +145,7 @@ namespace Host
             b.scaledBody = new GameObject(name + " (scaled)");
             Object.DontDestroyOnLoad(b.scaledBody);
             b.scaledBody.layer = 10;
+            b.scaledBody.AddComponent<SphereCollider>().radius = (float)(radius * ScaledSpace.InverseScaleFactor);
             b.MapObject = b.scaledBody.AddComponent<MapObject>();
             b.MapObject.celestialBody = b;
             FlightGlobals.Bodies.Add(b);

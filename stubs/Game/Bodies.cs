@@ -151,6 +151,31 @@ public class FlightIntegrator : MonoBehaviour
     protected CelestialBody currentMainBody;
     public double solarFlux, bodyAlbedoFlux, bodyEmissiveFlux, atmosphereTemperatureOffset;
     public Vessel Vessel => GetComponent<Vessel>();
+
+    /// <summary>The sun's light on the craft: its power spread over the sphere out to the craft, or none
+    /// when a body's scaled model (its sphere collider) stands on the line from the craft to the sun's model.</summary>
+    protected void SunBodyFlux()
+    {
+        Vessel craft = Vessel;
+        currentMainBody = craft.mainBody;
+        CelestialBody sun = sunBody ?? Planetarium.fetch.Sun;
+        Vector3d from = ScaledSpace.LocalToScaledSpace(craft.transform.position), to = sun.scaledBody.transform.position;
+        double d = (sun.position - craft.GetWorldPos3D()).magnitude;
+        solarFlux = Shadowed(from, to, sun) ? 0 : PhysicsGlobals.SolarLuminosity / (4 * Math.PI * d * d);
+    }
+
+    static bool Shadowed(Vector3d from, Vector3d to, CelestialBody sun)
+    {
+        foreach (CelestialBody b in FlightGlobals.Bodies)
+        {
+            SphereCollider shape = b == sun || b.scaledBody == null ? null : b.scaledBody.GetComponent<SphereCollider>();
+            if (shape == null || !shape.enabled) continue;
+            Vector3d centre = b.scaledBody.transform.position, line = to - from;
+            double t = Math.Max(0, Math.Min(1, Vector3d.Dot(centre - from, line) / line.sqrMagnitude));
+            if ((from + line * t - centre).magnitude < shape.radius * b.scaledBody.transform.lossyScale.x) return true;
+        }
+        return false;
+    }
 }
 
 public class PartModule : MonoBehaviour

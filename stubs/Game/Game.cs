@@ -95,8 +95,11 @@ public static class TimingManager
     public static void UpdateAdd(TimingStage stage, Action a) { Updates.Add(new KeyValuePair<TimingStage, Action>(stage, a)); }
     public static void FixedUpdateAdd(TimingStage stage, Action a) { FixedUpdates.Add(new KeyValuePair<TimingStage, Action>(stage, a)); }
     public static void LateUpdateAdd(TimingStage stage, Action a) { LateUpdates.Add(new KeyValuePair<TimingStage, Action>(stage, a)); }
-    /// <summary>Runs one list's calls, earliest stage first.</summary>
-    public static void Run(List<KeyValuePair<TimingStage, Action>> calls) { foreach (var c in calls.OrderBy(c => c.Key).ToList()) c.Value(); }
+    /// <summary>Runs one list's calls in the stages from first to last, earliest stage first.</summary>
+    public static void Run(List<KeyValuePair<TimingStage, Action>> calls, TimingStage first = TimingStage.ObscenelyEarly, TimingStage last = TimingStage.Late)
+    {
+        foreach (var c in calls.Where(c => c.Key >= first && c.Key <= last).OrderBy(c => c.Key).ToList()) c.Value();
+    }
 }
 
 [Flags]

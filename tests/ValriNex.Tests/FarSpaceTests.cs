@@ -42,6 +42,8 @@ namespace ValriNex.Tests
         public void OnlyALongOriginShiftResetsTheImageSmoothing()
         {
             FlyingAt(World.Kerbin);
+            // Any jump of the flight's own start is seen to first.
+            Game.Frame();
             var smoothing = Game.ScaledCam.GetComponent<Scatterer.TemporalAntiAliasing>();
             smoothing.previousCameraFrame = 40;
             smoothing.firstFrame = false;
