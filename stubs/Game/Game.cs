@@ -124,20 +124,11 @@ public static class AssemblyLoader
     public static readonly List<LoadedAssembly> loadedAssemblies = new List<LoadedAssembly>();
 }
 
-/// <summary>A curve through keys, straight between them and flat beyond the ends.</summary>
+/// <summary>A curve through keys.</summary>
 public class DoubleCurve
 {
     readonly List<KeyValuePair<double, double>> keys = new List<KeyValuePair<double, double>>();
     public void Add(double time, double value) { keys.Add(new KeyValuePair<double, double>(time, value)); keys.Sort((a, b) => a.Key.CompareTo(b.Key)); }
-    public double Evaluate(double time)
-    {
-        if (keys.Count == 0) return 0;
-        if (time <= keys[0].Key) return keys[0].Value;
-        for (int i = 1; i < keys.Count; i++)
-            if (time <= keys[i].Key)
-                return keys[i - 1].Value + (keys[i].Value - keys[i - 1].Value) * (time - keys[i - 1].Key) / (keys[i].Key - keys[i - 1].Key);
-        return keys[keys.Count - 1].Value;
-    }
 }
 
 public class GameVariables
@@ -171,10 +162,8 @@ namespace KSP.UI.Screens
     public class ApplicationLauncherButton : MonoBehaviour
     {
         internal Callback onTrue, onFalse;
-        public bool On { get; private set; }
-        public Texture Icon;
-        public void SetTrue(bool makeCall = true) { On = true; if (makeCall) onTrue?.Invoke(); }
-        public void SetFalse(bool makeCall = true) { On = false; if (makeCall) onFalse?.Invoke(); }
+        public void SetTrue(bool makeCall = true) { if (makeCall) onTrue?.Invoke(); }
+        public void SetFalse(bool makeCall = true) { if (makeCall) onFalse?.Invoke(); }
     }
 
     public delegate void Callback();
@@ -191,7 +180,7 @@ namespace KSP.UI.Screens
             Callback onEnable, Callback onDisable, AppScenes visibleIn, Texture texture)
         {
             var button = new GameObject("button").AddComponent<ApplicationLauncherButton>();
-            button.onTrue = onTrue; button.onFalse = onFalse; button.Icon = texture;
+            button.onTrue = onTrue; button.onFalse = onFalse;
             Buttons.Add(button);
             return button;
         }

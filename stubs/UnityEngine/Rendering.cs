@@ -49,7 +49,6 @@ namespace UnityEngine
 
         T Get<T>(string property) => values.TryGetValue(Shader.PropertyToID(property), out object v) && v is T t ? t : default(T);
         public bool HasProperty(string property) => values.ContainsKey(Shader.PropertyToID(property));
-        public bool HasProperty(int id) => values.ContainsKey(id);
         public Color GetColor(string property) => Get<Color>(property);
         public void SetColor(string property, Color c) { values[Shader.PropertyToID(property)] = c; }
         public Vector4 GetVector(string property) => GetVector(Shader.PropertyToID(property));
@@ -91,7 +90,6 @@ namespace UnityEngine
             pixels = colours.Select(c => (Color)c).ToArray();
         }
         public void SetPixel(int x, int y, Color c) { pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
             if (makeNoLongerReadable) pixels = null;
