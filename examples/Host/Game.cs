@@ -32,7 +32,8 @@ namespace Host
             GameDatabase.Instance.Load(Path.Combine(root, "GameData"));
             // Harmony and the other add-ons are among the loaded assemblies, as in the game.
             foreach (Assembly a in new[] { AddOn, typeof(HarmonyLib.Harmony).Assembly, typeof(Singularity.SingularityObject).Assembly,
-                typeof(Kopernicus.Components.KopernicusStar).Assembly, typeof(Scatterer.Scatterer).Assembly, typeof(ModularFI.ModularFlightIntegrator).Assembly })
+                typeof(Kopernicus.Components.KopernicusStar).Assembly, typeof(Scatterer.Scatterer).Assembly, typeof(ModularFI.ModularFlightIntegrator).Assembly,
+                typeof(Atmosphere.CloudsManager).Assembly, typeof(CelestialShadows.ScaledShadowComponent).Assembly })
                 AssemblyLoader.loadedAssemblies.Add(new AssemblyLoader.LoadedAssembly(a));
             World.Make();
             Singularity.SingularityObject.LoadAll();

@@ -50,6 +50,39 @@ namespace Host
             Drawn();
             Console.WriteLine("Kerbol's flare, dimmed this far out: " + Object.FindObjectOfType<SunFlare>().brightnessMultiplier);
 
+            Console.WriteLine("== the other add-ons round PHA_Haven: their sun is Kerbol until ValriNex turns it to PHA_Alpha");
+            CelestialBody alpha = FlightGlobals.GetBodyByName("PHA_Alpha");
+            Console.WriteLine("toward PHA_Alpha " + Toward(alpha, haven) + ", toward Kerbol " + Toward(World.Kerbol, haven));
+            Console.WriteLine("the air's sun direction: " + World.Air.getDirectionToMainSun());
+            MapView.MapIsEnabled = true;
+            World.AirSky.UpdateEclipseCasters();
+            MapView.MapIsEnabled = false;
+            Vector3d place = (Vector3d)haven.scaledBody.transform.position * ScaledSpace.ScaleFactor;
+            Console.WriteLine("the air's sun in map view: " + ((Vector3d)World.AirSky.sunPosRelPlanet - place).magnitude.ToString("G3") + " m from PHA_Haven; first eclipse caster: "
+                + ((Vector3d)(Vector3)World.AirSky.castersMatrix1.row0 - place).magnitude.ToString("G3") + " m away, radius " + World.AirSky.castersMatrix1.row0.w + " m");
+            World.Clouds.Reassign(haven, haven.scaledBody.transform, 1.01f, 10);
+            World.ThickClouds.Apply(haven);
+            Game.Frame();
+            var shadows = Atmosphere.ScreenSpaceShadowsManager.instance;
+            Console.WriteLine("clouds lit by " + World.Clouds.Sunlight.name + ", thick clouds by " + World.ThickClouds.sunlight.name + ", the light volume by " + Atmosphere.LightVolume.instance.sunlight.name
+                + ", the clouds' shadows by " + shadows.sunLight.name + " (on each camera: " + string.Join(", ", shadows.cameraToShadowsRenderer.Values.Select(r => r.light.name)) + ")");
+            World.MapShadow.OnWillRenderObject();
+            World.NearShadow.OnPreCull();
+            Console.WriteLine("eclipses: the sun's radius " + World.NearShadow.shadowMaterial.GetFloat("_SunRadius").ToString("G3") + " m, in map view "
+                + World.MapShadow.shadowMat.GetFloat("_SunRadius").ToString("G3") + " at " + (Toward(World.MapShadow.shadowMat.GetVector("_SunPos"), haven.scaledBody.transform.position)) + " from PHA_Haven's model");
+            World.Ring.Update();
+            Console.WriteLine("the ring's sun: " + ((Vector3)World.Ring.ringMr.sharedMaterial.GetVector("sunPosRelativeToPlanet")).magnitude.ToString("G3") + " m from PHA_Haven");
+
+            Console.WriteLine("== the map zoomed far out puts PHA_Haven's model to sleep; the craft coasts to its night side");
+            SphereCollider shape = haven.scaledBody.GetComponent<SphereCollider>();
+            shape.enabled = false;
+            probe.orbitDriver.pos = -probe.orbitDriver.pos;
+            probe.orbitDriver.updateFromParameters();
+            Game.Frame();
+            Console.WriteLine("solar flux on the craft: " + probe.GetComponent<ModularFI.ModularFlightIntegrator>().solarFlux + " W/m2; shapes on PHA_Haven's model: "
+                + haven.scaledBody.GetComponents<SphereCollider>().Length + ", its own still asleep: " + !shape.enabled);
+            shape.enabled = true;
+
             Console.WriteLine("== through the gate PHA_GateK to PHA_GateP");
             Game.MoveCraft(probe, FlightGlobals.GetBodyByName("PHA_GateK"), 50000);
             Game.Frame();
@@ -93,6 +126,9 @@ namespace Host
             Game.Frame();
             Console.WriteLine("layers drawn in the tracking station: " + Game.DrawnLayers().Count);
         }
+
+        static Vector3 Toward(CelestialBody to, CelestialBody from) => ((Vector3)(to.position - from.position)).normalized;
+        static Vector3 Toward(Vector3 to, Vector3 from) => (to - from).normalized;
 
         static void Drawn()
         {

@@ -37,7 +37,8 @@ namespace Host
             PhoenixA.sphereOfInfluence = 5e17;
             CelestialBody alpha = Body("PHA_Alpha", PhoenixA, 7e8, 4e15, star: true);
             CelestialBody ember = Body("PHA_Ember", PhoenixA, 3e8, 6e15, star: true);
-            Body("PHA_Haven", alpha, 500000, 2e10, atmosphere: 50000);
+            // A quarter turn round its star from the line of the others, so that its star and Kerbol lie apart in its sky.
+            Body("PHA_Haven", alpha, 500000, 2e10, atmosphere: 50000, phase: Math.PI / 2);
             Body("PHA_Cinder", ember, 300000, 1e10);
             Body("PHA_GateK", Kerbol, 20000, 3e10);
             Body("PHA_GateP", alpha, 20000, 5e11);
@@ -79,6 +80,47 @@ namespace Host
             Game.ScaledCam.gameObject.AddComponent<ScaledCamera>().cam = Game.ScaledCam;
             ScaledCamera.Instance = Game.ScaledCam.GetComponent<ScaledCamera>();
             Game.ScaledCam.gameObject.AddComponent<Scatterer.TemporalAntiAliasing>();
+
+            // What Kopernicus keeps for each body: the black hole's model is hidden, its own shape invisible.
+            Kopernicus.Storage.Set(PhoenixA, "invisibleScaledSpace", true);
+            OtherAddOns(FlightGlobals.GetBodyByName("PHA_Haven"));
+        }
+
+        public static Scatterer.ProlandManager Air;
+        public static Scatterer.SkyNode AirSky;
+        public static Atmosphere.Clouds2D Clouds;
+        public static Atmosphere.CloudsRaymarchedVolume ThickClouds;
+        public static CelestialShadows.ScaledShadowComponent MapShadow;
+        public static CelestialShadows.LocalShadowComponent NearShadow;
+        public static Ring Ring;
+
+        /// <summary>The other add-ons' objects for a world, as they make them: its air, clouds and their light and
+        /// shadows, the eclipse shadows on its model and surface, and a ring.</summary>
+        static void OtherAddOns(CelestialBody world)
+        {
+            CelestialBody star = world.referenceBody;
+            Air = new Scatterer.ProlandManager { parentCelestialBody = world, sunCelestialBody = star };
+            Air.eclipseCasters.AddRange(world.orbitingBodies);
+            Air.eclipseCasters.Add(FlightGlobals.GetBodyByName("PHA_GateP"));
+            AirSky = new Scatterer.SkyNode { prolandManager = Air };
+            Kept<Atmosphere.CloudsManager>("CloudsManager");
+            Clouds = Kept<Atmosphere.Clouds2D>(world.bodyName + " clouds");
+            ThickClouds = new Atmosphere.CloudsRaymarchedVolume();
+            Kept<Atmosphere.LightVolume>("LightVolume");
+            Kept<Atmosphere.ScreenSpaceShadowsManager>("ScreenSpaceShadowsManager");
+            MapShadow = world.scaledBody.AddComponent<CelestialShadows.ScaledShadowComponent>();
+            MapShadow.body = world;
+            MapShadow.shadowMat = new Material(Shader.Find("CelestialShadows/Scaled"));
+            NearShadow = world.gameObject.AddComponent<CelestialShadows.LocalShadowComponent>();
+            NearShadow.body = world;
+            NearShadow.shadowMaterial = new Material(Shader.Find("CelestialShadows/Local"));
+            Ring = world.scaledBody.AddComponent<Ring>();
+            Ring.referenceBody = world;
+            Ring.brightestStar = star.GetComponent<KopernicusStar>();
+            var ring = new GameObject(world.bodyName + " ring");
+            ring.transform.SetParent(world.scaledBody.transform, false);
+            Ring.ringMr = ring.AddComponent<MeshRenderer>();
+            Ring.ringMr.sharedMaterial = new Material(Shader.Find("Kopernicus/Ring"));
         }
 
         /// <summary>The ground station makes its node anew, and it and every craft join the current network.</summary>
@@ -115,7 +157,7 @@ namespace Host
         }
 
         /// <summary>A body on a circular orbit round its parent, with its scaled-space model and map object.</summary>
-        public static CelestialBody Body(string name, CelestialBody parent, double radius, double orbit, bool star = false, double atmosphere = 0)
+        public static CelestialBody Body(string name, CelestialBody parent, double radius, double orbit, bool star = false, double atmosphere = 0, double phase = 0)
         {
             CelestialBody b = Kept<CelestialBody>(name);
             b.bodyName = b.bodyDisplayName = name;
@@ -128,13 +170,14 @@ namespace Host
             if (parent != null)
             {
                 parent.orbitingBodies.Add(b);
-                b.orbit = new Orbit { semiMajorAxis = orbit, referenceBody = parent, period = 2 * Math.PI * Math.Sqrt(orbit * orbit * orbit / (6.67e-11 * 1e30)) };
+                b.orbit = new Orbit { semiMajorAxis = orbit, referenceBody = parent, meanAnomalyAtEpoch = phase, period = 2 * Math.PI * Math.Sqrt(orbit * orbit * orbit / (6.67e-11 * 1e30)) };
                 b.position = b.orbit.getPositionAtUT(0);
                 b.sphereOfInfluence = orbit * 0.05;
             }
             if (star)
             {
                 // Each star's sun is Kopernicus's, and goes on its switcher's list.
+                b.gameObject.AddComponent<Light>();
                 var sun = b.gameObject.AddComponent<KopernicusStar>();
                 sun.sun = b;
                 sun.shifter.solarLuminosity = 1;

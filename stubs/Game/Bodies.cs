@@ -153,7 +153,7 @@ public class FlightIntegrator : MonoBehaviour
     public Vessel Vessel => GetComponent<Vessel>();
 
     /// <summary>The sun's light on the craft: its power spread over the sphere out to the craft, or none
-    /// when a body's scaled model (its sphere collider) stands on the line from the craft to the sun's model.</summary>
+    /// when a body's scaled model (an enabled sphere collider on it) stands on the line from the craft to the sun's model.</summary>
     protected void SunBodyFlux()
     {
         Vessel craft = Vessel;
@@ -168,11 +168,14 @@ public class FlightIntegrator : MonoBehaviour
     {
         foreach (CelestialBody b in FlightGlobals.Bodies)
         {
-            SphereCollider shape = b == sun || b.scaledBody == null ? null : b.scaledBody.GetComponent<SphereCollider>();
-            if (shape == null || !shape.enabled) continue;
-            Vector3d centre = b.scaledBody.transform.position, line = to - from;
-            double t = Math.Max(0, Math.Min(1, Vector3d.Dot(centre - from, line) / line.sqrMagnitude));
-            if ((from + line * t - centre).magnitude < shape.radius * b.scaledBody.transform.lossyScale.x) return true;
+            if (b == sun || b.scaledBody == null) continue;
+            foreach (SphereCollider shape in b.scaledBody.GetComponents<SphereCollider>())
+            {
+                if (!shape.enabled) continue;
+                Vector3d centre = b.scaledBody.transform.position, line = to - from;
+                double t = Math.Max(0, Math.Min(1, Vector3d.Dot(centre - from, line) / line.sqrMagnitude));
+                if ((from + line * t - centre).magnitude < shape.radius * b.scaledBody.transform.lossyScale.x) return true;
+            }
         }
         return false;
     }

@@ -56,6 +56,7 @@ namespace UnityEngine
         public void SetVector(int id, Vector4 v) { values[id] = v; }
         public void SetVector(string property, Vector4 v) { values[Shader.PropertyToID(property)] = v; }
         public void SetVectorArray(string property, Vector4[] v) { values[Shader.PropertyToID(property)] = v.ToArray(); }
+        public float GetFloat(string property) => Get<float>(property);
         public void SetFloat(int id, float v) { values[id] = v; }
         public void SetFloat(string property, float v) { values[Shader.PropertyToID(property)] = v; }
         public void DisableKeyword(string keyword) { keywords.Remove(keyword); }

@@ -70,6 +70,22 @@ namespace ValriNex.Tests
         }
 
         [Fact]
+        public void OtherAddOnsLightOurWorldFromItsStarAndKerbinFromKerbol()
+        {
+            FlyingAt(Haven);
+            Game.Frame();
+            CelestialBody alpha = FlightGlobals.GetBodyByName("PHA_Alpha");
+            Vector3 toStar = ((Vector3)(alpha.position - Haven.position)).normalized;
+            Assert.True((World.Air.getDirectionToMainSun() - toStar).magnitude < 1e-4);
+            World.Ring.Update();
+            Assert.Equal(1, ((Vector3)World.Ring.ringMr.sharedMaterial.GetVector("sunPosRelativeToPlanet")).magnitude / (alpha.position - Haven.position).magnitude, 4);
+            World.ThickClouds.Apply(Haven);
+            Assert.Same(alpha.GetComponent<Light>(), World.ThickClouds.sunlight);
+            World.ThickClouds.Apply(World.Kerbin);
+            Assert.Same(World.Kerbol.GetComponent<Light>(), World.ThickClouds.sunlight);
+        }
+
+        [Fact]
         public void HomeSwitchThatDidNotTakeIsSaidAtTheSpaceCenter()
         {
             Started.AtMainMenu();

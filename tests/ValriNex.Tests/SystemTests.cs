@@ -36,6 +36,24 @@ namespace ValriNex.Tests
         }
 
         [Fact]
+        public void SleepingModelOfTheCraftsWorldStillCastsItsNight()
+        {
+            Vessel craft = FlyingAt("PHA_Haven", 400000);
+            Game.Frame();
+            // Kopernicus keeps no flag that hides PHA_Haven's shape, so the heat guard stands it in while it sleeps.
+            SphereCollider shape = Body("PHA_Haven").scaledBody.GetComponent<SphereCollider>();
+            shape.enabled = false;
+            craft.orbitDriver.pos = -craft.orbitDriver.pos;
+            craft.orbitDriver.updateFromParameters();
+            try
+            {
+                Game.Frame();
+                Assert.Equal(0, craft.GetComponent<ModularFlightIntegrator>().solarFlux);
+            }
+            finally { shape.enabled = true; }
+        }
+
+        [Fact]
         public void AirWorldOutsideTheChosenStarsSystemKeepsItsHeatAsItWas()
         {
             FlyingAt("PHA_Haven", 400000);
