@@ -48,6 +48,10 @@ namespace Host
             Console.WriteLine("star in charge: " + KopernicusStar.Current.sun.bodyName + ", Kopernicus's switcher on: " + Object.FindObjectOfType<Kopernicus.RuntimeUtility.StarLightSwitcher>().enabled);
             Console.WriteLine("the craft is warmed by " + FlightIntegrator.sunBody.bodyName + ": solar flux " + probe.GetComponent<ModularFI.ModularFlightIntegrator>().solarFlux.ToString("G4") + " W/m2");
             Drawn();
+            Material face = Resources.FindObjectsOfTypeAll<MeshRenderer>().FirstOrDefault(r => r.gameObject.name == "ValriNex star 0" && r.enabled)?.sharedMaterial;
+            Console.WriteLine(face == null ? "PHA_Alpha's face drawn without the star shader (starShaders = false in Sky.cfg)"
+                : "PHA_Alpha's face, a square through the star shader " + face.shader.name + ": colour " + (Vector3)face.GetVector("_Colour")
+                + " (Sky.cfg: " + GameDatabase.Instance.GetConfigNodes("PHOENIX_STAR").First(n => n.GetValue("body") == "PHA_Alpha").GetValue("colour") + ")");
             Console.WriteLine("Kerbol's flare, dimmed this far out: " + Object.FindObjectOfType<SunFlare>().brightnessMultiplier);
 
             Console.WriteLine("== the other add-ons round PHA_Haven: their sun is Kerbol until ValriNex turns it to PHA_Alpha");

@@ -162,9 +162,10 @@ namespace UnityEngine
     {
         readonly string path;
         AssetBundle(string path) { this.path = path; }
-        /// <summary>The stand-in engine reads no bundles: a bundle opens but holds no assets.</summary>
         public static AssetBundle LoadFromFile(string path) => System.IO.File.Exists(path) ? new AssetBundle(path) : null;
-        public T[] LoadAllAssets<T>() where T : Object => new T[0];
+        /// <summary>The stand-in engine reads no bundle's contents: a bundle holds one shader, named after its file.</summary>
+        public T[] LoadAllAssets<T>() where T : Object =>
+            typeof(T) == typeof(Shader) ? new[] { (T)(Object)Shader.Find(System.IO.Path.GetFileNameWithoutExtension(path)) } : new T[0];
         public void Unload(bool unloadAllLoadedObjects) { Destroy(this); }
     }
 }

@@ -49,5 +49,28 @@ namespace ValriNex.Tests
                 SkyFromSettings();
             }
         }
+
+        [Fact]
+        public void StarShaderSquareCarriesTheColourItsSettingsGive()
+        {
+            Started.AtMainMenu();
+            Game.Fly(World.Craft("Star watcher", FlightGlobals.GetBodyByName("PHA_Haven"), 400000));
+            ConfigNode alpha = GameDatabase.Instance.GetConfigNodes("PHOENIX_STAR").Single(n => n.GetValue("body") == "PHA_Alpha");
+            string colour = alpha.GetValue("colour");
+            Vector3 Square() => Resources.FindObjectsOfTypeAll<MeshRenderer>().Single(r => r.gameObject.name == "ValriNex star 0").sharedMaterial.GetVector("_Colour");
+            try
+            {
+                SkyFromSettings();
+                Assert.Equal(new Vector3(0.7f, 0.8f, 1f), Square());
+                alpha.SetValue("colour", "1,0.5,0.25");
+                SkyFromSettings();
+                Assert.Equal(new Vector3(1f, 0.5f, 0.25f), Square());
+            }
+            finally
+            {
+                alpha.SetValue("colour", colour);
+                SkyFromSettings();
+            }
+        }
     }
 }
