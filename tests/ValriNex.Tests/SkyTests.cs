@@ -9,8 +9,10 @@ namespace ValriNex.Tests
     {
         const float At = 1000f;
 
-        static Vector3[] Layer(string name) =>
-            Resources.FindObjectsOfTypeAll<MeshFilter>().Single(f => f.gameObject.name == name).sharedMesh.vertices;
+        static Mesh LayerMesh(string name) =>
+            Resources.FindObjectsOfTypeAll<MeshFilter>().Single(f => f.gameObject.name == name).sharedMesh;
+
+        static Vector3[] Layer(string name) => LayerMesh(name).vertices;
 
         /// <summary>The sky as the loader makes it anew from the settings, drawn for one camera at a fixed time.</summary>
         static void SkyFromSettings()
@@ -48,6 +50,18 @@ namespace ValriNex.Tests
                 sky.SetValue("jetOpening", opening);
                 SkyFromSettings();
             }
+        }
+
+        [Fact]
+        public void JetLayersHoldFiniteColoursAndTheGlowIsDrawn()
+        {
+            Started.AtMainMenu();
+            Game.LoadScene(GameScenes.SPACECENTER);
+            Game.Eye = () => World.Kerbin.position + new Vector3d(0, 3e6, 0);
+            SkyFromSettings();
+            foreach (string jet in new[] { "ValriNex jet glow", "ValriNex jet core", "ValriNex hot spots" })
+                Assert.All(LayerMesh(jet).colors, c => Assert.True(float.IsFinite(c.r + c.g + c.b + c.a)));
+            Assert.NotEmpty(LayerMesh("ValriNex jet glow").triangles);
         }
 
         [Fact]
