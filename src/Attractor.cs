@@ -306,17 +306,18 @@ public static JetSample JetAt(Vec3d axis, Vec3d side, double baseDistance, doubl
         const double Turns = 0.9 * 2.0 * System.Math.PI;
         double k = d / length;
         double phase = Turns * k;
+        double halfWidth = JetHalfWidth(d, baseDistance, opening, collimation);
         return new JetSample
           {
             Distance = d,
             Fraction = k,
             Offset = axis * d + side * (wobble * d * System.Math.Sin(phase)),
             Tangent = (axis + side * (wobble * (System.Math.Sin(phase) + k * Turns * System.Math.Cos(phase)))).Normalized,
-            HalfWidth = JetHalfWidth(d, baseDistance, opening, collimation),
+            HalfWidth = halfWidth,
             // The spine keeps what the snake's swing leaves of the half width, and folds count
             // e-folds of distance from the root: a half width of 100 gives a spine of 55, and d at
             // e² base distances gives 2 folds.
-            Spine = JetHalfWidth(d, baseDistance, opening, collimation) * (1 - SkyShapes.SnakeShare),
+            Spine = halfWidth * (1 - SkyShapes.SnakeShare),
             Folds = System.Math.Log(d / baseDistance),
           };
       }

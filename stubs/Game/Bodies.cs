@@ -169,13 +169,11 @@ public class FlightIntegrator : MonoBehaviour
         foreach (CelestialBody b in FlightGlobals.Bodies)
         {
             if (b == sun || b.scaledBody == null) continue;
+            Vector3d centre = b.scaledBody.transform.position, line = to - from;
+            double t = Math.Max(0, Math.Min(1, Vector3d.Dot(centre - from, line) / line.sqrMagnitude));
+            double gap = (from + line * t - centre).magnitude;
             foreach (SphereCollider shape in b.scaledBody.GetComponents<SphereCollider>())
-            {
-                if (!shape.enabled) continue;
-                Vector3d centre = b.scaledBody.transform.position, line = to - from;
-                double t = Math.Max(0, Math.Min(1, Vector3d.Dot(centre - from, line) / line.sqrMagnitude));
-                if ((from + line * t - centre).magnitude < shape.radius * b.scaledBody.transform.lossyScale.x) return true;
-            }
+                if (shape.enabled && gap < shape.radius * b.scaledBody.transform.lossyScale.x) return true;
         }
         return false;
     }
