@@ -73,11 +73,11 @@ namespace ValriNex
         }
         void Settings()
         {
-            // Set first so bad settings aren't re-read every frame; with no PHOENIX_COMMS node, on
-            // stays false.
-            read = true;
+            // Set once a PHOENIX_COMMS node is found, so bad settings aren't re-read every frame;
+            // until the game has loaded one, on stays false and the next frame looks again.
             foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes("PHOENIX_COMMS"))
             {
+                read = true;
                 // The out argument writes on, then && reads it back: on is true only when enabled
                 // parses to true, and a missing value fails.
                 on = bool.TryParse(node.GetValue("enabled") ?? "", out on) && on;

@@ -245,7 +245,8 @@ namespace ValriNex
                 {
                     continue;
                 }
-                Material m = p.Renderers[i].sharedMaterial;
+                // The renderer's own copy: prefabs may share one material, each at its own opacity.
+                Material m = p.Renderers[i].material;
                 if (m == null || !m.HasProperty("_Tint"))
                 {
                     continue;

@@ -235,7 +235,8 @@ namespace ValriNex
             for (int i = 0; i < p.Renderers.Length; i++)
             {
                 if (p.Renderers[i] == null) continue;
-                Material m = p.Renderers[i].sharedMaterial;
+                // The renderer's own copy: prefabs may share one material, each at its own opacity.
+                Material m = p.Renderers[i].material;
                 if (m == null) continue;
                 string tint = TintOf(m);
                 if (tint == null) continue;

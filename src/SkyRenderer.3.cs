@@ -432,7 +432,7 @@ namespace ValriNex
             }
             catch (Exception e)
             {
-                bool stop = errors.Failed();
+                bool stop = !errors.Failed();
                 // Only the first three errors of a run are logged in full, so a broken frame
                 // doesn't flood the log every camera pass.
                 if (errors.Run <= 3) {
@@ -444,7 +444,7 @@ namespace ValriNex
                 // ErrorStreak decides whether drawing goes on; when it doesn't, ready is cleared,
                 // BeforeCamera returns at once from then on, and Update no longer hides anything
                 // either.
-                if (!stop)
+                if (stop)
                 {
                     ready = false;
                     Debug.LogError("[ValriNex] stopped drawing after " + errors.Run + " errors in a row");

@@ -42,8 +42,8 @@ namespace ValriNex
 			return c;
 		}
 
-		// How much of a point shows past the star: all of it beside the disc, and only
-		// `across` of it where it lies behind.
+		// How much of a point shows past the star: all of it beside the disc, only `across` of
+		// it where it lies in front of the disc, and none where the disc hides it.
 		public static double Shows(Vec3d point, Vec3d centre, double radius, double across)
 		{
 			double dist = point.Length;

@@ -68,7 +68,7 @@ namespace ValriNex
 			Sun near = Up(world);
 			// A world of ours still answering to the planetarium's sun looks again, at
 			// the slow pace Look allows.
-			if ((near == null || near.sun == Planetarium.fetch.Sun) && Ours(world) && Look())
+			if ((near == null || Planetarium.fetch != null && near.sun == Planetarium.fetch.Sun) && Ours(world) && Look())
 				near = Up(world);
 			return near;
 		}

@@ -45,6 +45,12 @@ namespace UnityEngine
         public Shader shader;
         public int renderQueue;
         public Material(Shader shader) { this.shader = shader; name = shader?.name; }
+        public Material(Material source) : this(source.shader)
+        {
+            values = new Dictionary<int, object>(source.values);
+            keywords = new HashSet<string>(source.keywords);
+            renderQueue = source.renderQueue;
+        }
         public Texture mainTexture { get => Get<Texture>("_MainTex"); set => values[Shader.PropertyToID("_MainTex")] = value; }
 
         T Get<T>(string property) => values.TryGetValue(Shader.PropertyToID(property), out object v) && v is T t ? t : default(T);
@@ -144,6 +150,9 @@ namespace UnityEngine
     {
         public bool enabled = true, receiveShadows = true;
         public Material sharedMaterial;
+        Material own;
+        /// <summary>This renderer's own copy of its material, made on first use, as the engine does.</summary>
+        public Material material => sharedMaterial == null || sharedMaterial == own ? sharedMaterial : own = sharedMaterial = new Material(sharedMaterial);
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
     }
     public class MeshRenderer : Renderer { }

@@ -86,5 +86,37 @@ namespace ValriNex.Tests
                 SkyFromSettings();
             }
         }
+
+        [Fact]
+        public void PrefabsSharingOneMaterialEachFadeToTheirOwnOpacity()
+        {
+            Started.AtMainMenu();
+            Game.LoadScene(GameScenes.SPACECENTER);
+            Game.Eye = () => World.Kerbin.position + new Vector3d(0, 3e6, 0);
+            ConfigNode sky = GameDatabase.Instance.GetConfigNodes("VALRINEX")[0];
+            string north = sky.GetValue("northJetLength"), south = sky.GetValue("southJetLength");
+            ParticleSystemRenderer Prefab(string name) => Resources.FindObjectsOfTypeAll<ParticleSystemRenderer>().Single(r => r.gameObject.name == name);
+            ParticleSystemRenderer jets = Prefab("PhoenixA_Jets"), dust = Prefab("PhoenixA_Dust");
+            Material own = jets.sharedMaterial;
+            try
+            {
+                // Jets short enough to be drawn, fainter than the dust; as a new scene's loader
+                // does, the pack puts the prefabs under the hole's model, here with one material between them.
+                sky.SetValue("northJetLength", "2.5e19");
+                sky.SetValue("southJetLength", "2.5e19");
+                jets.sharedMaterial = dust.sharedMaterial;
+                foreach (var prefab in new[] { jets, dust }) prefab.transform.SetParent(World.PhoenixA.scaledBody.transform, false);
+                SkyFromSettings();
+                float jetsShown = jets.sharedMaterial.GetColor("_TintColor").a, dustShown = dust.sharedMaterial.GetColor("_TintColor").a;
+                Assert.InRange(jetsShown, 0.01f, dustShown - 0.01f);
+            }
+            finally
+            {
+                sky.SetValue("northJetLength", north);
+                sky.SetValue("southJetLength", south);
+                jets.sharedMaterial = own;
+                SkyFromSettings();
+            }
+        }
     }
 }

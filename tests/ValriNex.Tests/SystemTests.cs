@@ -78,6 +78,17 @@ namespace ValriNex.Tests
             var path = new List<CommNode>();
             Assert.True(PathHome(craft, path));
             Assert.Equal(new[] { "PHA_GateP", "PHA_GateK", "KSC" }, path.Skip(1).Select(n => n.name));
+
+            // Comms that start on a frame before the game has loaded the configs carry signal once it has.
+            List<UrlDir.UrlConfig> configs = GameDatabase.Instance.root.AllConfigs;
+            List<UrlDir.UrlConfig> comms = configs.FindAll(c => c.config.name == "PHOENIX_COMMS");
+            configs.RemoveAll(comms.Contains);
+            CommNetNetwork.Instance.CommNet = new CommNetwork();
+            try { Game.Fly(craft); Game.Frame(); }
+            finally { configs.AddRange(comms); }
+            Game.Frame();
+            Assert.IsType<WormholeNetwork>(CommNetNetwork.Instance.CommNet);
+            Assert.True(PathHome(craft, path));
         }
 
         [Fact]
