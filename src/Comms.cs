@@ -18,8 +18,8 @@ namespace ValriNex
     public class WormholeComms : MonoBehaviour
     {
         /// <summary>
-        /// read limits Settings to one run; on is cleared for good if the swap throws; told keeps
-        /// the foreign-network log to one line.
+        /// read limits Settings to one run once a node is found; on is cleared for good if the swap
+        /// throws; told keeps the foreign-network log to one line.
         /// </summary>
         bool read, on, told;
         double power;
