@@ -90,7 +90,7 @@ namespace ValriNex
                     // Pixel size comes from the lens radius, its distance from the scaled camera,
                     // the screen height and the field of view; LensNear is also given the lens's
                     // previous state.
-                    double apparent = SkyGate.LensPixels((double)lens.Radius,
+                    double apparent = SkyGate.LensPixels(lens.Radius,
                         (lens.Object.transform.position - eyes).magnitude, Screen.height, scaled.fieldOfView);
                     near[step] = lens.Near = SkyGate.LensNear(apparent, lens.Near);
                 }

@@ -717,7 +717,7 @@ namespace ValriNex
                     Vec3d side = SkyMath.RibbonSide(point, step) * width;
                     // Fraction of the whole path, fall and spiral together. It drives the fade at
                     // both ends and the whitening near the taker.
-                    double frac = (double)i / (double)(path.Length - 1);
+                    double frac = (double)i / (path.Length - 1);
                     double glow = SkyNoise.Value(frac * 26.0 - seconds * 1.1, layer * 3.5);
                     double visible = SkyShapes.Smooth(0, 0.04, frac) * (1.0 - SkyShapes.Smooth(0.82, 1.0, frac));
                     Rgba lit = With(Rgba.Lerp(gas, White, (float)(0.75 * frac * frac)),

@@ -95,7 +95,7 @@ namespace ValriNex
         {
             // Negative gravity gives a zero throat, which makes Draw return early. Gravity 4 gives
             // 5 × 2 × 6000 = 60000 m.
-            return 5.0 * Math.Sqrt(Math.Max(0, gravity)) * 6000.0;
+            return 5.0 * Math.Sqrt(Math.Max(0, gravity)) * SkyMath.MetresPerScaledUnit;
         }
 
         /// <summary>The radius the lensing around a gate reaches out to, in the scene's metres.</summary>
@@ -103,7 +103,7 @@ namespace ValriNex
         {
             // Uses the magnitude of both inputs, so their signs are ignored; for the same gravity
             // the lens is 24 × |meshScale| times the throat.
-            return Math.Abs(meshScale) * Math.Sqrt(Math.Abs(gravity)) * 120.0 * 6000.0;
+            return Math.Abs(meshScale) * Math.Sqrt(Math.Abs(gravity)) * 120.0 * SkyMath.MetresPerScaledUnit;
         }
 
         /// <summary>

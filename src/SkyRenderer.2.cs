@@ -535,7 +535,7 @@ namespace ValriNex {
                     SkyGate.Beacon(gateGlint, gateSpikes, rel, right, across, gate.Seed, tint, now, lit);
                 if (cover > 0.01f) {
                     // Drawn at a scaled-down depth; only the distance it is drawn at is scaled.
-                    double depthScale = SkyGate.DepthScale(distance, gate.Lens, 3f * cam.nearClipPlane * 6000d);
+                    double depthScale = SkyGate.DepthScale(distance, gate.Lens, 3f * cam.nearClipPlane * SkyMath.MetresPerScaledUnit);
                     SkyGate.Draw(gateLayers, rel * depthScale, right, across,
                         gate.Throat * depthScale, gate.Seed, tint, now, cover);
                     // Logged once per gate, when its throat first draws.
@@ -1169,7 +1169,7 @@ namespace ValriNex {
             if (!(light > 0.01f))
                 return;
             // At least 120000, or further when the near plane is large.
-            double depth = Math.Max(120000d, 4f * cam.nearClipPlane * 6000d);
+            double depth = Math.Max(120000d, 4f * cam.nearClipPlane * SkyMath.MetresPerScaledUnit);
             SkyMeteors.Draw(meteors, V(relV), depth, GlowStyles.SeedOf(b.bodyName),
                 Time.realtimeSinceStartup, light);
         }
@@ -1221,7 +1221,7 @@ namespace ValriNex {
 
         static double FlareDepth(Camera cam) {
             // A near plane of 0.5 gives max(10, 100) × 6000 = 600000.
-            return Math.Max(cam.nearClipPlane * 20d, 100d) * 6000d;
+            return Math.Max(cam.nearClipPlane * 20d, 100d) * SkyMath.MetresPerScaledUnit;
         }
 
         static FlareView View(Camera cam) {

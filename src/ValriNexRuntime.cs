@@ -335,7 +335,6 @@ public static class SkySurface {
 	/// out to fully transparent at <paramref name="size"/>.</summary>
 	public static void Patch(ISkyMesh mesh, Vec3d centre, double radius, Vec3d middle, double size,
 		int seed, Rgba colour) {
-		const int rim = Rim;
 		Vec3d east, front;
 		Frame(middle, out east, out front);
 		double lift = radius * 1.003;
@@ -344,8 +343,8 @@ public static class SkySurface {
 		int mid = mesh.Add(centre + middle * lift, 0.5f, 0.5f, colour);
 		int prevInner = -1, prevOuter = -1;
 		int firstInner = -1, firstOuter = -1;
-		for (int i = 0; i < rim; i++) {
-			double angle = TWO_PI * i / rim;
+		for (int i = 0; i < Rim; i++) {
+			double angle = TWO_PI * i / Rim;
 			// A wobble of 0.7–1.3 on each rim point makes the outline irregular. The opaque inner
 			// ring sits at 0.65 of it.
 			double wobble = 0.7 + 0.6 * SkyNoise.Hash(seed, i);
