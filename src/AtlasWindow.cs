@@ -326,10 +326,10 @@ namespace ValriNex
         private void NearTheHole(CelestialBody here)
         {
             if (map.Region(here.bodyName) == "Sun") return;
-            CelestialBody archive = FlightGlobals.GetBodyByName("PhoenixA");
+            CelestialBody hole = FlightGlobals.GetBodyByName("PhoenixA");
             // A craft 5e8 m from the hole's centre with a radius of 1e6 m is 500 radii out; the
             // slowing is shown as a percent to three decimals.
-            double gap = (At(here) - archive.position).magnitude / archive.Radius;
+            double gap = (At(here) - hole.position).magnitude / hole.Radius;
             GUILayout.Label(gap.ToString("N0") + " horizon radii from Phoenix A; clocks here run " + (SkyMath.ClockSlowing(gap) * 100).ToString("0.###") + "% slow.");
         }
 

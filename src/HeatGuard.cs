@@ -116,11 +116,11 @@ namespace ValriNex
             BindingFlags ours = BindingFlags.Static | BindingFlags.NonPublic;
             // Each delegate is built for whatever delegate type its register method takes, so the
             // private handlers only have to match that signature.
-            Delegate late = Delegate.CreateDelegate(pre.GetParameters()[0].ParameterType, typeof(HeatGuard).GetMethod("BeforeHeat", ours));
-            Delegate barred = Delegate.CreateDelegate(post.GetParameters()[0].ParameterType, typeof(HeatGuard).GetMethod("AfterHeat", ours));
-            post.Invoke(null, new object[] { barred });
-            pre.Invoke(null, new object[] { late });
-            // BeforeParts lays out early in each physics step, PutBack undoes it late in
+            Delegate before = Delegate.CreateDelegate(pre.GetParameters()[0].ParameterType, typeof(HeatGuard).GetMethod("BeforeHeat", ours));
+            Delegate after = Delegate.CreateDelegate(post.GetParameters()[0].ParameterType, typeof(HeatGuard).GetMethod("AfterHeat", ours));
+            post.Invoke(null, new object[] { after });
+            pre.Invoke(null, new object[] { before });
+            // BeforeParts lays out early in each physics step, PutBack undoes it before in
             // FixedUpdate, and it runs again at the very start of LateUpdate so nothing stays
             // moved for rendering.
             TimingManager.FixedUpdateAdd(TimingManager.TimingStage.Earlyish, BeforeParts);

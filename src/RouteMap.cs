@@ -72,11 +72,11 @@ namespace ValriNex {
             pending.Enqueue(beginning);
             while (pending.Count > 0) {
                 string world = pending.Dequeue();
-                foreach (var wall in gates) {
-                    if (Region(wall.Key) != world) continue;
-                    string beyond = Region(wall.Value);
+                foreach (var gate in gates) {
+                    if (Region(gate.Key) != world) continue;
+                    string beyond = Region(gate.Value);
                     if (beyond == null || beyond == beginning || came.ContainsKey(beyond)) continue;
-                    came[beyond] = new Hop { Enter = wall.Key, Exit = wall.Value };
+                    came[beyond] = new Hop { Enter = gate.Key, Exit = gate.Value };
                     if (beyond == target) {
                         var all = new List<Hop>();
                         for (string at = target; at != beginning; at = Region(came[at].Enter)) all.Add(came[at]);

@@ -528,12 +528,12 @@ namespace ValriNex
 
                 // The ejection, carried on a billboard glow.
                 Vec3d bulk = centre + where * (radius * 1.02);
-                Vec3d gleam, upright;
-                SkyShapes.Facing(bulk, pole, out gleam, out upright);
+                Vec3d right, up;
+                SkyShapes.Facing(bulk, pole, out right, out up);
                 // The glow grows from 0.6 to 1 of its size as the envelope rises, and it is capped
                 // at 0.12 of the viewing distance.
                 double extent = Math.Min(radius * size * 3.2 * (0.6 + 0.4 * envelope), 0.12 * bulk.Length);
-                SkyShapes.Billboard(glows, bulk, gleam * extent, upright * extent,
+                SkyShapes.Billboard(glows, bulk, right * extent, up * extent,
                     With(flash, strength * envelope * 0.55));
             }
         }
@@ -751,9 +751,9 @@ namespace ValriNex
                 double reveal = SkyShapes.Smooth(0, 0.05, fraction) * (1.0 - SkyShapes.Smooth(0.80, 1.0, fraction));
                 double diameter = Math.Min(
                     wide[index] * (0.8 + 2.0 * SkyNoise.Hash(i, 80)), 0.050 * droplet.Length);
-                Vec3d gleam, upright;
-                SkyShapes.Facing(droplet, aside, out gleam, out upright);
-                SkyShapes.Billboard(glows, droplet, gleam * diameter, upright * diameter,
+                Vec3d right, up;
+                SkyShapes.Facing(droplet, aside, out right, out up);
+                SkyShapes.Billboard(glows, droplet, right * diameter, up * diameter,
                     With(Rgba.Lerp(gas, White, (float)(0.6 * fraction)), strength * reveal * (0.1 + 0.2 * SkyNoise.Hash(i, 81))));
             }
 
@@ -868,10 +868,10 @@ namespace ValriNex
 
             // The stagnation brush where the wind meets the star head-on.
             Vec3d flare = star + ahead * standoff;
-            Vec3d gleam, upright;
-            SkyShapes.Facing(flare, ahead, out gleam, out upright);
+            Vec3d right, up;
+            SkyShapes.Facing(flare, ahead, out right, out up);
             double extent = Math.Min(standoff * 0.55, 0.18 * flare.Length);
-            SkyShapes.Billboard(glows, flare, gleam * extent, upright * extent,
+            SkyShapes.Billboard(glows, flare, right * extent, up * extent,
                 With(Rgba.Lerp(bright, White, 0.45f), strength * 0.5 * (0.85 + 0.15 * Math.Sin(seconds * 1.7))));
         }
 

@@ -465,11 +465,11 @@ namespace ValriNex {
             if (star.Found.orbit != null) {
                 // Where it is going right now, from its orbit (30 s ahead).
                 double t = Planetarium.GetUniversalTime();
-                Vector3d now2 = star.Found.orbit.getPositionAtUT(t);
+                Vector3d current = star.Found.orbit.getPositionAtUT(t);
                 Vector3d future = star.Found.orbit.getPositionAtUT(t + 30d);
                 // The 30 s displacement gives the stream's direction; its length is not normalised
                 // here.
-                SkyActivity.Stream(coronaLoops, rel, theirs, star.Found.Radius, V(future - now2), tint, now, k);
+                SkyActivity.Stream(coronaLoops, rel, theirs, star.Found.Radius, V(future - current), tint, now, k);
             }
         }
 
@@ -1246,16 +1246,16 @@ namespace ValriNex {
             foreach (CelestialBody b in FlightGlobals.Bodies) {
                 if (b == self)
                     continue;
-                Vec3d away = Seen(b, cam, camWorld);
-                double gone = away.Length;
+                Vec3d toBody = Seen(b, cam, camWorld);
+                double bodyDistance = toBody.Length;
                 // Skips bodies at zero or NaN distance and bodies at or behind the source.
-                if (!(gone > 0d) || gone >= dist)
+                if (!(bodyDistance > 0d) || bodyDistance >= dist)
                     continue;
                 // The black hole blocks a wider patch than its radius, 2.598 times it.
-                double size = b == body ? b.Radius * 2.598 : b.Radius;
-                double blotch = Math.Asin(Math.Min(1d, size / gone));
-                double angle = Math.Acos(Math.Max(-1d, Math.Min(1d, Vec3d.Dot(away, direction) / gone)));
-                open *= SkyFlare.Uncovered(angle, blotch, onFlare);
+                double size = b == body ? b.Radius * SkyShapes.ShadowRadii : b.Radius;
+                double blocker = Math.Asin(Math.Min(1d, size / bodyDistance));
+                double angle = Math.Acos(Math.Max(-1d, Math.Min(1d, Vec3d.Dot(toBody, direction) / bodyDistance)));
+                open *= SkyFlare.Uncovered(angle, blocker, onFlare);
                 // Below 1% open the source counts as hidden, and the rest are not checked.
                 if (open < 0.01)
                     return 0;
@@ -1408,7 +1408,7 @@ namespace ValriNex {
                 fieldLight = light;
                 fieldRadius = radius;
                 fieldLayer.Begin(radius);
-                field.Draw(fieldLayer, at, 2.598 * settings.HorizonRadius, light);
+                field.Draw(fieldLayer, at, SkyShapes.ShadowRadii * settings.HorizonRadius, light);
                 fieldLayer.End(scaledCamera, unityLayer);
             }
             // Rotation from the hole's frame into the sky, with depth forward and the jet axis up,
@@ -1562,18 +1562,18 @@ namespace ValriNex {
                 return;
             double t = Planetarium.GetUniversalTime();
             // 100000 s of motion gives the direction along the orbit.
-            Vector3d past = s.orbit.getPositionAtUT(t + 100000d) - s.orbit.getPositionAtUT(t);
-            Vec3d v = V(past);
+            Vector3d motion = s.orbit.getPositionAtUT(t + 100000d) - s.orbit.getPositionAtUT(t);
+            Vec3d v = V(motion);
             Vec3d toward = rel.Normalized;
-            Vec3d alongSight = v - toward * Vec3d.Dot(v, toward);
-            // elastic is the share of that motion across the line of sight: 1 when seen side-on,
+            Vec3d lengthwise = v - toward * Vec3d.Dot(v, toward);
+            // sideOn is the share of that motion across the line of sight: 1 when seen side-on,
             // near 0 when the star moves toward the camera.
-            double elastic = v.Length > 0 ? Math.Min(1d, alongSight.Length / v.Length) : 1d;
+            double sideOn = v.Length > 0 ? Math.Min(1d, lengthwise.Length / v.Length) : 1d;
             // Motion along the line of sight, or NaN, falls back to SkyMath.RibbonSide.
-            if (!(alongSight.Length > 0) || alongSight.IsBad)
-                alongSight = SkyMath.RibbonSide(rel, new Vec3d(0, 1, 0));
-            alongSight = alongSight.Normalized;
-            Vec3d across = Vec3d.Cross(toward, alongSight).Normalized;
+            if (!(lengthwise.Length > 0) || lengthwise.IsBad)
+                lengthwise = SkyMath.RibbonSide(rel, new Vec3d(0, 1, 0));
+            lengthwise = lengthwise.Normalized;
+            Vec3d across = Vec3d.Cross(toward, lengthwise).Normalized;
             // The stretch comes from the current distance to the hole, periapsis and apoapsis,
             // taken from the star's own orbit.
             double elliptic = SkyMath.CloudStretch(
@@ -1584,10 +1584,10 @@ namespace ValriNex {
             // Area is kept by the stretch: elliptic 4 makes the long side 4 × longside before
             // foreshortening and the short side longside / 2.
             double shortside = longside / Math.Sqrt(elliptic);
-            Color kind = star.Colour;
-            kind.a = Mathf.Clamp01(0.45f * k);
-            clouds.Billboard(rel, alongSight * SkyShapes.Foreshortened(longside * elliptic, shortside, elastic),
-                across * shortside, kind);
+            Color tint = star.Colour;
+            tint.a = Mathf.Clamp01(0.45f * k);
+            clouds.Billboard(rel, lengthwise * SkyShapes.Foreshortened(longside * elliptic, shortside, sideOn),
+                across * shortside, tint);
         }
 
         // Singularity's lens: its disk normal set every frame, and its own ball hidden while ours stands in.

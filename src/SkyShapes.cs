@@ -885,9 +885,9 @@ namespace ValriNex
                            * Clamp01((1 - portion) / TipFade)
                            * Clamp01((float)(sample.Folds / launched))
                            * day * (float)SkyMath.Handover(sample.Distance, look.NearHandover);
-                Vec3d up4, right4;
-                Facing(point, axis, out right4, out up4);
-                Billboard(layer, point, right4 * minimumWidth, up4 * minimumWidth, colour);
+                Vec3d up, right;
+                Facing(point, axis, out right, out up);
+                Billboard(layer, point, right * minimumWidth, up * minimumWidth, colour);
             }
         }
 
@@ -918,13 +918,13 @@ namespace ValriNex
                     var u = width * sample / (StrandSamples - 1);
 
                     var distance = reach * Math.Exp(u);
-                    var runState = Along(length, distance);
+                    var jetSample = Along(length, distance);
                     // Strands turn at 0.22, 0.34 and 0.52 turns per unit of u, start 2.1 radians
                     // apart, and use helix radii of 0.42, 0.54 and 0.66 half-widths.
                     var rotation = 2 * Math.PI * pitch * u + i * 2.1;
                     var patch = u * (SheathWidth + 0.7 * i) + 4.1 * i;
-                    var portion = (float)runState.Fraction;
-                    var strand = Mix(StrandYoung, StrandOld, Smooth(SpineCloseAngle, 0.9, runState.Fraction));
+                    var portion = (float)jetSample.Fraction;
+                    var strand = Mix(StrandYoung, StrandOld, Smooth(SpineCloseAngle, 0.9, jetSample.Fraction));
                     // Alpha fades along the jet, vanishes over the last 15% of fraction, fades in
                     // from sample 8 to 48, and follows the near handover.
                     strand.a = (1 - 0.7f * portion) *
@@ -933,10 +933,10 @@ namespace ValriNex
                                (float)SkyMath.Handover(distance, look.NearHandover);
                     result[i][sample] = new ThreadPoint
                     {
-                        Along = runState.Offset.y,
-                        Across = runState.Offset.x,
-                        Reach = runState.HalfWidth * (0.42 + 0.12 * i),
-                        Width = runState.HalfWidth * ThreadWidth,
+                        Along = jetSample.Offset.y,
+                        Across = jetSample.Offset.x,
+                        Reach = jetSample.HalfWidth * (0.42 + 0.12 * i),
+                        Width = jetSample.HalfWidth * ThreadWidth,
                         Cos = Math.Cos(rotation),
                         Sin = Math.Sin(rotation),
                         PatchCos = Math.Cos(patch),
@@ -1020,7 +1020,7 @@ namespace ValriNex
                     var tangent = points[Math.Min(index + 1, StrandSamples - 1)] -
                                   points[Math.Max(index - 1, 0)];
                     RibbonEdges(points[index], tangent, list[index].Width, ThreadMinAngle, ref last,
-                        out var vertex, out var vertex1);
+                        out var leftEdge, out var rightEdge);
                     // A sample is dropped only when it and both neighbours are below Faint;
                     // resetting pts starts a new ribbon piece after the gap.
                     if (alpha[index] < Faint
@@ -1033,8 +1033,8 @@ namespace ValriNex
 
                     var strand = list[index].Colour;
                     strand.a = alpha[index];
-                    var left = layer.Add(vertex, 0, ThreadV, strand);
-                    layer.Add(vertex1, 1, ThreadV, strand);
+                    var left = layer.Add(leftEdge, 0, ThreadV, strand);
+                    layer.Add(rightEdge, 1, ThreadV, strand);
                     if (pts >= 0)
                     {
                         layer.Quad(pts, pts + 1, left, left + 1);
@@ -1232,25 +1232,25 @@ namespace ValriNex
                 }
             }
 
-            // right3 and security face the view, with security on the side of the jet axis.
-            Facing(hole, axis, out var right3, out var security);
-            Billboard(layers.Halo, hole, right3 * (16 * horizon), security * (16 * horizon),
+            // right and up face the view, with up on the side of the jet axis.
+            Facing(hole, axis, out var right, out var up);
+            Billboard(layers.Halo, hole, right * (16 * horizon), up * (16 * horizon),
                 new Rgba(1, 0.72f, 0.42f, Clamp01(0.22f * day)));
-            Billboard(layers.Halo, hole, right3 * (7 * horizon), security * (7 * horizon),
+            Billboard(layers.Halo, hole, right * (7 * horizon), up * (7 * horizon),
                 new Rgba(1, 0.85f, 0.6f, Clamp01(0.3f * day)));
 
             // The shadow is an annulus with a zero inner radius, so it fills a disc.
-            Annulus(layers.Shadow, hole, right3, security, 0, ShadowRadii * horizon,
+            Annulus(layers.Shadow, hole, right, up, 0, ShadowRadii * horizon,
                 _ => new Rgba(0, 0, 0, 1),
                 _ => new Rgba(0, 0, 0, 1), 0f);
-            Annulus(layers.Ring, hole, right3, security, ShadowRadii * horizon, 2.85 * horizon,
+            Annulus(layers.Ring, hole, right, up, ShadowRadii * horizon, 2.85 * horizon,
                 _ => new Rgba(1, 0.9f, 0.7f, Clamp01(1f * day)),
                 _ => new Rgba(1, 0.72f, 0.42f, Clamp01(0.3f * day)), 0f);
 
             // Band alpha depends on angle and on how side-on the axis is. Face-on gives 0.65 * 0.9
             // = 0.585. Fully side-on gives 0.9 at angle π/2 and 0.3 * 0.6 = 0.18 at angle 0.
             var aside = (float)Aside(toward, axis);
-            Annulus(layers.Arc, hole, right3, security, 2.85 * horizon, 7.5 * horizon,
+            Annulus(layers.Arc, hole, right, up, 2.85 * horizon, 7.5 * horizon,
                 angle =>
                 {
                     var sin = (float)Math.Sin(angle);

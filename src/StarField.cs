@@ -80,7 +80,7 @@ namespace ValriNex
 			// is π/2.
 			double angle = distance > shadow ? Math.Asin(shadow / distance) : Math.PI / 2;
 			double onset = Math.Cos(angle), cut = Math.Cos(angle + gleam);
-			var toline = eye.Normalized * -1.0;
+			var toBody = eye.Normalized * -1.0;
 			var reference = new Vec3d(0, 1, 0); var alternate = new Vec3d(1, 0, 0);
 			for (int i = 0; i < Count; i++)
 			{
@@ -90,31 +90,31 @@ namespace ValriNex
 				var direction = part * (1 / mag);
 				// Cosine between the star's direction and the direction to the body's centre.
 				// Stars nearer than the eye's own distance get −1 and are never hidden.
-				double vestment = mag > distance ? Vec3d.Dot(direction, toline) : -1;
+				double cosine = mag > distance ? Vec3d.Dot(direction, toBody) : -1;
 				/* Behind the body: hidden. */
-				if (vestment > onset) continue;
+				if (cosine > onset) continue;
 				// Each tenfold step in distance takes 2 off; at 2e16 units the distance term is
 				// zero.
-				double reaching = stars[i].Magnitude - 2 * Math.Log10(mag / 2e16);
+				double apparent = stars[i].Magnitude - 2 * Math.Log10(mag / 2e16);
 				// Mapped into 0.2 to 1: a value of 0 gives 0.68 and a value of 1.6 gives 1.
-				double rounded = Math.Max(0.2, Math.Min(1, 0.68 + 0.2 * reaching)) * strength;
+				double alpha = Math.Max(0.2, Math.Min(1, 0.68 + 0.2 * apparent)) * strength;
 				/* Faded in across the shadow's edge. */
-				if (vestment > cut) rounded *= SkyShapes.Smooth(angle, angle + gleam, Math.Acos(vestment));
+				if (cosine > cut) alpha *= SkyShapes.Smooth(angle, angle + gleam, Math.Acos(cosine));
 				// Fades out stars whose alpha has dropped toward 0.05 or below, as happens when
 				// strength is small.
-				rounded *= SkyShapes.Smooth(0.01, 0.05, rounded);
-				if (rounded <= 0.0005) continue;
+				alpha *= SkyShapes.Smooth(0.01, 0.05, alpha);
+				if (alpha <= 0.0005) continue;
 				// Proportional to distance, so a star keeps the same apparent size at any range:
 				// 0.0019 times a factor of 0.7 to 2.15.
-				double focus = 0.0019 * Math.Max(0.7, Math.Min(2.15, 1 + 0.24 * reaching)) * mag;
+				double size = 0.0019 * Math.Max(0.7, Math.Min(2.15, 1 + 0.24 * apparent)) * mag;
 				// Crosses with the y axis unless the direction is nearly vertical, where that
 				// product would vanish; then it uses the x axis.
 				var right = Vec3d.Cross(direction, Math.Abs(direction.y) < 0.99 ? reference : alternate).Normalized;
 				var up = Vec3d.Cross(right, direction);
 				var tint = stars[i].Colour;
-				tint.a = (float) rounded;
+				tint.a = (float) alpha;
 				// Placed at part, relative to the eye, so the mesh is built around the eye.
-				SkyShapes.Billboard(mesh, part, right * focus, up * focus, tint);
+				SkyShapes.Billboard(mesh, part, right * size, up * size, tint);
 			}
 		}
 	}
