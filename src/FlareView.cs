@@ -5,6 +5,9 @@ using UnityEngine;
 
 namespace ValriNex
 {
+    /// <summary>
+    /// Camera axes, the tangent of half the vertical view angle, and Aspect.
+    /// </summary>
     public struct FlareView
     {
         public Vec3d Forward;

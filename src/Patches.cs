@@ -1,81 +1,137 @@
 /*
- * Hooks the game in two places: UtilMath's two radian clamps get their angle argument passed
- * through SkyMath.FewTurns, and crafts or the current body lying far from the floating origin get
- * the origin moved onto them. Each hook goes in through Patches.Fit with a message naming the
- * trouble it guards against.
+ * Applies Harmony patches without a compile-time Harmony reference: the Harmony types are found by
+ * name among the loaded assemblies. On first use, one Harmony instance, its Patch method and the
+ * HarmonyMethod constructor are fetched and kept in static fields. Callers look up targets with
+ * Class, Field and Method, then hand them to Before or After. They wrap each whole setup in Fit,
+ * so any exception becomes a logged warning and a false result instead of stopping the other
+ * setups.
  */
+using System;
+using System.Reflection;
 using UnityEngine;
 
 namespace ValriNex
 {
-    // Keeps the game's angle wrapping to a few turns, so a huge angle near
-    // Phoenix A cannot keep the map busy for hours.
-    internal static class AngleGuard
+    // patches to parts of the game that are not ours, applied by hand while
+    // the game runs, through whichever loaded assembly holds Harmony
+    internal static class Patches
     {
-        public static void Hook()
+        /// <summary>
+        /// Both visibilities and both kinds of member, so private or static targets are found as
+        /// well as public instance ones.
+        /// </summary>
+        private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic
+                                       | BindingFlags.Static | BindingFlags.Instance;
+
+        /// <summary>
+        /// FindHarmony sets this together with patch and wrap, and a non-null patch is what marks
+        /// the lookup as already done.
+        /// </summary>
+        private static object harmony;
+        private static MethodInfo    patch;
+        private static ConstructorInfo wrap;
+
+        // a type, from whichever loaded assembly holds it
+        public static Type Class(string name)
         {
-            Patches.Fit("the game may freeze for hours with the map open round Phoenix A", () =>
+            // Assemblies are tried in load order and the first match wins; the result is null when
+            // none has the type, so callers check it.
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
-                Patches.Before(Patches.Method(typeof(UtilMath), "ClampRadians", 1), typeof(AngleGuard), "FewTurns");
-                Patches.Before(Patches.Method(typeof(UtilMath), "ClampRadiansPI", 1), typeof(AngleGuard), "FewTurns");
-            });
+                Type wanted = assembly.GetType(name, false);
+                if (wanted != null) return wanted;
+            }
+            return null;
+        }
+
+        // one piece left out does not take the others with it
+        public static bool Fit(string what, Action preparations)
+        {
+            try { preparations(); return true; }
+            catch (Exception ex)
+            {
+                Debug.LogWarning("[ValriNex] left as it is: " + what + " (" + ex.Message + ")");
+                return false;
+            }
+        }
+
+        public static FieldInfo Field(Type type, string name, Type holds)
+        {
+            FieldInfo found = type.GetField(name, Any);
+            // This throws rather than returning null when the field is missing or its type can't
+            // be assigned to holds, so Fit reports the piece by name.
+            if (found == null || !holds.IsAssignableFrom(found.FieldType))
+                throw new Exception("no " + name + " in " + type.Name);
+            return found;
+        }
+
+        public static MethodInfo Method(Type type, string name, int parameters)
+        {
+            // Overloads are told apart only by parameter count; the first method in reflection's
+            // order with that name and count is taken.
+            foreach (MethodInfo found in type.GetMethods(Any))
+                if (found.Name == name && found.GetParameters().Length == parameters) return found;
+            throw new Exception("no " + name + " in " + type.Name);
+        }
+
+        // ours runs after the method, as a postfix
+        public static void After(MethodInfo method, Type from, string ours)
+        {
+            Add(method, from, ours, 2);
+        }
+
+        // ours runs before the method, as a prefix
+        public static void Before(MethodInfo method, Type from, string ours)
+        {
+            Add(method, from, ours, 1);
         }
 
         /// <summary>
-        /// The ref parameter stands for the hooked method's first argument, so assigning it changes
-        /// the angle the clamp then works on.
+        /// where is an index into Harmony's Patch parameters: 1 is the prefix slot and 2 the
+        /// postfix slot. ours must be a non-public static method of from.
         /// </summary>
-        private static void FewTurns(ref double __0)
+        private static void Add(MethodInfo method, Type from, string ours, int where)
         {
-            __0 = SkyMath.FewTurns(__0);
-        }
-    }
+            if (patch == null) FindHarmony();
+            MethodInfo placed = from.GetMethod(ours, BindingFlags.Static | BindingFlags.NonPublic);
+            if (placed == null) throw new Exception("no " + ours + " in " + from.Name);
 
-    // A craft moved far from its body (for instance with the cheat menu) is
-    // brought back by moving the map origin onto it.
-    internal static class Arrivals
-    {
-        // Anything nearer is already where it belongs and should be left alone.
-        private const double Beside = 1e6;
-
-        public static void Hook()
-        {
-            GameEvents.onVesselSOIChanged.Add(FarSpace.Here.Arrived);
-            Patches.Fit("crafts moved far with the cheat menu may arrive on their side", () =>
-                Patches.After(Patches.Method(typeof(FlightGlobals), "PrepForOrbitSet", 0), typeof(Arrivals), "BeforePlacing"));
-        }
-
-        // When the active, packed craft arrives at a body while its orbit is
-        // being overridden and lies far away, move the origin onto it and
-        // recompute its orbit from there.
-        public static void Arrived(Vessel craft, CelestialBody world)
-        {
-            if (!FlightGlobals.overrideOrbit || craft == null || craft != FlightGlobals.ActiveVessel || !craft.packed) return;
-            OrbitDriver driver = craft.orbitDriver;
-            if (driver == null || driver.orbit == null || driver.orbit.referenceBody != world) return;
-
-            // The body's position plus the driver's offset is where the craft now lies from the
-            // origin; at 3e6 m the origin moves onto it, at 5e5 m nothing happens.
-            Vector3d offset = world.position + driver.pos;
-            // Any NaN component makes sqrMagnitude NaN, so a broken position is never used as an
-            // offset.
-            if (double.IsNaN(offset.sqrMagnitude) || offset.magnitude < Beside) return;
-
-            FloatingOrigin.SetOffset(offset);
-            FloatingOrigin.ResetTerrainShaderOffset();
-            driver.updateFromParameters();
+            // Harmony is reached through reflection, so the call and its
+            // argument are fetched and handed over
+            object[] arguments = new object[patch.GetParameters().Length];
+            arguments[0] = method;
+            arguments[where] = wrap.Invoke(new object[] { placed });
+            try { patch.Invoke(harmony, arguments); }
+            catch (TargetInvocationException caught)
+            {
+                // Reflection wraps whatever Patch throws; the inner exception is rethrown so that
+                // Fit logs Harmony's own message.
+                throw caught.InnerException ?? caught;
+            }
         }
 
-        // The current body must be near the map origin. If it is far, step
-        // the origin onto it.
-        private static void BeforePlacing()
+        private static void FindHarmony()
         {
-            CelestialBody body = FlightGlobals.currentMainBody;
-            if (body == null) return;
-            // For example a body 2e10 m out becomes the origin, and one at 5e9 m is left where it
-            // is.
-            if (body.position.magnitude > 1e10)
-                FloatingOrigin.SetOffset(body.position);
+            Type harmonyClass = Class("HarmonyLib.Harmony");
+            Type wraps = Class("HarmonyLib.HarmonyMethod");
+            if (harmonyClass == null || wraps == null) throw new Exception("no Harmony");
+
+            MethodInfo placing = null;
+            foreach (MethodInfo m in harmonyClass.GetMethods())
+            {
+                ParameterInfo[] p = m.GetParameters();
+                // The overload wanted takes the original as a MethodBase first and has a parameter
+                // named postfix at index 2, which is what makes Add's slot indexes line up.
+                if (m.Name == "Patch" && p.Length >= 4
+                    && p[0].ParameterType == typeof(MethodBase) && p[2].Name == "postfix") placing = m;
+            }
+            wrap = wraps.GetConstructor(new Type[] { typeof(MethodInfo) });
+            if (placing == null || wrap == null) throw new Exception("another kind of Harmony");
+
+            // The instance is created only after both lookups succeed, so a failed attempt leaves
+            // patch null and the next Add tries again.
+            harmony = Activator.CreateInstance(harmonyClass, new object[] { "ValriNex" });
+            patch = placing;
         }
     }
 }
