@@ -179,10 +179,10 @@ namespace ValriNex
         static double MadeFor()
         {
             var orbits = new double[SkyMath.Yardsticks.Length];
-            for (int step = 0; step < orbits.Length; step++)
+            for (int i = 0; i < orbits.Length; i++)
             {
-                CelestialBody body = FlightGlobals.GetBodyByName(SkyMath.Yardsticks[step]);
-                orbits[step] = body != null && body.orbit != null ? body.orbit.semiMajorAxis : 0;
+                CelestialBody body = FlightGlobals.GetBodyByName(SkyMath.Yardsticks[i]);
+                orbits[i] = body != null && body.orbit != null ? body.orbit.semiMajorAxis : 0;
             }
             double stretched = SkyMath.Stretched(orbits, SkyMath.YardstickOrbits);
             // None of the yardstick worlds found: counted from the star that

@@ -42,7 +42,7 @@ namespace ValriNex
         public LensMemory(List<string> bodies)
         {
             lenses = new Lens[bodies.Count];
-            for (int step = 0; step < lenses.Length; step++) lenses[step] = new Lens { Body = bodies[step] };
+            for (int i = 0; i < lenses.Length; i++) lenses[i] = new Lens { Body = bodies[i] };
             near = new bool[lenses.Length]; wanted = new bool[lenses.Length]; looksInto = new int[lenses.Length];
         }
 
@@ -80,45 +80,45 @@ namespace ValriNex
             try
             {
                 Vector3 eyes = scaled.transform.position;
-                for (int step = 0; step < lenses.Length; step++)
+                for (int i = 0; i < lenses.Length; i++)
                 {
-                    Lens lens = lenses[step];
+                    Lens lens = lenses[i];
                     // Each lens starts the pass as far and looking into nothing, and one not found
                     // yet stays far.
-                    near[step] = false; looksInto[step] = -1;
+                    near[i] = false; looksInto[i] = -1;
                     if (lens.Object == null && !Find(lens)) continue;
                     // Pixel size comes from the lens radius, its distance from the scaled camera,
                     // the screen height and the field of view; LensNear is also given the lens's
                     // previous state.
                     double apparent = SkyGate.LensPixels(lens.Radius,
                         (lens.Object.transform.position - eyes).magnitude, Screen.height, scaled.fieldOfView);
-                    near[step] = lens.Near = SkyGate.LensNear(apparent, lens.Near);
+                    near[i] = lens.Near = SkyGate.LensNear(apparent, lens.Near);
                 }
-                for (int step = 0; step < lenses.Length; step++)
+                for (int i = 0; i < lenses.Length; i++)
                 {
-                    if (!near[step] || lenses[step].Through == null) continue;
-                    RenderTexture through = MapOf(lenses[step].Through.GetValue(lenses[step].Object) as Component);
+                    if (!near[i] || lenses[i].Through == null) continue;
+                    RenderTexture through = MapOf(lenses[i].Through.GetValue(lenses[i].Object) as Component);
                     if (through == null) continue;
                     // The wormhole map is matched to a lens by the RenderTexture it holds; when
                     // several lenses match, the last one wins.
                     for (int other = 0; other < lenses.Length; other++)
-                        if (lenses[other].Map == through) looksInto[step] = other;
+                        if (lenses[other].Map == through) looksInto[i] = other;
                 }
                 SkyGate.MapsWanted(near, looksInto, wanted);
                 int freed = 0;
-                for (int step = 0; step < lenses.Length; step++)
+                for (int i = 0; i < lenses.Length; i++)
                 {
-                    Lens lens = lenses[step];
+                    Lens lens = lenses[i];
                     if (lens.Object == null) continue;
                     // A wanted map is created again before its lens is shown.
-                    if (wanted[step] && !lens.Map.IsCreated()) lens.Map.Create();
+                    if (wanted[i] && !lens.Map.IsCreated()) lens.Map.Create();
                     // Only renderers switched off here are marked, so only those are switched back
                     // on.
-                    if (!near[step] && lens.Renderer.enabled) { lens.Renderer.enabled = false; lens.SwitchedOff = true; }
-                    else if (near[step] && lens.SwitchedOff) { lens.Renderer.enabled = true; lens.SwitchedOff = false; }
+                    if (!near[i] && lens.Renderer.enabled) { lens.Renderer.enabled = false; lens.SwitchedOff = true; }
+                    else if (near[i] && lens.SwitchedOff) { lens.Renderer.enabled = true; lens.SwitchedOff = false; }
                     // Freed maps are counted for a single log, written the first time any are let
                     // go.
-                    if (!wanted[step] && lens.Map.IsCreated()) { lens.Map.Release(); freed++; }
+                    if (!wanted[i] && lens.Map.IsCreated()) { lens.Map.Release(); freed++; }
                 }
                 if (freed > 0 && !told)
                 {

@@ -674,7 +674,7 @@ namespace ValriNex {
             nearGlow = new SkyLayer(t, "front corona glow", additive, soft, 2494, true);
 
             // The other hole's jets, drawn in front of the scene.
-            SkyLayer[] fr = new SkyLayer[] {
+            SkyLayer[] frontJets = new SkyLayer[] {
                 new SkyLayer(t, "front lobes",    additive, jetLobe, 2474, true),
                 new SkyLayer(t, "front hot spots", additive, soft,   2475, true),
                 new SkyLayer(t, "front jet glow", additive, sheath,  2490, true),
@@ -683,7 +683,7 @@ namespace ValriNex {
             // Only the jets have front copies; Draw hands these to the jet drawing when late is
             // true, and SmallJets always passes them.
             front = new SkyLayers {
-                Lobes = fr[0], HotSpots = fr[1], JetGlow = fr[2], JetCore = fr[3],
+                Lobes = frontJets[0], HotSpots = frontJets[1], JetGlow = frontJets[2], JetCore = frontJets[3],
             };
 
             // The six flare textures are paired by index with flareNames and the FlareLayers
@@ -714,7 +714,7 @@ namespace ValriNex {
                 lensMemory = new LensMemory(PackLenses());
 
             // Drawn again over the scene (see FrontPass).
-            List<SkyLayer> near = new List<SkyLayer>(fr) {
+            List<SkyLayer> near = new List<SkyLayer>(frontJets) {
                 nearRays, nearWisps, nearGlow,
                 gateFlow, gateLight, gateMotes, gateGlint, gateSpikes,
             };

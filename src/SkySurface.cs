@@ -261,7 +261,7 @@ public static class SkySurface {
 				// Followers shift in latitude by up to one size either way.
 				double poleward = lat + (j == 0 ? 0 : size * (SkyNoise.Hash(s.Seed, 600 + k * 3 + j) - 0.5) * 2);
 				// Followers are 0.25–0.55 of the main size.
-				double mySize = j == 0 ? size : size * (0.25 + 0.3 * SkyNoise.Hash(s.Seed, 620 + k * 3 + j));
+				double patchSize = j == 0 ? size : size * (0.25 + 0.3 * SkyNoise.Hash(s.Seed, 620 + k * 3 + j));
 				Vec3d middle = Direction(pole, east, front, poleward, lon - drift);
 				// Parts beyond the horizon are skipped before anything is built for them.
 				if (Vec3d.Dot(middle, toEye) <= Horizon(radius, centre.Length)) continue;
@@ -275,15 +275,15 @@ public static class SkySurface {
 				float look = strength * (float)SkyShapes.Smooth(0.06, 0.3, mu);
 				// The patch and its pit, feathered out over the spot's own width, then a ring of
 				// fine strokes round the first spot of each group.
-				Patch(mesh, centre, radius, middle, mySize,
+				Patch(mesh, centre, radius, middle, patchSize,
 					s.Seed + k * 7 + j, Tone(lit, 0.55f, 0.40f, 0.34f, 0.9f * look));
 				// The pit is half the patch's width and darker. It uses a different seed, so its
 				// rim wobbles differently from the patch's.
-				Patch(mesh, centre, radius, middle, mySize * 0.5,
+				Patch(mesh, centre, radius, middle, patchSize * 0.5,
 					s.Seed + k * 11 + j, Tone(lit, 0.18f, 0.10f, 0.08f, look));
 				// Only the main spot of each group gets a ring of strokes.
 				if (j == 0)
-					Strokes(mesh, centre, radius, middle, mySize, s.Seed + k * 13,
+					Strokes(mesh, centre, radius, middle, patchSize, s.Seed + k * 13,
 						Tone(lit, 0.34f, 0.22f, 0.17f, 0.85f * look));
 			}
 		}
