@@ -37,12 +37,12 @@ namespace ValriNex
             {
                 return;
             }
-            CommNetNetwork field = CommNetNetwork.Instance;
-            if (field == null || field.CommNet == null)
+            CommNetNetwork network = CommNetNetwork.Instance;
+            if (network == null || network.CommNet == null)
             {
                 return;
             }
-            CommNetwork unmodded = field.CommNet;
+            CommNetwork unmodded = network.CommNet;
             if (unmodded is WormholeNetwork)
             {
                 return;
@@ -59,7 +59,7 @@ namespace ValriNex
             }
             try
             {
-                field.CommNet = new WormholeNetwork();
+                network.CommNet = new WormholeNetwork();
                 GameEvents.CommNet.OnNetworkInitialized.Fire();
                 // AddRelays runs while the log text is built, so relays register only after the
                 // swap and the event.
@@ -132,29 +132,29 @@ namespace ValriNex
 
         static void InPlace(CommNetHome __instance)
         {
-            CelestialBody origin = world.GetValue(__instance) as CelestialBody;
+            CelestialBody body = world.GetValue(__instance) as CelestialBody;
             Transform mark = __instance.nodeTransform;
-            if (origin == null || mark == null || origin.position.magnitude < Far)
+            if (body == null || mark == null || body.position.magnitude < Far)
             {
                 return;
             }
             // Applies each parent's scale, rotation and offset up to the body's transform, so the
             // body's large world position never enters the sum.
             Vector3d position = mark.localPosition;
-            Transform up = mark.parent;
-            while (up != null && up != origin.transform)
+            Transform parent = mark.parent;
+            while (parent != null && parent != body.transform)
             {
-                Vector3 scale = up.localScale;
-                position = (Vector3d)(up.localRotation * new Vector3((float)(position.x * scale.x), (float)(position.y * scale.y), (float)(position.z * scale.z))) + up.localPosition;
-                up = up.parent;
+                Vector3 scale = parent.localScale;
+                position = (Vector3d)(parent.localRotation * new Vector3((float)(position.x * scale.x), (float)(position.y * scale.y), (float)(position.z * scale.z))) + parent.localPosition;
+                parent = parent.parent;
             }
-            if (up == null)
+            if (parent == null)
             {
                 return;
             }
             // z is the polar axis: direction (0,0,1) gives latitude 90, and a length of Radius +
             // 100 gives altitude 100.
-            Vector3d direction = origin.BodyFrame.WorldToLocal(((Vector3d)(origin.transform.rotation * (Vector3)position)).xzy);
+            Vector3d direction = body.BodyFrame.WorldToLocal(((Vector3d)(body.transform.rotation * (Vector3)position)).xzy);
             double length = direction.magnitude;
             if (!(length > 0))
             {
@@ -163,7 +163,7 @@ namespace ValriNex
             direction = direction / length;
             double latitude = Math.Asin(direction.z) * 180 / Math.PI;
             double longitude = Math.Atan2(direction.y, direction.x) * 180 / Math.PI;
-            double altitude = length - origin.Radius;
+            double altitude = length - body.Radius;
             if (double.IsNaN(latitude + longitude + altitude))
             {
                 return;
@@ -183,8 +183,8 @@ namespace ValriNex
         /// The body's private occluder and a backing field on CommNode's base type; either lookup
         /// may be null.
         /// </summary>
-        static readonly FieldInfo Shadow = typeof(CommNetBody).GetField("occluder", BindingFlags.NonPublic | BindingFlags.Instance);
-        static readonly FieldInfo Mine = typeof(CommNode).BaseType == null ? null : typeof(CommNode).BaseType.GetField("<occluder>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance);
+        static readonly FieldInfo BodyOccluder = typeof(CommNetBody).GetField("occluder", BindingFlags.NonPublic | BindingFlags.Instance);
+        static readonly FieldInfo NodeOccluder = typeof(CommNode).BaseType == null ? null : typeof(CommNode).BaseType.GetField("<occluder>k__BackingField", BindingFlags.NonPublic | BindingFlags.Instance);
         /// <summary>
         /// True when the occluder can't be copied, so relays never take their body's occluder.
         /// </summary>
@@ -192,7 +192,7 @@ namespace ValriNex
         {
             get
             {
-                return Shadow == null || Mine == null || !typeof(Occluder).IsAssignableFrom(Mine.FieldType);
+                return BodyOccluder == null || NodeOccluder == null || !typeof(Occluder).IsAssignableFrom(NodeOccluder.FieldType);
             }
         }
 
@@ -211,20 +211,19 @@ namespace ValriNex
             // Relays at the configured power but transmits at zero.
             antennaRelay.Update(power, range, false);
             antennaTransmit.Update(0, range, false);
-            CelestialBody body = gate;
             CommNetBody own = gate.GetComponent<CommNetBody>();
             OnNetworkPreUpdate = delegate
             {
                 // Each pre-update puts the node 30000 above the body along world y and adopts the
                 // body's occluder when it changes.
-                precisePosition = body.position + new Vector3d(0, 30000, 0);
-                Occluder taken = own == null || Shaded ? null : Shadow.GetValue(own) as Occluder;
+                precisePosition = gate.position + new Vector3d(0, 30000, 0);
+                Occluder taken = own == null || Shaded ? null : BodyOccluder.GetValue(own) as Occluder;
                 if (taken != null && !ReferenceEquals(taken, occluder))
                 {
-                    Mine.SetValue(this, taken);
+                    NodeOccluder.SetValue(this, taken);
                 }
             };
-            precisePosition = body.position;
+            precisePosition = gate.position;
         }
     }
     public sealed class WormholeNetwork : CommNetwork

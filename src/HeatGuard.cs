@@ -120,7 +120,7 @@ namespace ValriNex
             Delegate after = Delegate.CreateDelegate(post.GetParameters()[0].ParameterType, typeof(HeatGuard).GetMethod("AfterHeat", ours));
             post.Invoke(null, new object[] { after });
             pre.Invoke(null, new object[] { before });
-            // BeforeParts lays out early in each physics step, PutBack undoes it before in
+            // BeforeParts lays out early in each physics step, PutBack undoes it late in
             // FixedUpdate, and it runs again at the very start of LateUpdate so nothing stays
             // moved for rendering.
             TimingManager.FixedUpdateAdd(TimingManager.TimingStage.Earlyish, BeforeParts);

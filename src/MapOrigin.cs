@@ -49,11 +49,11 @@ namespace ValriNex
 
         private static void EachFrame()
         {
-            bool scene = HighLogic.LoadedScene == GameScenes.TRACKSTATION;
-            if (!scene) away = false;
+            bool station = HighLogic.LoadedScene == GameScenes.TRACKSTATION;
+            if (!station) away = false;
 
             // the tracking station, or the map view in flight
-            if (!(scene || HighLogic.LoadedSceneIsFlight) || !MapView.MapIsEnabled || ScaledSpace.Instance == null) return;
+            if (!(station || HighLogic.LoadedSceneIsFlight) || !MapView.MapIsEnabled || ScaledSpace.Instance == null) return;
 
             MapObject target = PlanetariumCamera.fetch == null ? null : PlanetariumCamera.fetch.target;
             if (target == null) return;
@@ -69,7 +69,7 @@ namespace ValriNex
 
             if (double.IsNaN(center.sqrMagnitude) || center.magnitude < Far) return;   // nothing wrong, or not yet settled
 
-            if (scene)
+            if (station)
             {
                 // only once our worlds are involved: the origin is moved onto
                 // the target and the offset worked out from zero
