@@ -50,7 +50,7 @@ namespace ValriNex
         /// </summary>
         static readonly Dictionary<SphereCollider, SphereCollider> twins = new Dictionary<SphereCollider, SphereCollider>();
         static readonly List<SphereCollider> standing = new List<SphereCollider>();
-        const double Awake = 10000000;
+        const double WakeDistance = 10000000;
         /// <summary>
         /// Kopernicus's Storage.Get closed over bool, or null when no match was found; without it
         /// NoShadow treats every body as shadowless.
@@ -103,9 +103,9 @@ namespace ValriNex
             // CelestialBody and the second a string; if several match, the last one wins.
             foreach (AssemblyLoader.LoadedAssembly asm in AssemblyLoader.loadedAssemblies)
             {
-                Type stor = asm.name == "Kopernicus" ? asm.assembly.GetType("Kopernicus.Storage") : null;
-                if (stor == null) continue;
-                foreach (MethodInfo get in stor.GetMethods(BindingFlags.Public | BindingFlags.Static))
+                Type storage = asm.name == "Kopernicus" ? asm.assembly.GetType("Kopernicus.Storage") : null;
+                if (storage == null) continue;
+                foreach (MethodInfo get in storage.GetMethods(BindingFlags.Public | BindingFlags.Static))
                 {
                     ParameterInfo[] ps = get.GetParameters();
                     if (get.Name == "Get" && get.IsGenericMethodDefinition && ps.Length == 3
@@ -225,7 +225,7 @@ namespace ValriNex
                 // A model asleep at the craft's place has its shape out of the sweep all
                 // the frame; the shape is put back for the frame.
                 for (int i = 0; i < shading.Count; i++)
-                    if (Sleeps(i) && (shading[i].position - at).magnitude < Awake * scale) Stand(shapes[i]);
+                    if (Sleeps(i) && (shading[i].position - at).magnitude < WakeDistance * scale) Stand(shapes[i]);
                 // Pushes the moved transforms and enabled twins into the physics scene before this
                 // step's queries.
                 Physics.SyncTransforms();
@@ -297,8 +297,8 @@ namespace ValriNex
 
         static bool NightLost(Vector3d craft, double scale)
         {
-            Vector3d from = craft - known.position;
-            double range = from.magnitude, height = range - known.Radius;
+            Vector3d fromBody = craft - known.position;
+            double range = fromBody.magnitude, height = range - known.Radius;
             Vector3d there = ScaledSpace.LocalToScaledSpace(craft);
             // actual is how many metres the known body's model sits from its true place relative
             // to the craft; it is zero when the model is not placed.
@@ -309,8 +309,8 @@ namespace ValriNex
             {
                 // The scaled position rounded to single precision and back; times scale, this is
                 // how far the stored model position drifts from the exact one.
-                Vector3d now = (Vector3d)(Vector3)there - there;
-                double travelled = now.magnitude * scale;
+                Vector3d rounding = (Vector3d)(Vector3)there - there;
+                double travelled = rounding.magnitude * scale;
                 // Allowed error is half the height, capped at 2% of the radius and never below one
                 // metre: for a 600000 m radius at 1000 m up, min(12000, 500) gives 500 m.
                 double headroom = Math.Max(1, Math.Min(0.02 * known.Radius, 0.5 * height));
@@ -330,7 +330,7 @@ namespace ValriNex
         static bool Asleep(Vector3d craft, double scale)
         {
             for (int i = 0; i < shading.Count; i++)
-                if (Sleeps(i) && (shading[i].position - craft).magnitude < Awake * scale) return true;
+                if (Sleeps(i) && (shading[i].position - craft).magnitude < WakeDistance * scale) return true;
             return false;
         }
 

@@ -43,10 +43,10 @@ namespace ValriNex
         // Each star's power as it was found before the first scaling.
         static readonly Dictionary<object, double> made = new Dictionary<object, double>();
         /// <summary>
-        /// back is the factor last worked out (the square of the ratio of orbits) and told is the
+        /// factor is the one last worked out (the square of the ratio of orbits) and told is the
         /// factor last logged; both start at 1, so an unchanged sky logs nothing.
         /// </summary>
-        static double back = 1, told = 1;
+        static double factor = 1, told = 1;
         static string countedFrom = "";
         static bool scaledAll = true;
         static GameScenes scaledIn;
@@ -56,17 +56,17 @@ namespace ValriNex
             Patches.Fit("with home on another world than Kerbin, stars may shine with another strength", () =>
             {
                 var star = Patches.Class("Kopernicus.Components.KopernicusStar");
-                var zero = Patches.Class("Kopernicus.RuntimeUtility.RuntimeUtility");
-                var alpha = Patches.Class("Kopernicus.Components.LightShifter");
-                if (star == null || zero == null || alpha == null)
+                var runtimeUtility = Patches.Class("Kopernicus.RuntimeUtility.RuntimeUtility");
+                var lightShifter = Patches.Class("Kopernicus.Components.LightShifter");
+                if (star == null || runtimeUtility == null || lightShifter == null)
                     throw new Exception("this Kopernicus keeps its stars another way");
                 reference = Patches.Field(star, "HomeBodySMA", typeof(double));
                 stars = Patches.Field(star, "Stars", typeof(IList));
-                shifter = Patches.Field(star, "shifter", alpha);
-                power = Patches.Field(alpha, "solarLuminosity", typeof(double));
-                panels = alpha.GetField("SolarIntensityAtHomeMultiplier", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+                shifter = Patches.Field(star, "shifter", lightShifter);
+                power = Patches.Field(lightShifter, "solarLuminosity", typeof(double));
+                panels = lightShifter.GetField("SolarIntensityAtHomeMultiplier", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
                 if (panels != null && panels.FieldType != typeof(double)) panels = null;
-                Patches.After(Patches.Method(zero, "CalculateHomeBodySMA", 0), typeof(HomeLight), "AsFromKerbin");
+                Patches.After(Patches.Method(runtimeUtility, "CalculateHomeBodySMA", 0), typeof(HomeLight), "AsFromKerbin");
                 AsFromKerbin();
             });
             // The game's count is only corrected when the Kopernicus home orbit field was found.
@@ -110,14 +110,14 @@ namespace ValriNex
         static void Apply()
         {
             scaledIn = HighLogic.LoadedScene;
-            // With back at 1 and no power kept, there is nothing to scale and Scale is not called.
-            // With back at 1 and power kept, Scale(1) puts each star back at its first power.
+            // With factor at 1 and no power kept, there is nothing to scale and Scale is not called.
+            // With factor at 1 and power kept, Scale(1) puts each star back at its first power.
             // Otherwise the stars count as reached only if Scale touched one.
-            scaledAll = back == 1 && made.Count == 0 || Scale(back) || back == 1;
-            if (scaledAll && back != told)
+            scaledAll = factor == 1 && made.Count == 0 || Scale(factor) || factor == 1;
+            if (scaledAll && factor != told)
             {
-                Debug.Log("[ValriNex] " + countedFrom + ": this pack's stars are scaled by " + back.ToString("G4") + " to shine as they were made");
-                told = back;
+                Debug.Log("[ValriNex] " + countedFrom + ": this pack's stars are scaled by " + factor.ToString("G4") + " to shine as they were made");
+                told = factor;
             }
         }
 
@@ -141,7 +141,7 @@ namespace ValriNex
                     Debug.Log("[ValriNex] home is " + home.bodyName + ": every star keeps the strength it was made with, counted from Kerbin's orbit (" + orbit.ToString("0") + " m, not " + said.ToString("0") + " m)");
                 }
                 // With home one of the pack's worlds, the orbit counted from becomes the chosen
-                // one, so back comes to 1 below and any earlier scaling is undone.
+                // one, so factor comes to 1 below and any earlier scaling is undone.
                 said = orbit;
                 // The solar panels are counted from 4 * pi * SMA * SMA: from
                 // Kerbin's orbit too.
@@ -165,8 +165,8 @@ namespace ValriNex
             }
             // The square of the ratio: a chosen orbit of 1.2e10 m against 6e9 m held by Kopernicus
             // gives 4, so the pack's stars shine at four times their first power.
-            back = orbit / said * (orbit / said);
-            if (Math.Abs(back - 1) < 0.000001) back = 1;
+            factor = orbit / said * (orbit / said);
+            if (Math.Abs(factor - 1) < 0.000001) factor = 1;
             countedFrom = "home is " + home.bodyName + ", counted from " + said.ToString("0") + " m";
             Apply();
         }
@@ -220,14 +220,14 @@ namespace ValriNex
                 var sun = s as Sun;
                 // Only stars whose own body is one of the pack's worlds are touched; all others
                 // keep whatever power they have.
-                object alpha = sun == null || sun.sun == null || !Worlds.Ours(sun.sun) ? null : shifter.GetValue(s);
-                if (alpha != null)
+                object lightShifter = sun == null || sun.sun == null || !Worlds.Ours(sun.sun) ? null : shifter.GetValue(s);
+                if (lightShifter != null)
                 {
                     double was;
                     // The power first found is kept per star, so scaling never compounds: a star
                     // found at 2 and scaled by 4 gives 8, and a later factor of 1 gives 2 again.
-                    if (!made.TryGetValue(s, out was)) made[s] = was = (double)power.GetValue(alpha);
-                    power.SetValue(alpha, was * by);
+                    if (!made.TryGetValue(s, out was)) made[s] = was = (double)power.GetValue(lightShifter);
+                    power.SetValue(lightShifter, was * by);
                     any = true;
                 }
             }
@@ -276,20 +276,20 @@ namespace ValriNex
                 {
                     // Other claimants are bodies flagged as home world, Kopernicus Body nodes with
                     // a SpaceCenter other than home, and the other mods' switches found.
-                    var ours = new List<string> ();
+                    var claimants = new List<string> ();
                     foreach (CelestialBody body in FlightGlobals.Bodies)
-                        if (body != null && body != home && body.isHomeWorld) ours.Add (body.bodyName);
-                    foreach (ConfigNode starting in GameDatabase.Instance.GetConfigNodes ("Kopernicus"))
-                        foreach (ConfigNode body in starting.GetNodes ("Body"))
+                        if (body != null && body != home && body.isHomeWorld) claimants.Add (body.bodyName);
+                    foreach (ConfigNode kopernicus in GameDatabase.Instance.GetConfigNodes ("Kopernicus"))
+                        foreach (ConfigNode body in kopernicus.GetNodes ("Body"))
                         {
                             string name = body.GetValue ("name");
-                            if (name != null && name != home.bodyName && body.HasNode ("SpaceCenter") && !ours.Contains (name))
-                                ours.Add (name);
+                            if (name != null && name != home.bodyName && body.HasNode ("SpaceCenter") && !claimants.Contains (name))
+                                claimants.Add (name);
                         }
                     foreach (string said in theirs)
-                        if (!ours.Contains(said)) ours.Add(said);
-                    if (ours.Count > 0)
-                        Warn("the Space Center is on " + Shown(home) + ", but another mod's home switch is on as well (" + string.Join(", ", ours.ToArray()) + "). Turn one of them off, then start a new game");
+                        if (!claimants.Contains(said)) claimants.Add(said);
+                    if (claimants.Count > 0)
+                        Warn("the Space Center is on " + Shown(home) + ", but another mod's home switch is on as well (" + string.Join(", ", claimants.ToArray()) + "). Turn one of them off, then start a new game");
                 }
             }
             catch (Exception oops) { Debug.LogWarning("[ValriNex] could not read the home switch: " + oops.Message); }

@@ -93,14 +93,14 @@ namespace ValriNex
         private static void Add(MethodInfo method, Type from, string ours, int where)
         {
             if (patch == null) FindHarmony();
-            MethodInfo placed = from.GetMethod(ours, BindingFlags.Static | BindingFlags.NonPublic);
-            if (placed == null) throw new Exception("no " + ours + " in " + from.Name);
+            MethodInfo ourMethod = from.GetMethod(ours, BindingFlags.Static | BindingFlags.NonPublic);
+            if (ourMethod == null) throw new Exception("no " + ours + " in " + from.Name);
 
             // Harmony is reached through reflection, so the call and its
             // argument are fetched and handed over
             object[] arguments = new object[patch.GetParameters().Length];
             arguments[0] = method;
-            arguments[where] = wrap.Invoke(new object[] { placed });
+            arguments[where] = wrap.Invoke(new object[] { ourMethod });
             try { patch.Invoke(harmony, arguments); }
             catch (TargetInvocationException caught)
             {
@@ -113,25 +113,25 @@ namespace ValriNex
         private static void FindHarmony()
         {
             Type harmonyClass = Class("HarmonyLib.Harmony");
-            Type wraps = Class("HarmonyLib.HarmonyMethod");
-            if (harmonyClass == null || wraps == null) throw new Exception("no Harmony");
+            Type harmonyMethod = Class("HarmonyLib.HarmonyMethod");
+            if (harmonyClass == null || harmonyMethod == null) throw new Exception("no Harmony");
 
-            MethodInfo placing = null;
+            MethodInfo patchMethod = null;
             foreach (MethodInfo m in harmonyClass.GetMethods())
             {
                 ParameterInfo[] p = m.GetParameters();
                 // The overload wanted takes the original as a MethodBase first and has a parameter
                 // named postfix at index 2, which is what makes Add's slot indexes line up.
                 if (m.Name == "Patch" && p.Length >= 4
-                    && p[0].ParameterType == typeof(MethodBase) && p[2].Name == "postfix") placing = m;
+                    && p[0].ParameterType == typeof(MethodBase) && p[2].Name == "postfix") patchMethod = m;
             }
-            wrap = wraps.GetConstructor(new Type[] { typeof(MethodInfo) });
-            if (placing == null || wrap == null) throw new Exception("another kind of Harmony");
+            wrap = harmonyMethod.GetConstructor(new Type[] { typeof(MethodInfo) });
+            if (patchMethod == null || wrap == null) throw new Exception("another kind of Harmony");
 
             // The instance is created only after both lookups succeed, so a failed attempt leaves
             // patch null and the next Add tries again.
             harmony = Activator.CreateInstance(harmonyClass, new object[] { "ValriNex" });
-            patch = placing;
+            patch = patchMethod;
         }
     }
 }
