@@ -498,18 +498,18 @@ namespace ValriNex
                              + depth * FilamentShapes[branch, 2];
                 var axisRight = (side * -Math.Sin(angle)
                                  + axis * Math.Cos(angle)) * FilamentShapes[branch, 3];
-                var scalar = look.FilamentLength * FilamentShapes[branch, 1];
+                var branchLength = look.FilamentLength * FilamentShapes[branch, 1];
                 for (var segment = 0; segment <= 36; segment++)
                 {
                     // Distance runs from 0.02 to 1.0 of the branch length; the axisRight term
                     // grows with its square, bending the branch.
                     var t = segment / 36.0;
                     var distance = 0.02 + t * 0.98;
-                    var position = hole + (normal * distance + axisRight * (distance * distance)) * scalar;
+                    var position = hole + (normal * distance + axisRight * (distance * distance)) * branchLength;
                     var radius = position.Length;
                     // Width follows FilamentHalfWidth but is kept between 0.0012 and
                     // FilamentMaxAngle of the distance.
-                    var width = Math.Min(Math.Max(FilamentHalfWidth(scalar, distance, t),
+                    var width = Math.Min(Math.Max(FilamentHalfWidth(branchLength, distance, t),
                         1.2e-3 * radius),
                         FilamentMaxAngle * radius);
                     Facing(position, out var right, out var up);
@@ -956,7 +956,7 @@ namespace ValriNex
         private void Threads(ISkyMesh layer, ThreadPoint[][] threads, Vec3d hole,
             Vec3d axis, Vec3d side, float boost, double seconds, float day)
         {
-            var sided = Vec3d.Cross(axis, side).Normalized;
+            var binormal = Vec3d.Cross(axis, side).Normalized;
             var turnCos = Math.Cos(seconds * 0.25);
             var turnSin = Math.Sin(seconds * 0.25);
             var patchCos = Math.Cos(seconds * 0.12);
@@ -976,12 +976,12 @@ namespace ValriNex
                     var beside = list[c].Sin * turnCos - list[c].Cos * turnSin;
                     points[c] = hole + axis * list[c].Along
                                 + side * (list[c].Across + across * list[c].Reach)
-                                + sided * (beside * list[c].Reach);
-                    // project is sin(patch phase - 0.12 * seconds). Only its positive half is
+                                + binormal * (beside * list[c].Reach);
+                    // patchSine is sin(patch phase - 0.12 * seconds). Only its positive half is
                     // drawn, and its square root broadens the lit patches.
-                    var project = list[c].PatchSin * patchCos - list[c].PatchCos * patchSin;
-                    alpha[c] = project > 0
-                        ? light * list[c].Colour.a * (float)Math.Sqrt(project)
+                    var patchSine = list[c].PatchSin * patchCos - list[c].PatchCos * patchSin;
+                    alpha[c] = patchSine > 0
+                        ? light * list[c].Colour.a * (float)Math.Sqrt(patchSine)
                         : 0;
                 }
 
@@ -1013,7 +1013,7 @@ namespace ValriNex
                                     (float)SkyMath.SideOn(axis, points[point]);
                 }
 
-                var pts = -1;
+                var previous = -1;
                 var last = default(Vec3d);
                 for (var index = 0; index < StrandSamples; index++)
                 {
@@ -1022,12 +1022,12 @@ namespace ValriNex
                     RibbonEdges(points[index], tangent, list[index].Width, ThreadMinAngle, ref last,
                         out var leftEdge, out var rightEdge);
                     // A sample is dropped only when it and both neighbours are below Faint;
-                    // resetting pts starts a new ribbon piece after the gap.
+                    // resetting previous starts a new ribbon piece after the gap.
                     if (alpha[index] < Faint
                         && (index == 0 || alpha[index - 1] < Faint)
                         && (index == StrandSamples - 1 || alpha[index + 1] < Faint))
                     {
-                        pts = -1;
+                        previous = -1;
                         continue;
                     }
 
@@ -1035,12 +1035,12 @@ namespace ValriNex
                     strand.a = alpha[index];
                     var left = layer.Add(leftEdge, 0, ThreadV, strand);
                     layer.Add(rightEdge, 1, ThreadV, strand);
-                    if (pts >= 0)
+                    if (previous >= 0)
                     {
-                        layer.Quad(pts, pts + 1, left, left + 1);
+                        layer.Quad(previous, previous + 1, left, left + 1);
                     }
 
-                    pts = left;
+                    previous = left;
                 }
             }
         }
@@ -1059,28 +1059,28 @@ namespace ValriNex
                 // Each knot moves outward through 0..1 and wraps, taking about 59 s per lap. For
                 // example, knot 0 of the north jet at 0 s has section 0.031.
                 var section = (c / 6.0 + seconds * 0.017 + 0.07 * c * c + 0.01 * which) % 1;
-                var p3 = reach * Math.Exp(dimension * section);
+                var distance = reach * Math.Exp(dimension * section);
                 // Brightness rises over the first 5% of the path and falls as (1 - section) ^ 1.1.
                 // At section 0.031, the rise is Smooth(0, 0.05, 0.031) ≈ 0.68.
-                var alert = Clamp01(0.95f * boost * look.JetLight *
+                var knotAlpha = Clamp01(0.95f * boost * look.JetLight *
                                     (float)Math.Pow(1 - section, 1.1) *
                                     (float)Smooth(0, 0.05, section)) * day;
-                var fraction = Smooth(SpineCloseAngle, 0.9, p3 / length);
+                var fraction = Smooth(SpineCloseAngle, 0.9, distance / length);
                 // Each knot is three spots: a broad glow, a bright core, and a sheath spot 7%
                 // further out.
-                Spot(layer, hole, axis, side, length, p3, 2.6, 0.009, 1.5,
-                    Mix(GlowYoung, GlowOld, fraction), alert * 0.38f, seconds, which);
-                Spot(layer, hole, axis, side, length, p3, 1.2, 0.0045, 2.4,
+                Spot(layer, hole, axis, side, length, distance, 2.6, 0.009, 1.5,
+                    Mix(GlowYoung, GlowOld, fraction), knotAlpha * 0.38f, seconds, which);
+                Spot(layer, hole, axis, side, length, distance, 1.2, 0.0045, 2.4,
                     Mix(new Rgba(0.88f, 0.95f, 1, 1), new Rgba(0.88f, 0.7f, 1, 1), fraction),
-                    alert, seconds, which);
-                Spot(layer, hole, axis, side, length, p3 * 1.07, SheathWidth, 0.006, 0.3,
+                    knotAlpha, seconds, which);
+                Spot(layer, hole, axis, side, length, distance * 1.07, SheathWidth, 0.006, 0.3,
                     Mix(new Rgba(0.7f, 0.86f, 1, 1), new Rgba(0.86f, 0.62f, 1, 1), fraction),
-                    alert * 0.6f, seconds, which);
+                    knotAlpha * 0.6f, seconds, which);
             }
 
             // Shocks sit at 1, 3.2 and 11 times Collimation. A shock beyond 80% of the length is
             // placed at that limit with zero alpha.
-            for (var edge = 0; edge < 3; edge++)
+            for (var i = 0; i < 3; i++)
             {
                 var shock = look.Collimation *
                             new[]
@@ -1088,23 +1088,23 @@ namespace ValriNex
                                 1
                                 , 3.2
                                 , 11
-                            }[edge];
-                var extreme = shock < 0.8 * length ? Clamp01(0.55f * boost * look.JetLight) * day : 0f;
+                            }[i];
+                var shockAlpha = shock < 0.8 * length ? Clamp01(0.55f * boost * look.JetLight) * day : 0f;
                 Spot(layer, hole, axis, side, length, Math.Min(shock, 0.8 * length), 0.86, 0.0028, 2.8,
-                    new Rgba(0.92f, 0.96f, 1, 1), extreme, seconds, which);
+                    new Rgba(0.92f, 0.96f, 1, 1), shockAlpha, seconds, which);
             }
 
             // A spot 1.15 reach out, with half-size at least 0.35 reach, faded by the handover and
             // by Clear at 0.06.
-            var box = Along(length, reach * 1.15);
-            var space = hole + axis * box.Offset.y + side * box.Offset.x;
-            var predicted = Math.Max(reach * 0.35, ThreadMinAngle * space.Length);
-            Facing(space, axis, out var right, out var up);
-            var threshold = Clamp01(0.8f * boost * look.JetLight) * day
+            var sample = Along(length, reach * 1.15);
+            var point = hole + axis * sample.Offset.y + side * sample.Offset.x;
+            var size = Math.Max(reach * 0.35, ThreadMinAngle * point.Length);
+            Facing(point, axis, out var right, out var up);
+            var alpha = Clamp01(0.8f * boost * look.JetLight) * day
                             * (float)SkyMath.Handover(reach * 1.15, look.NearHandover)
-                            * Clear(reach * 0.35, space.Length, 0.06);
-            Billboard(layer, space, right * predicted, up * predicted,
-                new Rgba(0.9f, 0.95f, 1, threshold));
+                            * Clear(reach * 0.35, point.Length, 0.06);
+            Billboard(layer, point, right * size, up * size,
+                new Rgba(0.9f, 0.95f, 1, alpha));
         }
 
         /// <summary>
@@ -1179,7 +1179,7 @@ namespace ValriNex
         {
             var horizon = look.HorizonRadius;
             var tangent = side;
-            var bind = Vec3d.Cross(axis, side).Normalized;
+            var binormal = Vec3d.Cross(axis, side).Normalized;
 
             var drift = (float)(seconds * 0.003 % 1);
 
@@ -1192,7 +1192,7 @@ namespace ValriNex
                     var reaching = (sample + 0.5) / Around * 2 * Math.PI;
                     // Each of the 96 wedges goes into the near or far disk mesh, depending on
                     // whether its centre direction has a negative dot product with toward.
-                    var near = Vec3d.Dot(tangent * Math.Cos(reaching) + bind * Math.Sin(reaching), toward) < 0;
+                    var near = Vec3d.Dot(tangent * Math.Cos(reaching) + binormal * Math.Sin(reaching), toward) < 0;
                     var mesh = near ? layers.DiskNear : layers.DiskFar;
                     var previous = -1;
                     for (var ring = 0; ring <= 6; ring++)
@@ -1204,11 +1204,11 @@ namespace ValriNex
                         var start = -1;
                         for (var step = 0; step < 2; step++)
                         {
-                            var outward = tangent * RingCos[sample + step] + bind * RingSin[sample + step];
+                            var outward = tangent * RingCos[sample + step] + binormal * RingSin[sample + step];
                             var position = hole + outward * arm + axis * (sign * 0.035 * arm);
                             // Disk motion runs perpendicular to outward. Beaming brightens parts
                             // moving along the view line.
-                            var motion = tangent * RingSin[sample + step] - bind * RingCos[sample + step];
+                            var motion = tangent * RingSin[sample + step] - binormal * RingCos[sample + step];
                             var beaming =
                                 (float)SkyMath.Beaming(-Vec3d.Dot(motion, position.Normalized), 0.35);
                             var colour = new Rgba(1, 1, 1, Clamp01(0.55f * beaming * day));
@@ -1268,22 +1268,22 @@ namespace ValriNex
         private static void Annulus(ISkyMesh layer, Vec3d centre, Vec3d right, Vec3d up, double inner,
             double outer, Func<double, Rgba> innerColour, Func<double, Rgba> outerColour, float uvScale)
         {
-            var gone = -1;
+            var previous = -1;
             for (var point = 0; point <= Around; point++)
             {
                 var angle = point / (double)Around * 2 * Math.PI;
                 var normal = right * RingCos[point] + up * RingSin[point];
                 // With uvScale 0, every vertex samples the texture centre; otherwise u wraps
                 // uvScale times around, with v 0 inside and 1 outside.
-                var index = uvScale > 0 ? point / (float)Around * uvScale : 0.5f;
-                var next = layer.Add(centre + normal * inner, index, uvScale > 0 ? 0 : 0.5f, innerColour(angle));
-                layer.Add(centre + normal * outer, index, uvScale > 0 ? 1 : 0.5f, outerColour(angle));
-                if (gone >= 0)
+                var u = uvScale > 0 ? point / (float)Around * uvScale : 0.5f;
+                var next = layer.Add(centre + normal * inner, u, uvScale > 0 ? 0 : 0.5f, innerColour(angle));
+                layer.Add(centre + normal * outer, u, uvScale > 0 ? 1 : 0.5f, outerColour(angle));
+                if (previous >= 0)
                 {
-                    layer.Quad(gone, gone + 1, next, next + 1);
+                    layer.Quad(previous, previous + 1, next, next + 1);
                 }
 
-                gone = next;
+                previous = next;
             }
         }
     }
