@@ -261,7 +261,7 @@ namespace ValriNex
 				// go round in 12 s, 4 s apart.
 				double life = Frac(seconds / (s.ShellPeriod * s.Shells) + i / (double) s.Shells);
 				// The radius grows linearly with life, from the limb out to Reach radii.
-				double at0 = radius * (1 + (s.Reach - 1) * life);
+				double shellRadius = radius * (1 + (s.Reach - 1) * life);
 				// Fades in over the first tenth of life and out as (1 − life)^1.5; at life 0.5
 				// that is about 0.35 of strength × near.
 				double lift = strength * near * Math.Pow(1 - life, 1.5) * SkyShapes.Smooth(0, 0.10, life);
@@ -286,19 +286,19 @@ namespace ValriNex
 					// neighbouring shells do not match.
 					float u = (k / (float) Around) * 4 + i * 0.37f;
 					int innerIndex = -1;
-					for (int ring0 = 0; ring0 < at.Length; ring0++)
+					for (int band = 0; band < at.Length; band++)
 					{
 						var c = Rgba.Lerp(colour, White, 0.2f);
-						c.a = (float) Math.Min(1, lift * light[ring0] * gaps);
+						c.a = (float) Math.Min(1, lift * light[band] * gaps);
 						// The second texture coordinate rises across the band and slides back with
 						// life, so the texture drifts through the shell.
-						int v = mesh.Add(centre + outward * (at0 * at[ring0] * wave), u, (float) ((at[ring0] - at[0]) * 1.4 - life), c);
-						if (ring0 == 0) innerIndex = v;
+						int v = mesh.Add(centre + outward * (shellRadius * at[band] * wave), u, (float) ((at[band] - at[0]) * 1.4 - life), c);
+						if (band == 0) innerIndex = v;
 					}
 					// Uses the same column stitching as Skin, with innerIndex marking each
 					// column's first vertex.
-					if (first >= 0) for (int ring1 = 0; ring1 + 1 < at.Length; ring1++)
-						mesh.Quad(first + ring1, first + ring1 + 1, innerIndex + ring1, innerIndex + ring1 + 1);
+					if (first >= 0) for (int band = 0; band + 1 < at.Length; band++)
+						mesh.Quad(first + band, first + band + 1, innerIndex + band, innerIndex + band + 1);
 					first = innerIndex;
 				}
 			}
@@ -343,8 +343,8 @@ namespace ValriNex
 					/*
 					 * Three passes over the same arc: a main one, a lower, narrower inner one and a wide faint one.
 					 */
-					var pc = c; pc.a = (float) (c.a * (pass == 1 ? 0.65 : pass == 0 ? 1.0 : 0.30));
-					double ph = height * (pass == 1 ? 0.8 : 1), phalf = half * (pass == 1 ? 0.82 : 1);
+					var passColour = c; passColour.a = (float) (c.a * (pass == 1 ? 0.65 : pass == 0 ? 1.0 : 0.30));
+					double passHeight = height * (pass == 1 ? 0.8 : 1), passHalf = half * (pass == 1 ? 0.82 : 1);
 					/* The inner pass is turned slightly off the centre. */
 					double wobble = pass == 1 ? 0.07 * (SkyNoise.Hash(s.Seed + i, index + 5) - 0.5) : 0, width = pass == 1 ? 0.7 : pass == 0 ? 1.3 : 1.6;
 					int prior = -1;
@@ -354,21 +354,21 @@ namespace ValriNex
 						// The sine keeps both feet at 0.99 of the radius, just inside the limb,
 						// and lifts the middle to the full height.
 						double shape = Math.Sin(Math.PI * sector);
-						double angle = center + wobble + (sector - 0.5) * phalf;
+						double angle = center + wobble + (sector - 0.5) * passHalf;
 						var outward = right * Math.Cos(angle) + up * Math.Sin(angle);
 						// A slow ripple of ±8% on the height, offset per point, per loop and per
 						// pass.
 						double wave = 1.0 + 0.08 * Math.Sin(seconds * 0.9 + k * 0.7 + i + pass * 2.1);
-						double distance = radius * (0.99 + ph * shape * wave);
+						double distance = radius * (0.99 + passHeight * shape * wave);
 						// The half-thickness is 0.01 radius at the feet and 0.02 at the top, times
 						// the pass width of 0.7, 1.3 or 1.6.
 						double wide = radius * (0.01 + 0.01 * shape) * width;
-						int innerlow = mesh.Add(centre + outward * (distance - wide), 0, 0.5f, pc);
-						mesh.Add(centre + outward * (distance + wide), 1, 0.5f, pc);
+						int inner = mesh.Add(centre + outward * (distance - wide), 0, 0.5f, passColour);
+						mesh.Add(centre + outward * (distance + wide), 1, 0.5f, passColour);
 						// Joins this pair to the previous pair; prior + 1 relies on the two Adds
 						// above returning consecutive indices.
-						if (prior >= 0) mesh.Quad(prior, prior + 1, innerlow, innerlow + 1);
-						prior = innerlow;
+						if (prior >= 0) mesh.Quad(prior, prior + 1, inner, inner + 1);
+						prior = inner;
 					}
 				}
 			}

@@ -166,14 +166,14 @@ namespace ValriNex
 
             // 2) Streak — the horizontal anamorphic bar. The star's colour pulled toward blue,
             //    with a narrow white-blue needle in the middle.
-            var blueSheet = Rgba.Lerp(colourOpaque, new Rgba(0.5f, 0.68f, 1f, 1), 0.5f);
+            var blueTint = Rgba.Lerp(colourOpaque, new Rgba(0.5f, 0.68f, 1f, 1), 0.5f);
             // Half length in half heights; the streak lengthens with framed and keeps 45 percent
             // of its length even when faint.
             double streak = s.Streak * (0.45 + 0.55 * framed) * (0.96 + 0.08 * twinkle);
             // Even a disc that fills clear completely keeps 8 percent of the streak.
             double across = 1 - 0.92 * clear;
-            frame.Spot(layers.Needle, screenX, screenY, streak, 0.014 + 0.01 * framed, 0, With(blueSheet, 0.6 * framed * across));
-            frame.Spot(layers.Needle, screenX, screenY, streak * 0.45, 0.006, 0, With(Rgba.Lerp(blueSheet, white, 0.6f), 0.55 * framed * twinkle * across));
+            frame.Spot(layers.Needle, screenX, screenY, streak, 0.014 + 0.01 * framed, 0, With(blueTint, 0.6 * framed * across));
+            frame.Spot(layers.Needle, screenX, screenY, streak * 0.45, 0.006, 0, With(Rgba.Lerp(blueTint, white, 0.6f), 0.55 * framed * twinkle * across));
 
             // 3) Spikes — half as many rays as the style's spike count, each crossing the star.
             int rays = unhidden > Seen ? s.Spikes / 2 : 0;

@@ -306,9 +306,9 @@ namespace ValriNex
         {
             // The four tones are weighted by the band profiles below: a0 keeps the gate colour, a1
             // whitens, a2 blues and a3 reddens.
-            var plus0 = Rgba.Lerp(colour, White, 0.7f);
-            var plus1 = Rgba.Lerp(colour, Bluer, 0.65f);
-            var plus2 = Rgba.Lerp(colour, Redder, 0.65f);
+            var whiter = Rgba.Lerp(colour, White, 0.7f);
+            var bluer = Rgba.Lerp(colour, Bluer, 0.65f);
+            var redder = Rgba.Lerp(colour, Redder, 0.65f);
 
             int count = GlowRadii.Length;
             int first = -1, previous = -1;
@@ -341,9 +341,9 @@ namespace ValriNex
                     if (total > 1e-6)
                     {
                         tone = new Rgba(
-                            (float)((colour.r * a0 + plus0.r * a1 + plus1.r * a2 + plus2.r * a3) / total),
-                            (float)((colour.g * a0 + plus0.g * a1 + plus1.g * a2 + plus2.g * a3) / total),
-                            (float)((colour.b * a0 + plus0.b * a1 + plus1.b * a2 + plus2.b * a3) / total),
+                            (float)((colour.r * a0 + whiter.r * a1 + bluer.r * a2 + redder.r * a3) / total),
+                            (float)((colour.g * a0 + whiter.g * a1 + bluer.g * a2 + redder.g * a3) / total),
+                            (float)((colour.b * a0 + whiter.b * a1 + bluer.b * a2 + redder.b * a3) / total),
                             1);
                     }
 
@@ -399,12 +399,12 @@ namespace ValriNex
                                  double seconds, double strength, double glow, double offset)
         {
             // The gate's colour squared, a deeper tone for the outer end.
-            var base0 = new Rgba(colour.r * colour.r, colour.g * colour.g, colour.b * colour.b, 1);
+            var deepTone = new Rgba(colour.r * colour.r, colour.g * colour.g, colour.b * colour.b, 1);
 
             // Start of the previous section in each strip; -1 starts a fresh strip.
             int fillFirst = -1, deepFirst = -1;
             // Texture scroll along the arm, repeating about every 9.1 seconds.
-            double gap = Frac(seconds * 0.11);
+            double scroll = Frac(seconds * 0.11);
             for (int i = 0; i < ArmPoints; i++)
             {
                 double s = i / (double)(ArmPoints - 1);
@@ -421,24 +421,24 @@ namespace ValriNex
                 Vec3d at = one * Math.Cos(phase) + two * Math.Sin(phase);
 
                 // Fades in from the outer end and out again just before the throat.
-                double lean = SkyShapes.Smooth(0.0, 0.35, s) * (Tilt + (1 - Tilt) * s)
+                double fade = SkyShapes.Smooth(0.0, 0.35, s) * (Tilt + (1 - Tilt) * s)
                                * (1 - SkyShapes.Smooth(0.82, 1.0, s));
                 // The colour runs from the squared tone at the outer end to the gate colour by s
                 // 0.6, then up to half white at the throat end.
-                Rgba bleached = Rgba.Lerp(Rgba.Lerp(base0, colour, (float)SkyShapes.Smooth(0.0, 0.6, s)), White, (float)(0.5 * s * s));
+                Rgba bleached = Rgba.Lerp(Rgba.Lerp(deepTone, colour, (float)SkyShapes.Smooth(0.0, 0.6, s)), White, (float)(0.5 * s * s));
 
                 Vec3d position = centre + at * (unit * radius);
 
                 // The strip is widened along at, the radial direction, so its width lies along the
-                // radius; v runs along the arm and scrolls with gap.
-                fillFirst = Section(skin, position, at * (unit * half), bleached, strength * lean, (float)offset, 0.1f,
-                    (float)(s * 0.95 - gap + offset), fillFirst);
+                // radius; v runs along the arm and scrolls with scroll.
+                fillFirst = Section(skin, position, at * (unit * half), bleached, strength * fade, (float)offset, 0.1f,
+                    (float)(s * 0.95 - scroll + offset), fillFirst);
 
                 if (body != null)
                 {
                     // The body strip is 1.25 times wider, untextured at uv 0.5, and uses its own
                     // strength.
-                    deepFirst = Section(body, position, at * (unit * half * 1.25), bleached, glow * lean,
+                    deepFirst = Section(body, position, at * (unit * half * 1.25), bleached, glow * fade,
                         0.5f, 0, 0.5f, deepFirst);
                 }
             }

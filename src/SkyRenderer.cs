@@ -1378,9 +1378,9 @@ namespace ValriNex {
             // The axis comes from this star's small-jet entry when it has one, otherwise from a
             // fixed tilted default.
             SmallJet jet = smallJets.Find(delegate(SmallJet j) { return j.Body == star.Body; });
-            Vector3d norm = jet != null ? jet.Normal : new Vector3d(0.3, 0.9, 0.2).normalized;
-            Vector3d nrm = Planetarium.Rotation * norm;
-            Vec3d axis = V(nrm.normalized);
+            Vector3d normal = jet != null ? jet.Normal : new Vector3d(0.3, 0.9, 0.2).normalized;
+            Vector3d rotated = Planetarium.Rotation * normal;
+            Vec3d axis = V(rotated.normalized);
             // The glows go in front only for holes with small jets, within 3000 radii and outside
             // an atmosphere.
             bool late = jet != null && distance < 3000d * b.Radius && !InAir(camWorld);

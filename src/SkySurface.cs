@@ -174,7 +174,7 @@ public static class SkySurface {
 		Vec3d east, front;
 		Frame(pole, out east, out front);
 		double distance = centre.Length;
-		double on = Horizon(size, distance);
+		double horizon = Horizon(size, distance);
 		// Vertex indices of the previous and current column, and whether each row faces the eye.
 		int[] p = new int[Rows + 1];
 		int[] q = new int[Rows + 1];
@@ -190,10 +190,10 @@ public static class SkySurface {
 				double lat = Math.PI * ri / Rows - HALF_PI;
 				Vec3d dir = Direction(pole, east, front, lat, lon);
 				// A row counts as facing the eye only when it lies strictly above the horizon.
-				dq[ri] = Vec3d.Dot(dir, toEye) > on;
+				dq[ri] = Vec3d.Dot(dir, toEye) > horizon;
 				double mu;
 				Vec3d pos = OnFace(dir, toEye, size, distance, out mu);
-				double use = size;
+				double radius = size;
 				if (swell != null) {
 					// The relief longitude leaves out turned, so the relief rides round with the
 					// surface. ci % Columns gives the seam column the same relief as column 0.
@@ -205,11 +205,11 @@ public static class SkySurface {
 						a = Math.Asin(Math.Max(-1.0, Math.Min(1.0, Vec3d.Dot(pos, pole))));
 						b = Math.Atan2(Vec3d.Dot(pos, east), Vec3d.Dot(pos, front)) - turned;
 					}
-					use = size * swell(a, b);
+					radius = size * swell(a, b);
 				}
-				// pos is a unit direction, so scaling it by use places the vertex at the
+				// pos is a unit direction, so scaling it by radius places the vertex at the
 				// relief-scaled radius.
-				q[ri] = face.Add(centre + pos * use, u, ri / (float)Rows, shade(mu));
+				q[ri] = face.Add(centre + pos * radius, u, ri / (float)Rows, shade(mu));
 			}
 			// A quad is kept when any of its four corners faces the eye. Quads that straddle the
 			// horizon are drawn, with their hidden corners folded onto the horizon.
@@ -310,7 +310,7 @@ public static class SkySurface {
 			// Each dash is pushed round by up to 0.6 of a step, so the dashes stay in order and
 			// never swap places.
 			double angle = TWO_PI * (i + 0.6 * SkyNoise.Hash(seed, i + 40)) / StrokeCount;
-			Vec3d gone = east * Math.Cos(angle) + front * Math.Sin(angle);
+			Vec3d outward = east * Math.Cos(angle) + front * Math.Sin(angle);
 			Vec3d sideways = front * Math.Cos(angle) - east * Math.Sin(angle);
 			// One direction only: always leaving the spot.
 			double across = size * 0.42;
@@ -320,11 +320,11 @@ public static class SkySurface {
 			// The base corners are offset sideways by ±halfWidth and then normalised back onto the
 			// sphere. The second corner is used as index a + 1, so Add must number vertices
 			// consecutively.
-			int a = mesh.Add(centre + (middle + gone * across - sideways * halfWidth).Normalized * lift,
+			int a = mesh.Add(centre + (middle + outward * across - sideways * halfWidth).Normalized * lift,
 				0.5f, 0.5f, colour);
-			mesh.Add(centre + (middle + gone * across + sideways * halfWidth).Normalized * lift,
+			mesh.Add(centre + (middle + outward * across + sideways * halfWidth).Normalized * lift,
 				0.5f, 0.5f, colour);
-			int tip = mesh.Add(centre + (middle + gone * reach).Normalized * lift, 0.5f, 0.5f, faded);
+			int tip = mesh.Add(centre + (middle + outward * reach).Normalized * lift, 0.5f, 0.5f, faded);
 			// Repeating the tip turns the quad into a triangle. Its tip has zero alpha, so each
 			// dash fades out.
 			mesh.Quad(a, a + 1, tip, tip);

@@ -56,23 +56,23 @@ namespace ValriNex
 			var white = new Rgba(1, 1, 1, 1);
 			for (int s = 0; s < Streaks; s++)
 			{
-				double along = 2 * Math.PI * SkyNoise.Hash(4021, s);
+				double bearing = 2 * Math.PI * SkyNoise.Hash(4021, s);
 				double speed = 0.9 + 1.8 * SkyNoise.Hash(4021, s + 200);
 				/* How far along its own travel it is, 0 → 1, wrapping. */
-				double along2 = (SkyNoise.Hash(4021, s + 400) + since * speed * 0.6) % 1;
+				double travel = (SkyNoise.Hash(4021, s + 400) + since * speed * 0.6) % 1;
 				// Squaring the travel keeps streaks short and near the centre at first, then sends
-				// them racing outward as they lengthen; the head sits 0.04 + 0.5 × along2² beyond
+				// them racing outward as they lengthen; the head sits 0.04 + 0.5 × travel² beyond
 				// the tail.
-				double from = 0.06 + along2 * along2 * far, to = from + 0.04 + 0.5 * along2 * along2;
-				var outward = view.Right * Math.Cos(along) + view.Up * Math.Sin(along);
+				double from = 0.06 + travel * travel * far, to = from + 0.04 + 0.5 * travel * travel;
+				var outward = view.Right * Math.Cos(bearing) + view.Up * Math.Sin(bearing);
 				// Perpendicular to outward in the view plane, widening from 0.003 to 0.019
 				// half-heights as the streak travels.
-				var side = (view.Up * Math.Cos(along) - view.Right * Math.Sin(along)) * (span * (0.003 + 0.016 * along2));
+				var side = (view.Up * Math.Cos(bearing) - view.Right * Math.Sin(bearing)) * (span * (0.003 + 0.016 * travel));
 				var tint = Rgba.Lerp(colour, white, (float) (0.75 * SkyNoise.Hash(4021, s + 600)));
 				var tail = tint; var head = tint;
 				// The tail end is fully transparent, and the head is brighter the further out it
 				// is.
-				tail.a = 0; head.a = (float) Math.Max(0, Math.Min(1, life * (0.35 + 0.65 * along2)));
+				tail.a = 0; head.a = (float) Math.Max(0, Math.Min(1, life * (0.35 + 0.65 * travel)));
 				var k = center + outward * (from * span);
 				// The tail end is narrower than the head (0.3 of side). Quad below relies on these
 				// four Adds returning consecutive indices.

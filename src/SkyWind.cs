@@ -209,8 +209,8 @@ namespace ValriNex
 			double speed = s.WindSpeed * 1.5;
 			// The current period and the one before are both tried, so an ejection still in flight
 			// from the last period keeps drawing.
-			int now = (int)Math.Floor(seconds / s.EjectionPeriod);
-			for (int k = now - 1; k <= now; k++)
+			int current = (int)Math.Floor(seconds / s.EjectionPeriod);
+			for (int k = current - 1; k <= current; k++)
 			{
 				int seed = s.Seed + k * 7919;
 				// Each ejection starts within the first 60 percent of its period. A negative age
@@ -218,12 +218,12 @@ namespace ValriNex
 				double age = seconds - (k + 0.6 * SkyNoise.Hash(seed, 700)) * s.EjectionPeriod;
 				if (!(age > 0)) continue;
 				// The front grows linearly in radii and is dropped on reaching the reach. With
-				// WindReach 4, WindSpeed 0.01 and age 100, front is 2.5 and gone is 1.5/3.4 =
+				// WindReach 4, WindSpeed 0.01 and age 100, front is 2.5 and progress is 1.5/3.4 =
 				// 0.44.
 				double front = 1 + speed * age;
 				if (front >= reach) continue;
-				double gone = (front - 1) / (reach - 1);
-				double alpha = strength * SkyShapes.Smooth(0, 0.06, gone) * Math.Pow(1 - gone, 1.3);
+				double progress = (front - 1) / (reach - 1);
+				double alpha = strength * SkyShapes.Smooth(0, 0.06, progress) * Math.Pow(1 - progress, 1.3);
 				if (!(alpha > 1 / 255.0)) continue;
 
 				// Latitude stays within asin(±0.8), about ±53 degrees.
@@ -231,9 +231,9 @@ namespace ValriNex
 				double longitude = 2 * Math.PI * SkyNoise.Hash(seed, 702);
 				Vec3d dir = f.Direction(latitude, longitude);
 				// across is built from the pole, or from One when dir lies within about 26 degrees
-				// of the pole. across2 completes a basis around dir.
+				// of the pole. beside completes a basis around dir.
 				Vec3d across = Vec3d.Cross(dir, Math.Abs(Vec3d.Dot(dir, f.Pole)) < 0.9 ? f.Pole : f.One).Normalized;
-				Vec3d across2 = Vec3d.Cross(dir, across).Normalized;
+				Vec3d beside = Vec3d.Cross(dir, across).Normalized;
 				Rgba hot = Rgba.Lerp(colour, new Rgba(1f, 0.45f, 0.3f, 1f), 0.35f);
 
 				for (int n = 0; n < CloudPuffs; n++)
@@ -243,7 +243,7 @@ namespace ValriNex
 					// bunching them at its axis.
 					double spread = 0.5 * Math.Sqrt(SkyNoise.Hash(seed, 800 + n));
 					double turn = 2 * Math.PI * SkyNoise.Hash(seed, 900 + n);
-					Vec3d way = (dir + (across * Math.Cos(turn) + across2 * Math.Sin(turn)) * Math.Tan(spread)).Normalized;
+					Vec3d way = (dir + (across * Math.Cos(turn) + beside * Math.Sin(turn)) * Math.Tan(spread)).Normalized;
 					// Puffs lag behind the front at 68 to 98 percent of its radius, never below
 					// 1.05.
 					double r = Math.Max(1.05, front * (0.68 + 0.3 * SkyNoise.Hash(seed, 1000 + n)));
