@@ -135,9 +135,9 @@ namespace ValriNex {
             // in w; null casters and unused slots stay zero rows.
             for (int i = 0; i < casters.Count && i < 8; i++) {
                 if (casters[i] == null) continue;
-                Vector4 made = (Vector3)(origin + casters[i].position);
-                made.w = (float)casters[i].Radius;
-                if (i < 4) first.SetRow(i, made); else last.SetRow(i - 4, made);
+                Vector4 row = (Vector3)(origin + casters[i].position);
+                row.w = (float)casters[i].Radius;
+                if (i < 4) first.SetRow(i, row); else last.SetRow(i - 4, row);
             }
             sunPlace.SetValue(__instance, (Vector3)(origin + sun.position));
             firstCasters.SetValue(__instance, first);
@@ -148,7 +148,7 @@ namespace ValriNex {
         /// Smoothing fields resolved by HookSmoothing; jumped is raised by Shifted and cleared by
         /// Forget.
         /// </summary>
-        private static FieldInfo gone, lastFrame, first;
+        private static FieldInfo accumulatedOffset, lastFrame, firstFrame;
         private static bool jumped;
         private static Type smoothing;
 
@@ -157,9 +157,9 @@ namespace ValriNex {
             // Returns quietly when the offset field is absent, leaving smoothing null so EachFrame
             // never calls Forget.
             if (taa == null || taa.GetField("accumulatedFloatingOriginOffset", Any) == null) return;
-            gone = Patches.Field(taa, "accumulatedFloatingOriginOffset", typeof(Vector3d));
+            accumulatedOffset = Patches.Field(taa, "accumulatedFloatingOriginOffset", typeof(Vector3d));
             lastFrame = Patches.Field(taa, "previousCameraFrame", typeof(int));
-            first = Patches.Field(taa, "firstFrame", typeof(bool));
+            firstFrame = Patches.Field(taa, "firstFrame", typeof(bool));
             smoothing = taa;
             GameEvents.onFloatingOriginShift.Add(FarSpace.Here.Shifted);
         }
@@ -179,9 +179,9 @@ namespace ValriNex {
             jumped = false;
             foreach (var camera in Camera.allCameras) {
                 foreach (Component one in camera.GetComponents(smoothing)) {
-                    gone.SetValue(one, Vector3d.zero);
+                    accumulatedOffset.SetValue(one, Vector3d.zero);
                     lastFrame.SetValue(one, -1);
-                    first.SetValue(one, true);
+                    firstFrame.SetValue(one, true);
                 }
             }
         }
@@ -209,9 +209,9 @@ namespace ValriNex {
             var light = flatLight.GetValue(__instance) as Light;
             var scaled = star.GetComponent<Light>();
             var map = MapLight.GetValue(star) as Light;
-            bool here = light != null && Sun.Instance != null && light != Sun.Instance.GetComponent<Light>();
-            Light right = here && map != null ? map : scaled;
-            if (right != null) flatLight.SetValue(__instance, right);
+            bool notMainSun = light != null && Sun.Instance != null && light != Sun.Instance.GetComponent<Light>();
+            Light chosen = notMainSun && map != null ? map : scaled;
+            if (chosen != null) flatLight.SetValue(__instance, chosen);
         }
 
         private static FieldInfo thickLight, thickWorld;
@@ -254,14 +254,14 @@ namespace ValriNex {
         private static FieldInfo ground, volume;
 
         private static void HookGround() {
-            Type managed = Patches.Class("Atmosphere.ScreenSpaceShadowsManager");
-            Type rendered = Patches.Class("Atmosphere.ScreenSpaceShadowsRenderer");
+            Type managerType = Patches.Class("Atmosphere.ScreenSpaceShadowsManager");
+            Type rendererType = Patches.Class("Atmosphere.ScreenSpaceShadowsRenderer");
             // Returns without resolving anything, leaving ground null so EachFrame skips shadows.
-            if (managed == null || rendered == null) return;
-            groundLight = Patches.Field(managed, "sunLight", typeof(Light));
-            groundCameras = Patches.Field(managed, "cameraToShadowsRenderer", typeof(System.Collections.IDictionary));
-            cameraLight = Patches.Field(rendered, "light", typeof(Light));
-            ground = Patches.Field(managed, "instance", managed);
+            if (managerType == null || rendererType == null) return;
+            groundLight = Patches.Field(managerType, "sunLight", typeof(Light));
+            groundCameras = Patches.Field(managerType, "cameraToShadowsRenderer", typeof(System.Collections.IDictionary));
+            cameraLight = Patches.Field(rendererType, "light", typeof(Light));
+            ground = Patches.Field(managerType, "instance", managerType);
         }
 
         /// <summary>
@@ -276,17 +276,17 @@ namespace ValriNex {
             if (star == null) star = Sun.Instance;
             Light light = star == null ? null : star.GetComponent<Light>();
             if (light == null) return;
-            object cube = volume == null ? null : volume.GetValue(null);
-            if (cube != null && !ReferenceEquals(volumeLight.GetValue(cube), light)) volumeLight.SetValue(cube, light);
-            object handler = ground == null ? null : ground.GetValue(null);
-            if (handler == null) return;
-            var now = groundLight.GetValue(handler) as Light;
-            if (ReferenceEquals(now, light)) return;
-            groundLight.SetValue(handler, light);
-            var cameras = groundCameras.GetValue(handler) as System.Collections.IDictionary;
+            object lightVolume = volume == null ? null : volume.GetValue(null);
+            if (lightVolume != null && !ReferenceEquals(volumeLight.GetValue(lightVolume), light)) volumeLight.SetValue(lightVolume, light);
+            object manager = ground == null ? null : ground.GetValue(null);
+            if (manager == null) return;
+            var previous = groundLight.GetValue(manager) as Light;
+            if (ReferenceEquals(previous, light)) return;
+            groundLight.SetValue(manager, light);
+            var cameras = groundCameras.GetValue(manager) as System.Collections.IDictionary;
             if (cameras == null) return;
             foreach (object one in cameras.Values) {
-                if (one != null && ReferenceEquals(cameraLight.GetValue(one), now)) cameraLight.SetValue(one, light);
+                if (one != null && ReferenceEquals(cameraLight.GetValue(one), previous)) cameraLight.SetValue(one, light);
             }
         }
 

@@ -308,15 +308,15 @@ namespace ValriNex {
                     // fails to switch, is never tried again.
                     dd.Lit = script;
                     try {
-                        FieldInfo use = script.GetType().GetField("useAccretionDisk",
+                        FieldInfo useDisk = script.GetType().GetField("useAccretionDisk",
                             BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                        MethodInfo config = script.GetType().GetMethod("ConfigureAccretionDisk",
+                        MethodInfo configure = script.GetType().GetMethod("ConfigureAccretionDisk",
                             BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                        if (use == null || config == null)
+                        if (useDisk == null || configure == null)
                             Debug.LogWarning("[ValriNex] this Singularity has no way to switch a disk on");
-                        else if (!(bool)use.GetValue(script)) {
-                            use.SetValue(script, true);
-                            config.Invoke(script, null);
+                        else if (!(bool)useDisk.GetValue(script)) {
+                            useDisk.SetValue(script, true);
+                            configure.Invoke(script, null);
                             Debug.Log("[ValriNex] Singularity's disk switched back on for " + name);
                         }
                     } catch (Exception e) {
@@ -1191,14 +1191,14 @@ namespace ValriNex {
 
         // A bow shock ahead of a star that orbits the black hole, along the way it is moving.
         void Bow(StarLook star, Vec3d rel, double distance, float day) {
-            CelestialBody me = star.Found; GlowStyle g = star.Glow;
+            CelestialBody starBody = star.Found; GlowStyle g = star.Glow;
             // Only stars with wind, or cloud stars, that orbit the hole itself.
             if (star.Look == "hole" || (!(g.Wind > 0) && star.Look != "cloud")
-                    || me.referenceBody != body || me.orbit == null)
+                    || starBody.referenceBody != body || starBody.orbit == null)
                 return;
             // The shock stands at 0.55 of the wind's reach, and fades in with the angular size of
             // three times that distance.
-            double reach = 0.55 * g.WindReach * me.Radius;
+            double reach = 0.55 * g.WindReach * starBody.Radius;
             double face = Math.Asin(Math.Min(1d, 3d * reach / distance));
             // Nothing while the shock is too far off, or the star too close to matter.
             float k = (float)(settings.WindLight * day
@@ -1210,8 +1210,8 @@ namespace ValriNex {
                 return;
             // The 30 s displacement gives the direction of motion; divided by 30 it is a speed in
             // m/s, e.g. 3e5 m gives 1e4 m/s for BowStrength.
-            Vector3d v = me.orbit.getPositionAtUT(Planetarium.GetUniversalTime() + 30d)
-                       - me.orbit.getPositionAtUT(Planetarium.GetUniversalTime());
+            Vector3d v = starBody.orbit.getPositionAtUT(Planetarium.GetUniversalTime() + 30d)
+                       - starBody.orbit.getPositionAtUT(Planetarium.GetUniversalTime());
             k *= (float)SkyActivity.BowStrength(v.magnitude / 30d);
             if (!(k > 0.01f))
                 return;
