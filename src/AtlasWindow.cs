@@ -33,7 +33,7 @@ namespace ValriNex
         // The gate bodies named in the config.
         private readonly List<CelestialBody> mouths = new List<CelestialBody>();
         // Where the road back from the black hole goes.
-        private CelestialBody back;
+        private CelestialBody startGate;
         private string openRegion;
 
         // One group of worlds in the atlas list.
@@ -132,8 +132,8 @@ namespace ValriNex
             {
                 // Listed are bodies named with PHA_ that are neither stars nor gate mouths, plus
                 // the home body and Kerbin, each only when a route from home reaches it.
-                bool wormhole = body.bodyName.StartsWith("PHA_") && !body.isStar && !named.Contains(body.bodyName);
-                if (!wormhole && body.bodyName != home && body.bodyName != Kerbin) continue;
+                bool packWorld = body.bodyName.StartsWith("PHA_") && !body.isStar && !named.Contains(body.bodyName);
+                if (!packWorld && body.bodyName != home && body.bodyName != Kerbin) continue;
                 if (map.Route(home, body.bodyName) == null) continue;
                 string key = Heading(map.Region(body.bodyName));
                 if (!groups.TryGetValue(key, out Region group))
@@ -165,7 +165,7 @@ namespace ValriNex
             CelestialBody star = FlightGlobals.GetBodyByName(region);
             // A region that is neither a loaded star nor null, Sun or PhoenixA comes under the
             // black hole.
-            return star != null && star.isStar ? region : ("PhoenixA");
+            return star != null && star.isStar ? region : "PhoenixA";
         }
 
         // Planets before their moons, by distance from the centre of the system.
@@ -273,13 +273,13 @@ namespace ValriNex
                 from = here.bodyName;
                 to = picked;
                 // Near the black hole the road starts at the nearest gate.
-                back = map.Region(from) == "PhoenixA" ? NearestGate(here) : null;
-                road = map.Route(back == null ? from : back.bodyName, to);
+                startGate = map.Region(from) == "PhoenixA" ? NearestGate(here) : null;
+                road = map.Route(startGate == null ? from : startGate.bodyName, to);
                 window.height = 0;
             }
             CelestialBody body = FlightGlobals.GetBodyByName(picked);
             if (road == null) { GUILayout.Label("No wormhole road leads to " + Shown(body) + " from here."); return; }
-            if (back != null) GUILayout.Label("You are adrift round the black hole. Make for " + Shown(back.referenceBody) + " first.");
+            if (startGate != null) GUILayout.Label("You are adrift round the black hole. Make for " + Shown(startGate.referenceBody) + " first.");
             if (road.Count == 0) GUILayout.Label(body == here ? "You are at " + Shown(body) + "." : Shown(body) + " is within reach: just fly there.");
             for (int i = 0; i < road.Count; i++)
             {
@@ -329,8 +329,8 @@ namespace ValriNex
             CelestialBody hole = FlightGlobals.GetBodyByName("PhoenixA");
             // A craft 5e8 m from the hole's centre with a radius of 1e6 m is 500 radii out; the
             // slowing is shown as a percent to three decimals.
-            double gap = (At(here) - hole.position).magnitude / hole.Radius;
-            GUILayout.Label(gap.ToString("N0") + " horizon radii from Phoenix A; clocks here run " + (SkyMath.ClockSlowing(gap) * 100).ToString("0.###") + "% slow.");
+            double radii = (At(here) - hole.position).magnitude / hole.Radius;
+            GUILayout.Label(radii.ToString("N0") + " horizon radii from Phoenix A; clocks here run " + (SkyMath.ClockSlowing(radii) * 100).ToString("0.###") + "% slow.");
         }
 
         private static Texture2D Icon()

@@ -217,7 +217,7 @@ namespace ValriNex
 		/// Scratch arrays reused by every Draw.
 		/// </summary>
 		readonly Vector3[] corners = new Vector3[4];
-		readonly Vector2[] looks = new Vector2[4];
+		readonly Vector2[] uvs = new Vector2[4];
 		readonly Vector4[] spots = new Vector4[StarUniforms.MostSpots];
 
 		public StarShaderPool(Transform parent)
@@ -308,11 +308,11 @@ namespace ValriNex
 				// tangent per corner for the shader to interpolate.
 				Vec3d c = SkyMath.ToProxy(StarImpostor.Corner(u, i), proxyRadius);
 				corners[i] = new Vector3((float)c.x, (float)c.y, (float)c.z);
-				looks[i] = new Vector2((float)((i % 2 == 0 ? -1 : 1) * u.Tan),
+				uvs[i] = new Vector2((float)((i % 2 == 0 ? -1 : 1) * u.Tan),
 					(float)((i < 2 ? -1 : 1) * u.Tan));
 			}
 			sq.Mesh.vertices = corners;
-			sq.Mesh.uv = looks;
+			sq.Mesh.uv = uvs;
 			// The vertices move every frame, so the bounds are set by hand around the square's
 			// object, spanning four proxy radii.
 			sq.Mesh.bounds = new Bounds(Vector3.zero, Vector3.one * (float)(proxyRadius * 4));
