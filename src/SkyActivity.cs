@@ -186,16 +186,16 @@ namespace ValriNex
                     }
                     else
                     {
-                        int out0 = j - CapShares.Length;
+                        int outer = j - CapShares.Length;
                         // Outer rings stay in the limb plane and move outward from the limb circle
                         // by HaloOut × radius × spreadScale. With Bloom 1 the last ring is 1.2
                         // radii out.
-                        position = limb + side * (size * sin + radius * HaloOut[out0] * spreadScale);
-                        intensity = scale * HaloLight[out0] * ripple;
+                        position = limb + side * (size * sin + radius * HaloOut[outer] * spreadScale);
+                        intensity = scale * HaloLight[outer] * ripple;
                         // The blend toward Deep grows by 0.25 for each ring outward. Only the
                         // innermost ring is also whitened.
-                        tone = Rgba.Lerp(colour, Deep(colour), (float)(0.25 * out0));
-                        tone = Rgba.Lerp(tone, White, out0 == 0 ? 0.25f : 0f);
+                        tone = Rgba.Lerp(colour, Deep(colour), (float)(0.25 * outer));
+                        tone = Rgba.Lerp(tone, White, outer == 0 ? 0.25f : 0f);
                     }
                     int v = mesh.Add(position, 0.5f, 0.5f, With(tone, intensity));
                     // Records the column's first index. Later rows are addressed as first + j,
@@ -555,7 +555,7 @@ namespace ValriNex
             // meridian is parallel to the pole, RibbonSide with the x axis supplies one.
             Vec3d tilt = meridian - magnet * Vec3d.Dot(meridian, magnet);
             tilt = tilt.Length > 1e-6 ? tilt.Normalized : SkyMath.RibbonSide(magnet, new Vec3d(1, 0, 0));
-            Vec3d tilt2 = Vec3d.Cross(magnet, tilt).Normalized;
+            Vec3d crossTilt = Vec3d.Cross(magnet, tilt).Normalized;
 
             // The magnetic axis leans 0.45 rad off the pole and spins around it.
             double spin = 2.0 * Math.PI * Frac(seconds / 3.76);
@@ -563,7 +563,7 @@ namespace ValriNex
             // Both parts are unit and perpendicular, so leaning is a unit axis at exactly 0.45 rad
             // from the pole. That also means Dot(magnet, leaning) equals cos 0.45.
             Vec3d leaning = (magnet * Math.Cos(leanAngle)
-                + (tilt * Math.Cos(spin) + tilt2 * Math.Sin(spin)) * Math.Sin(leanAngle)).Normalized;
+                + (tilt * Math.Cos(spin) + crossTilt * Math.Sin(spin)) * Math.Sin(leanAngle)).Normalized;
             // Magnet minus its projection on leaning, which gives a direction perpendicular to the
             // magnetic axis. North completes the frame.
             Vec3d east = (magnet - leaning * Math.Cos(leanAngle)).Normalized;

@@ -730,15 +730,15 @@ namespace ValriNex {
                 jetGlow, jetCore, core,
                 clouds, coronaRays, coronaWisps, coronaLoops, glints, spikes, galaxyArt, sparks, windStreaks, windPuffs, windBands, meteors, transitStreaks, transitGlow,
             }.ToArray();
-            List<SkyLayer> all2 = new List<SkyLayer>(all);
-            all2.AddRange(onSky);
+            List<SkyLayer> everyLayer = new List<SkyLayer>(all);
+            everyLayer.AddRange(onSky);
             for (int i = 1; i < faces.Length; i++)
-                all2.Add(faces[i]);
-            all2.Add(spots);
-            all2.Add(boil);
-            all2.Add(rim);
-            all2.AddRange(inFront);
-            all = all2.ToArray();
+                everyLayer.Add(faces[i]);
+            everyLayer.Add(spots);
+            everyLayer.Add(boil);
+            everyLayer.Add(rim);
+            everyLayer.AddRange(inFront);
+            all = everyLayer.ToArray();
             layers = new SkyLayers {
                 Halo = halo, Filaments = filaments, Lobes = lobes, HotSpots = hotSpots,
                 DiskFar = diskFar, Arc = arc, Shadow = shadow, Ring = ring, DiskNear = diskNear,
