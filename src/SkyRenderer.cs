@@ -1181,7 +1181,7 @@ namespace ValriNex {
                 return;
             double age = Time.realtimeSinceStartup - transitAt;
             // Plays for 2.2 s of real time, then switches itself off.
-            if (age >= 2.2) {
+            if (age >= SkyTransit.Lasts) {
                 transitAt = -1f;
                 return;
             }

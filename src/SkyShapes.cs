@@ -1121,7 +1121,7 @@ namespace ValriNex
             var diameter = jetSample.Spine * widths;
             Facing(point, axis, out var right, out var up);
             colour.a = alpha * (float)SkyMath.Handover(d, look.NearHandover) *
-                       Clear(diameter, distance, 0.06);
+                       Clear(diameter, distance, KnotCloseAngle);
             // Half-size is the spine width times widths, but at least minimumAngle of the
             // distance; it collapses to zero when alpha is zero.
             var half = colour.a > 0 ? Math.Max(diameter, minimumAngle * distance) : 0;
