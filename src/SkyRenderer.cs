@@ -746,9 +746,9 @@ namespace ValriNex {
                 GalaxyArt = galaxyArt, Sparks = sparks,
             };
             // The near handover is the other hole's jet reach, 0 when it draws no jets.
-            SkyLook ln = settings.Look();
-            ln.NearHandover = otherJetReach;
-            shapes = new SkyShapes(ln);
+            SkyLook look = settings.Look();
+            look.NearHandover = otherJetReach;
+            shapes = new SkyShapes(look);
         }
 
         // The lenses Singularity's configs make for this pack's bodies.
@@ -767,14 +767,14 @@ namespace ValriNex {
 
         // Singularity's lens maps, made as large as this computer's memory allows.
         void FitLensesToThisComputer() {
-            int memory = SystemInfo.graphicsMemorySize;
-            int system = SystemInfo.systemMemorySize;
+            int graphicsMemory = SystemInfo.graphicsMemorySize;
+            int systemMemory = SystemInfo.systemMemorySize;
             // The size follows lensQuality and the two memory sizes in MB; 0 or less leaves the
             // maps as they are, and the line is logged only when Shrink reports a change.
-            int to = SkyGate.LensMapSize(settings.LensQuality, memory, system);
-            if (to > 0 && LensMemory.Shrink(to))
-                Debug.Log("[ValriNex] Singularity's lens maps made " + to + " pixels for this computer"
-                    + " (graphics memory " + memory + " MB, memory " + system + " MB); lensQuality = high"
+            int mapSize = SkyGate.LensMapSize(settings.LensQuality, graphicsMemory, systemMemory);
+            if (mapSize > 0 && LensMemory.Shrink(mapSize))
+                Debug.Log("[ValriNex] Singularity's lens maps made " + mapSize + " pixels for this computer"
+                    + " (graphics memory " + graphicsMemory + " MB, memory " + systemMemory + " MB); lensQuality = high"
                     + " in PhoenixA/Configs/Sky.cfg keeps them full size");
         }
 
